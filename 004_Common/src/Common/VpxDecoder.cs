@@ -1,0 +1,36 @@
+using System.Text;
+
+namespace VALMEBEX.IceLink.Vp9
+{
+	/// <summary>
+	/// Decodes VP9 video.
+	/// </summary>
+	public class Decoder
+		: VALMEBEX.IceLink.Vpx.Decoder
+	{
+		public override string Label
+		{
+			get { return "VP9 Decoder"; }
+		}
+
+		public override Vpx.Codec Codec
+		{
+			get { return Vpx.Codec.Vp9; }
+		}
+
+		public Decoder()
+			: base(new Format())
+		{ }
+
+		public Decoder(IVideoOutput input)
+			: this()
+		{
+			AddInput(input);
+		}
+
+		protected override bool IsKeyFrame(DataBuffer dataBuffer)
+		{
+			return Utility.IsKeyFrame(dataBuffer);
+		}
+	}
+}

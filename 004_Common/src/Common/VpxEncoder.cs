@@ -1,0 +1,42 @@
+using System.Text;
+
+namespace VALMEBEX.IceLink.Vp9
+{
+	/// <summary>
+	/// Encodes VP9 video.
+	/// </summary>
+	public class Encoder
+		: VALMEBEX.IceLink.Vpx.Encoder
+	{
+		public override string Label
+		{
+			get { return "VP9 Encoder"; }
+		}
+
+		public override Vpx.Codec Codec
+		{
+			get { return Vpx.Codec.Vp9; }
+		}
+
+		public Encoder()
+			: base(new Format())
+		{
+			// cpu tuning significantly affects CPU usage
+			int cpu_vp9 = 7;
+			var config = CodecConfig;
+			config.Cpu = cpu_vp9;
+			SetCodecConfig(config);
+		}
+
+		public Encoder(IVideoOutput input)
+			: this()
+		{
+			AddInput(input);
+		}
+
+		protected override bool IsKeyFrame(DataBuffer buffer)
+		{
+			return Utility.IsKeyFrame(buffer);
+		}
+	}
+}
