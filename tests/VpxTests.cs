@@ -18,7 +18,7 @@ namespace IceLink.Tests
 
             public Chain(VideoEncoder encoder, VideoDecoder decoder)
             {
-                encoder.OnRaiseFrame += (frame) => Encoded.Add(DataBuffer.Wrap(frame.Buffers.Last().DataBuffer.ToArray()));
+                encoder.OnRaiseFrame += (frame) => Encoded.Add(DataBuffer.Wrap(frame.GetBuffer(encoder.OutputFormat).DataBuffer.ToArray()));
                 if (decoder != null)
                 {
                     decoder.OnRaiseFrame += (frame) =>
@@ -75,13 +75,15 @@ namespace IceLink.Tests
         }
 
         [Fact]
-        public void LowerBitrateGivesSmallerFrames()
+        public void LowerBitrateOrQualityGivesSmallerFrames()
         {
             var sizes = new List<double>();
-            foreach (var bitrate in new[] { 2000, 150 })
+            foreach (var quality in new[] { 1.0, 1.0, 0.0 })
             {
                 var encoder = new VALMEBEX.IceLink.Vp8.Encoder();
+                var bitrate = sizes.Count == 0 ? 2000 : 150;
                 encoder.Bitrate = bitrate;
+                encoder.Quality = quality;
                 var chain = new Chain(encoder, null);
                 for (var i = 0; i < 30; i++)
                 {
@@ -92,6 +94,7 @@ namespace IceLink.Tests
                 encoder.Destroy();
             }
             Assert.True(sizes[1] < sizes[0] * 0.7, "sizes " + sizes[0] + " / " + sizes[1]);
+            Assert.True(sizes[2] < sizes[1] * 0.8, "sizes " + sizes[1] + " / " + sizes[2]);
         }
 
         [Fact]

@@ -61,6 +61,19 @@ static uint8_t *alloc_i420(yuv_state *s, int w, int h, uint8_t *planes[3], int s
 
 static const uint8_t *plane(void **datas, uint32_t *indexes, int i) { return (const uint8_t *)datas[i] + indexes[i]; }
 
+/* The Y, U and V planes of an I420 source: three planes, or one buffer holding them one after another. */
+static int i420_planes(void **datas, uint32_t *strides, uint32_t *indexes, uint32_t count, int h, const uint8_t *p[3], int st[3]) {
+  int i;
+  if (count == 1) {
+    st[0] = (int)strides[0]; st[1] = st[2] = (st[0] + 1) / 2;
+    p[0] = plane(datas, indexes, 0); p[1] = p[0] + (size_t)st[0] * h; p[2] = p[1] + (size_t)st[1] * ((h + 1) / 2);
+    return 1;
+  }
+  if (count < 3) return 0;
+  for (i = 0; i < 3; i++) { p[i] = plane(datas, indexes, i); st[i] = (int)strides[i]; }
+  return 1;
+}
+
 API void *YuvFMCreate(fm_alloc_callback alloc, fm_release_callback release, fm_log_callback error_log, fm_log_callback debug_log) {
   yuv_state *s = (yuv_state *)calloc(1, sizeof *s);
   if (!s) return NULL;
@@ -126,13 +139,13 @@ API void *YuvFMI420Rotate(void *state, uint32_t width, uint32_t height, uint32_t
                           uint32_t *plane_strides, uint32_t *plane_indexes, uint32_t *plane_lengths, uint32_t plane_count,
                           uint32_t *dst_length_array) {
   yuv_state *s = (yuv_state *)state;
-  int w = (int)width, h = (int)height, swap = rotate == 90 || rotate == 270, strides[3];
+  int w = (int)width, h = (int)height, swap = rotate == 90 || rotate == 270, strides[3], st[3];
   uint8_t *out, *dst[3];
+  const uint8_t *src[3];
   (void)plane_lengths;
-  if (!s || !plane_datas || plane_count < 3 || w <= 0 || h <= 0) return NULL;
+  if (!s || !plane_datas || w <= 0 || h <= 0 || !i420_planes(plane_datas, plane_strides, plane_indexes, plane_count, h, src, st)) return NULL;
   out = alloc_i420(s, swap ? h : w, swap ? w : h, dst, strides, dst_length_array);
-  if (out && I420Rotate(plane(plane_datas, plane_indexes, 0), plane_strides[0], plane(plane_datas, plane_indexes, 1), plane_strides[1],
-                        plane(plane_datas, plane_indexes, 2), plane_strides[2], dst[0], strides[0], dst[1], strides[1], dst[2],
+  if (out && I420Rotate(src[0], st[0], src[1], st[1], src[2], st[2], dst[0], strides[0], dst[1], strides[1], dst[2],
                         strides[2], w, h, (enum RotationMode)rotate) != 0) {
     say(s, "YuvFM: I420Rotate failed");
     if (s->release) s->release(out);
@@ -145,18 +158,18 @@ API void *YuvFMConvertFromI420(void *state, uint32_t width, uint32_t height, voi
                                uint32_t *plane_indexes, uint32_t *plane_lengths, uint32_t plane_count,
                                uint32_t *dst_length_array, uint32_t fourcc) {
   yuv_state *s = (yuv_state *)state;
-  int w = (int)width, h = (int)height, n, i, rowbytes[3], rows[3];
+  int w = (int)width, h = (int)height, n, i, rowbytes[3], rows[3], st[3];
   size_t size = 0;
   uint8_t *out;
+  const uint8_t *src[3];
   (void)plane_lengths;
-  if (!s || !plane_datas || plane_count < 3 || w <= 0 || h <= 0) return NULL;
+  if (!s || !plane_datas || w <= 0 || h <= 0 || !i420_planes(plane_datas, plane_strides, plane_indexes, plane_count, h, src, st)) return NULL;
   n = layout(fourcc, w, h, rowbytes, rows);
   if (n == 0) { say(s, "YuvFM: ConvertFromI420 to an unsupported fourcc"); return NULL; }
   for (i = 0; i < n; i++) size += (size_t)rowbytes[i] * rows[i];
   out = (uint8_t *)s->alloc((int)size);
   if (!out) { say(s, "YuvFM: alloc_callback failed"); return NULL; }
-  if (ConvertFromI420(plane(plane_datas, plane_indexes, 0), plane_strides[0], plane(plane_datas, plane_indexes, 1), plane_strides[1],
-                      plane(plane_datas, plane_indexes, 2), plane_strides[2], out, 0, w, h, fourcc) != 0) {
+  if (ConvertFromI420(src[0], st[0], src[1], st[1], src[2], st[2], out, 0, w, h, fourcc) != 0) {
     say(s, "YuvFM: ConvertFromI420 failed");
     if (s->release) s->release(out);
     return NULL;
@@ -169,13 +182,13 @@ API void *YuvFMScalei420(void *state, uint32_t width, uint32_t height, uint32_t 
                          uint32_t filter_mode, void **plane_datas, uint32_t *plane_strides, uint32_t *plane_indexes,
                          uint32_t *plane_lengths, uint32_t plane_count, uint32_t *dst_length_array) {
   yuv_state *s = (yuv_state *)state;
-  int w = (int)width, h = (int)height, ow = (int)width_scaled, oh = (int)height_scaled, strides[3];
+  int w = (int)width, h = (int)height, ow = (int)width_scaled, oh = (int)height_scaled, strides[3], st[3];
   uint8_t *out, *dst[3];
+  const uint8_t *src[3];
   (void)plane_lengths;
-  if (!s || !plane_datas || plane_count < 3 || w <= 0 || h <= 0 || ow <= 0 || oh <= 0) return NULL;
+  if (!s || !plane_datas || w <= 0 || h <= 0 || ow <= 0 || oh <= 0 || !i420_planes(plane_datas, plane_strides, plane_indexes, plane_count, h, src, st)) return NULL;
   out = alloc_i420(s, ow, oh, dst, strides, dst_length_array);
-  if (out && I420Scale(plane(plane_datas, plane_indexes, 0), plane_strides[0], plane(plane_datas, plane_indexes, 1), plane_strides[1],
-                       plane(plane_datas, plane_indexes, 2), plane_strides[2], w, h, dst[0], strides[0], dst[1], strides[1],
+  if (out && I420Scale(src[0], st[0], src[1], st[1], src[2], st[2], w, h, dst[0], strides[0], dst[1], strides[1],
                        dst[2], strides[2], ow, oh, (enum FilterMode)(filter_mode > 3 ? 3 : filter_mode)) != 0) {
     say(s, "YuvFM: I420Scale failed");
     if (s->release) s->release(out);
