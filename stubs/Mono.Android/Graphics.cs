@@ -1,0 +1,145 @@
+// Stand-in for Mono.Android (not Android itself): Android.Graphics.
+using System;
+
+namespace Android.Graphics
+{
+    /// <summary>Image formats (ImageFormat constants).</summary>
+    public enum ImageFormatType
+    {
+        Unknown = 0,
+        Rgb565 = 4,
+        Nv16 = 16,
+        Nv21 = 17,
+        Yuy2 = 20,
+        Yuv420888 = 35,
+        Jpeg = 256,
+        Yv12 = 842094169,
+    }
+
+    /// <summary>Pixel formats (PixelFormat constants).</summary>
+    public enum Format
+    {
+        Unknown = 0,
+        Rgba8888 = 1,
+        Rgbx8888 = 2,
+        Rgb888 = 3,
+        Rgb565 = 4,
+    }
+
+    /// <summary>Image format helpers.</summary>
+    public class ImageFormat : Java.Lang.Object
+    {
+        /// <summary>Bits per pixel of a YUV or RGB format, -1 for others.</summary>
+        public static int GetBitsPerPixel(ImageFormatType format)
+        {
+            switch (format)
+            {
+                case ImageFormatType.Nv21:
+                case ImageFormatType.Yv12:
+                case ImageFormatType.Yuv420888:
+                    return 12;
+                case ImageFormatType.Rgb565:
+                case ImageFormatType.Nv16:
+                case ImageFormatType.Yuy2:
+                    return 16;
+                default:
+                    return -1;
+            }
+        }
+    }
+
+    /// <summary>A colour as 0xAARRGGBB.</summary>
+    public struct Color
+    {
+        public Color(int argb)
+        {
+            Argb = argb;
+        }
+
+        public static Color Transparent => new Color(0);
+        public int Argb { get; }
+        public int ToArgb() => Argb;
+    }
+
+    /// <summary>A point.</summary>
+    public class Point : Java.Lang.Object
+    {
+        public int X;
+        public int Y;
+    }
+
+    /// <summary>A texture a producer (a camera preview) draws into.</summary>
+    public class SurfaceTexture : Java.Lang.Object
+    {
+        public SurfaceTexture(int texName)
+        {
+        }
+    }
+
+    /// <summary>
+    /// An ARGB_8888 bitmap. Its memory is as on Android: 4 bytes a pixel, R, G, B, A; colours given to SetPixels and
+    /// read by GetPixel are 0xAARRGGBB ints (the stand-in keeps them unpremultiplied).
+    /// </summary>
+    public sealed class Bitmap : Java.Lang.Object
+    {
+        private readonly byte[] pixels;
+
+        private Bitmap(int width, int height)
+        {
+            Width = width;
+            Height = height;
+            pixels = new byte[width * height * 4];
+        }
+
+        /// <summary>Bitmap configurations.</summary>
+        public sealed class Config : Java.Lang.Object
+        {
+            public static readonly Config Argb8888 = new Config();
+        }
+
+        public int Width { get; }
+        public int Height { get; }
+        public int RowBytes => Width * 4;
+        public Config GetConfig() => Config.Argb8888;
+
+        public static Bitmap CreateBitmap(int width, int height, Config config)
+        {
+            if (width <= 0 || height <= 0 || config != Config.Argb8888)
+            {
+                throw new ArgumentException("The stand-in makes ARGB_8888 bitmaps of a positive size.");
+            }
+            return new Bitmap(width, height);
+        }
+
+        /// <summary>Copies the pixel memory into a ByteBuffer at its position.</summary>
+        public void CopyPixelsToBuffer(Java.Nio.Buffer dst) => ((Java.Nio.ByteBuffer)dst).Put(pixels);
+
+        /// <summary>Copies the pixel memory from a ByteBuffer at its position.</summary>
+        public void CopyPixelsFromBuffer(Java.Nio.Buffer src) => ((Java.Nio.ByteBuffer)src).Get(pixels);
+
+        /// <summary>Writes colours (0xAARRGGBB) into a rectangle.</summary>
+        public void SetPixels(int[] colors, int offset, int stride, int x, int y, int width, int height)
+        {
+            if (x < 0 || y < 0 || x + width > Width || y + height > Height)
+            {
+                throw new ArgumentException("The rectangle is outside the bitmap.");
+            }
+            for (int row = 0; row < height; row++)
+            {
+                for (int col = 0; col < width; col++)
+                {
+                    int c = colors[offset + row * stride + col];
+                    int i = ((y + row) * Width + x + col) * 4;
+                    (pixels[i], pixels[i + 1], pixels[i + 2], pixels[i + 3]) = ((byte)(c >> 16), (byte)(c >> 8), (byte)c, (byte)(c >> 24));
+                }
+            }
+        }
+
+        /// <summary>The colour (0xAARRGGBB) of a pixel.</summary>
+        public int GetPixel(int x, int y)
+        {
+            int i = (y * Width + x) * 4;
+            return pixels[i + 3] << 24 | pixels[i] << 16 | pixels[i + 1] << 8 | pixels[i + 2];
+        }
+    }
+}
