@@ -28,7 +28,7 @@ namespace VALMEBEX.IceLink
     /// <summary>
     /// An audio format: name, clock rate and channel count.
     /// </summary>
-    public class AudioFormat : MediaFormat
+    public class AudioFormat : MediaFormatBase
     {
         /// <summary>PCM name.</summary>
         public const string PcmName = "PCM";
@@ -79,7 +79,7 @@ namespace VALMEBEX.IceLink
         /// <summary>
         /// Gets whether the other format has the same name, clock rate and channel count.
         /// </summary>
-        public override bool IsEquivalent(MediaFormat format)
+        public override bool IsEquivalent(MediaFormatBase format)
         {
             var audioFormat = format as AudioFormat;
             return base.IsEquivalent(format) && audioFormat != null && audioFormat.ClockRate == ClockRate && audioFormat.ChannelCount == ChannelCount;

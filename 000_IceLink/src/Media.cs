@@ -5,7 +5,7 @@ namespace VALMEBEX.IceLink
     /// <summary>
     /// A media format, known by its name.
     /// </summary>
-    public abstract class MediaFormat
+    public abstract class MediaFormatBase
     {
         /// <summary>
         /// Gets or sets the format name.
@@ -15,7 +15,7 @@ namespace VALMEBEX.IceLink
         /// <summary>
         /// Gets whether the other format is the same format.
         /// </summary>
-        public virtual bool IsEquivalent(MediaFormat format)
+        public virtual bool IsEquivalent(MediaFormatBase format)
         {
             return format != null && string.Equals(Name, format.Name, System.StringComparison.OrdinalIgnoreCase);
         }
@@ -25,7 +25,7 @@ namespace VALMEBEX.IceLink
     /// Media data in one format, held in one or more data buffers.
     /// </summary>
     public abstract class MediaBuffer<TFormat>
-        where TFormat : MediaFormat
+        where TFormat : MediaFormatBase
     {
         /// <summary>
         /// Gets or sets the format of the data.
@@ -73,7 +73,7 @@ namespace VALMEBEX.IceLink
     /// </summary>
     public abstract class MediaFrame<TBuffer, TFormat>
         where TBuffer : MediaBuffer<TFormat>
-        where TFormat : MediaFormat
+        where TFormat : MediaFormatBase
     {
         private readonly List<TBuffer> _Buffers = new List<TBuffer>();
 
@@ -166,7 +166,7 @@ namespace VALMEBEX.IceLink
         where TOutput : class, IMediaOutput<TFrame>
         where TFrame : MediaFrame<TBuffer, TFormat>
         where TBuffer : MediaBuffer<TFormat>
-        where TFormat : MediaFormat
+        where TFormat : MediaFormatBase
     {
         private readonly List<TOutput> _Inputs = new List<TOutput>();
         private bool _Destroyed;

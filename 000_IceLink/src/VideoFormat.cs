@@ -3,7 +3,7 @@ namespace VALMEBEX.IceLink
     /// <summary>
     /// A video format. <see cref="FourCC"/> is libyuv's code for the format's bytes in memory.
     /// </summary>
-    public class VideoFormat : MediaFormat
+    public class VideoFormat : MediaFormatBase
     {
         /// <summary>I420 name.</summary>
         public const string I420Name = "I420";
