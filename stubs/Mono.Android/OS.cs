@@ -227,6 +227,22 @@ namespace Android.App
     /// <summary>An activity.</summary>
     public class Activity : Android.Content.Context
     {
+        private Android.Views.Window window;
+
+        /// <summary>The activity's window.</summary>
+        public Android.Views.Window Window => window ?? (window = new Android.Views.Window(this));
+
+        /// <summary>Called when the activity is created.</summary>
+        protected virtual void OnCreate(Android.OS.Bundle savedInstanceState)
+        {
+        }
+
+        // Device side (not part of Android's API): what the system calls to create the activity.
+        public void PerformCreate(Android.OS.Bundle savedInstanceState)
+        {
+            OnCreate(savedInstanceState);
+        }
+
         /// <summary>Runs the action on the UI thread: now when on it, else posted.</summary>
         public void RunOnUiThread(Action action)
         {

@@ -65,6 +65,7 @@ namespace Android.Views
         public int MeasuredWidth => Width;
         public int MeasuredHeight => Height;
         public float Alpha { get; set; } = 1;
+        public StatusBarVisibility SystemUiVisibility { get; set; }
         public float ScaleX { get; set; } = 1;
         public int ScrollX { get; private set; }
         public int ScrollY { get; private set; }
