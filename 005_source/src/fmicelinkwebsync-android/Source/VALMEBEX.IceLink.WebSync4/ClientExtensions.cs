@@ -690,7 +690,7 @@ namespace VALMEBEX.IceLink.WebSync4
 
                 state.UnlinkAllOnLeaveSuccess = args.UnlinkAllOnSuccess;
 
-                string instanceId = client.ClientId.ToString();
+                string instanceId = client.InstanceId.ToString();
                 string instanceChannel = ClientExtensions.GetInstanceChannel(args.ConferenceChannel, instanceId);
 
                 args.LeaveTimestamp = ManagedStopwatch.GetTimestamp();
