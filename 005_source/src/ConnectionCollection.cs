@@ -55,7 +55,7 @@ namespace VALMEBEX.IceLink.WebSync4
 
                 if (_LookupByRemoteUserId.TryGetValue(remoteUserId, out lookupValue))
                 {
-                    if ((lookupValue != null) && ((lookupValue.RemoteDescription != null ? lookupValue.RemoteDescription.SessionId : -1) == remoteSessionId))
+                    if ((lookupValue == value) && ((lookupValue.RemoteDescription != null ? lookupValue.RemoteDescription.SessionId : -1) == remoteSessionId))
                     {
                         _LookupByRemoteUserId.Remove(remoteUserId);
                     }
