@@ -4,39 +4,25 @@ using System.Collections.Generic;
 
 namespace FM.WebSync
 {
-    /// <summary>
-    /// How a receiving client is connected to its server.
-    /// </summary>
+    /// <summary>How a receiving client is connected to its server.</summary>
     public enum ConnectionType
     {
-        /// <summary>
-        /// Not known.
-        /// </summary>
+        /// <summary>Not known.</summary>
         Unknown,
-        /// <summary>
-        /// In the same process as the server.
-        /// </summary>
+        /// <summary>In the same process as the server.</summary>
         InProcess
     }
 
-    /// <summary>
-    /// A record bound to a client: a key and a JSON value.
-    /// </summary>
+    /// <summary>A record bound to a client: a key and a JSON value.</summary>
     public class Record
     {
-        /// <summary>
-        /// Gets or sets the key.
-        /// </summary>
+        /// <summary>Gets or sets the key.</summary>
         public string Key { get; set; }
 
-        /// <summary>
-        /// Gets or sets the value, as JSON.
-        /// </summary>
+        /// <summary>Gets or sets the value, as JSON.</summary>
         public string ValueJson { get; set; }
 
-        /// <summary>
-        /// Creates a record.
-        /// </summary>
+        /// <summary>Creates a record.</summary>
         public Record(string key, string valueJson)
         {
             Key = key;
@@ -44,116 +30,64 @@ namespace FM.WebSync
         }
     }
 
-    /// <summary>
-    /// The common base of every argument type: dynamic properties and extensions.
-    /// </summary>
+    /// <summary>The common base of every argument type: dynamic properties.</summary>
     public abstract class Extensible
     {
-        private Dictionary<string, object> _Extensions = new Dictionary<string, object>();
-
-        /// <summary>
-        /// Gets or sets application values carried along with the arguments.
-        /// </summary>
+        /// <summary>Gets or sets application values carried along with the arguments.</summary>
         public Dictionary<string, object> DynamicProperties { get; set; }
 
-        /// <summary>
-        /// Gets or sets an extension value.
-        /// </summary>
-        public object this[string extensionName]
-        {
-            get { object value; return _Extensions.TryGetValue(extensionName, out value) ? value : null; }
-            set { _Extensions[extensionName] = value; }
-        }
-
-        /// <summary>
-        /// Copies the extensions of other into these arguments.
-        /// </summary>
+        /// <summary>Copies the extensions of other into these arguments (the in-process server carries none).</summary>
         public void CopyExtensions(Extensible other)
         {
-            if (other != null)
-            {
-                foreach (var pair in other._Extensions)
-                {
-                    _Extensions[pair.Key] = pair.Value;
-                }
-            }
         }
     }
 
-    /// <summary>
-    /// The base of the arguments of a client call.
-    /// </summary>
+    /// <summary>The base of the arguments of a client call.</summary>
     public abstract class BaseInputArgs : Extensible
     {
-        /// <summary>
-        /// Gets or sets a request URL overriding the client's (ignored in process).
-        /// </summary>
+        /// <summary>Gets or sets a request URL overriding the client's (ignored in process).</summary>
         public string RequestUrl { get; set; }
 
-        /// <summary>
-        /// Gets or sets whether the call should block (ignored in process: results always come asynchronously).
-        /// </summary>
+        /// <summary>Gets or sets whether the call should block (ignored in process: results always come asynchronously).</summary>
         public bool? Synchronous { get; set; }
     }
 
-    /// <summary>
-    /// The base of the arguments a client raises.
-    /// </summary>
+    /// <summary>The base of the arguments a client raises.</summary>
     public abstract class BaseOutputArgs : Extensible
     {
-        /// <summary>
-        /// Gets or sets the client raising the arguments.
-        /// </summary>
+        /// <summary>Gets or sets the client raising the arguments.</summary>
         public Client Client { get; set; }
 
-        /// <summary>
-        /// Gets or sets when the server handled the call.
-        /// </summary>
+        /// <summary>Gets or sets when the server handled the call.</summary>
         public DateTime? Timestamp { get; set; }
     }
 
-    /// <summary>
-    /// Arguments of a successful call.
-    /// </summary>
+    /// <summary>Arguments of a successful call.</summary>
     public class BaseSuccessArgs : BaseOutputArgs
     {
     }
 
-    /// <summary>
-    /// Arguments of a failed call, or of a stream failure.
-    /// </summary>
+    /// <summary>Arguments of a failed call, or of a stream failure.</summary>
     public class BaseFailureArgs : BaseOutputArgs
     {
-        /// <summary>
-        /// Gets or sets what went wrong.
-        /// </summary>
+        /// <summary>Gets or sets what went wrong.</summary>
         public Exception Exception { get; set; }
     }
 
-    /// <summary>
-    /// The client that published a received message.
-    /// </summary>
+    /// <summary>The client that published a received message.</summary>
     public class PublishingClient
     {
-        /// <summary>
-        /// Gets or sets the publisher's client ID.
-        /// </summary>
+        /// <summary>Gets or sets the publisher's client ID.</summary>
         public Guid ClientId { get; set; }
 
-        /// <summary>
-        /// Gets or sets the records bound to the publisher.
-        /// </summary>
+        /// <summary>Gets or sets the records bound to the publisher.</summary>
         public Dictionary<string, Record> BoundRecords { get; set; }
     }
 
-    /// <summary>
-    /// A message received on a subscribed channel.
-    /// </summary>
+    /// <summary>A message received on a subscribed channel.</summary>
     public abstract class BaseReceiveArgs : BaseOutputArgs
     {
-        /// <summary>
-        /// Creates receive arguments.
-        /// </summary>
+        /// <summary>Creates receive arguments.</summary>
         protected BaseReceiveArgs(string channel, string dataJson, byte[] dataBytes, ConnectionType connectionType, int reconnectAfter)
         {
             Channel = channel;
@@ -163,64 +97,42 @@ namespace FM.WebSync
             ReconnectAfter = reconnectAfter;
         }
 
-        /// <summary>
-        /// Gets the channel the message was published to.
-        /// </summary>
+        /// <summary>Gets the channel the message was published to.</summary>
         public string Channel { get; private set; }
 
-        /// <summary>
-        /// Gets the data, if text.
-        /// </summary>
+        /// <summary>Gets the data, if text.</summary>
         public string DataJson { get; private set; }
 
-        /// <summary>
-        /// Gets the data, if binary.
-        /// </summary>
+        /// <summary>Gets the data, if binary.</summary>
         public byte[] DataBytes { get; private set; }
 
-        /// <summary>
-        /// Gets how the receiver is connected.
-        /// </summary>
+        /// <summary>Gets how the receiver is connected.</summary>
         public ConnectionType ConnectionType { get; private set; }
 
-        /// <summary>
-        /// Gets the milliseconds to wait before reconnecting a stream.
-        /// </summary>
+        /// <summary>Gets the milliseconds to wait before reconnecting a stream.</summary>
         public int ReconnectAfter { get; private set; }
 
-        /// <summary>
-        /// Gets or sets the tag the message was published with.
-        /// </summary>
+        /// <summary>Gets or sets the tag the message was published with.</summary>
         public string Tag { get; set; }
 
-        /// <summary>
-        /// Gets or sets the publishing client.
-        /// </summary>
+        /// <summary>Gets or sets the publishing client.</summary>
         public PublishingClient PublishingClient { get; set; }
     }
 
-    /// <summary>
-    /// A message received through a subscription.
-    /// </summary>
+    /// <summary>A message received through a subscription.</summary>
     public class SubscribeReceiveArgs : BaseReceiveArgs
     {
-        /// <summary>
-        /// Creates subscribe receive arguments.
-        /// </summary>
+        /// <summary>Creates subscribe receive arguments.</summary>
         public SubscribeReceiveArgs(string channel, string dataJson, byte[] dataBytes, ConnectionType connectionType, int reconnectAfter)
             : base(channel, dataJson, dataBytes, connectionType, reconnectAfter)
         {
         }
     }
 
-    /// <summary>
-    /// Arguments of a publish: a channel, text data and a tag.
-    /// </summary>
+    /// <summary>Arguments of a publish: a channel, text data and a tag.</summary>
     public class PublishArgs : BaseInputArgs
     {
-        /// <summary>
-        /// Creates publish arguments.
-        /// </summary>
+        /// <summary>Creates publish arguments.</summary>
         public PublishArgs(string channel, string dataJson, string tag)
         {
             Channel = channel;
@@ -228,29 +140,19 @@ namespace FM.WebSync
             Tag = tag;
         }
 
-        /// <summary>
-        /// Gets or sets the channel.
-        /// </summary>
+        /// <summary>Gets or sets the channel.</summary>
         public string Channel { get; set; }
 
-        /// <summary>
-        /// Gets or sets the data.
-        /// </summary>
+        /// <summary>Gets or sets the data.</summary>
         public string DataJson { get; set; }
 
-        /// <summary>
-        /// Gets or sets the tag.
-        /// </summary>
+        /// <summary>Gets or sets the tag.</summary>
         public string Tag { get; set; }
 
-        /// <summary>
-        /// Gets or sets the handler run once the message was delivered to the channel.
-        /// </summary>
+        /// <summary>Gets or sets the handler run once the message was delivered to the channel.</summary>
         public Action<BaseSuccessArgs> OnSuccess { get; set; }
 
-        /// <summary>
-        /// Gets or sets the handler run when the publish fails.
-        /// </summary>
+        /// <summary>Gets or sets the handler run when the publish fails.</summary>
         public Action<BaseFailureArgs> OnFailure { get; set; }
     }
 }

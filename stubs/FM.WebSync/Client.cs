@@ -4,16 +4,12 @@ using System.Collections.Generic;
 
 namespace FM.WebSync
 {
-    /// <summary>
-    /// A WebSync client. Every client made with the same request URL talks to the same in-process server.
-    /// </summary>
+    /// <summary>A WebSync client. Every client made with the same request URL talks to the same in-process server.</summary>
     public class Client
     {
         private readonly Dictionary<string, object> _DynamicValues = new Dictionary<string, object>();
 
-        /// <summary>
-        /// Creates a client of the server at the request URL.
-        /// </summary>
+        /// <summary>Creates a client of the server at the request URL.</summary>
         public Client(string requestUrl)
         {
             RequestUrl = requestUrl;
@@ -23,26 +19,18 @@ namespace FM.WebSync
             Server.Attach(this);
         }
 
-        /// <summary>
-        /// Gets the request URL.
-        /// </summary>
+        /// <summary>Gets the request URL.</summary>
         public string RequestUrl { get; private set; }
 
-        /// <summary>
-        /// Gets the ID the server knows this client by.
-        /// </summary>
+        /// <summary>Gets the ID the server knows this client by.</summary>
         public Guid ClientId { get; private set; }
 
-        /// <summary>
-        /// Gets the ID of this client instance.
-        /// </summary>
+        /// <summary>Gets the ID of this client instance.</summary>
         public Guid InstanceId { get; private set; }
 
         internal Server Server { get; private set; }
 
-        /// <summary>
-        /// Raised when the connection to the server is lost (here: the server stopped).
-        /// </summary>
+        /// <summary>Raised when the connection to the server is lost (here: the server stopped).</summary>
         public event Action<BaseFailureArgs> OnStreamFailure;
 
         internal void RaiseStreamFailure(BaseFailureArgs args)
@@ -54,9 +42,7 @@ namespace FM.WebSync
             }
         }
 
-        /// <summary>
-        /// Gets an application value, or null.
-        /// </summary>
+        /// <summary>Gets an application value, or null.</summary>
         public object GetDynamicValue(string key)
         {
             lock (_DynamicValues)
@@ -66,9 +52,7 @@ namespace FM.WebSync
             }
         }
 
-        /// <summary>
-        /// Sets an application value.
-        /// </summary>
+        /// <summary>Sets an application value.</summary>
         public void SetDynamicValue(string key, object value)
         {
             lock (_DynamicValues)
@@ -77,9 +61,7 @@ namespace FM.WebSync
             }
         }
 
-        /// <summary>
-        /// Removes an application value; false if there was none.
-        /// </summary>
+        /// <summary>Removes an application value; false if there was none.</summary>
         public bool UnsetDynamicValue(string key)
         {
             lock (_DynamicValues)
@@ -88,9 +70,7 @@ namespace FM.WebSync
             }
         }
 
-        /// <summary>
-        /// Publishes data to every subscriber of a channel; OnSuccess or OnFailure follows asynchronously.
-        /// </summary>
+        /// <summary>Publishes data to every subscriber of a channel; OnSuccess or OnFailure follows asynchronously.</summary>
         public Client Publish(PublishArgs args)
         {
             Server.Publish(this, args);

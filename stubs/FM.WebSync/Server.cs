@@ -9,9 +9,7 @@ using FM.WebSync.Chat;
 
 namespace FM.WebSync
 {
-    /// <summary>
-    /// The in-process server of one request URL (the server side; not part of the WebSync client API).
-    /// </summary>
+    /// <summary>The in-process server of one request URL (the server side; not part of the WebSync client API).</summary>
     public class Server
     {
         private static readonly Dictionary<string, Server> _Servers = new Dictionary<string, Server>();
@@ -51,14 +49,10 @@ namespace FM.WebSync
             thread.Start();
         }
 
-        /// <summary>
-        /// Gets the request URL the server answers.
-        /// </summary>
+        /// <summary>Gets the request URL the server answers.</summary>
         public string RequestUrl { get; private set; }
 
-        /// <summary>
-        /// Gets the running server of a request URL, starting one if there is none.
-        /// </summary>
+        /// <summary>Gets the running server of a request URL, starting one if there is none.</summary>
         public static Server For(string requestUrl)
         {
             lock (_Servers)
@@ -73,9 +67,7 @@ namespace FM.WebSync
             }
         }
 
-        /// <summary>
-        /// Stops the server: every client attached to it gets OnStreamFailure, later calls fail.
-        /// </summary>
+        /// <summary>Stops the server: every client attached to it gets OnStreamFailure, later calls fail.</summary>
         public void Stop()
         {
             Client[] clients;
@@ -97,9 +89,7 @@ namespace FM.WebSync
             }
         }
 
-        /// <summary>
-        /// Gets the channels the client is subscribed to.
-        /// </summary>
+        /// <summary>Gets the channels the client is subscribed to.</summary>
         public string[] GetSubscribedChannels(Client client)
         {
             lock (_Lock)
@@ -141,9 +131,9 @@ namespace FM.WebSync
             _Deliveries.Add(() => onFailure?.Invoke(new BaseFailureArgs { Client = client, Exception = exception, Timestamp = DateTime.UtcNow }));
         }
 
-        private static Dictionary<string, Record> Copy(Dictionary<string, Record> records)
+        private static ChatUser Snapshot(ChatUser user)
         {
-            return new Dictionary<string, Record>(records);
+            return user == null ? null : new ChatUser(user.UserId, user.UserNickname) { BoundRecords = new Dictionary<string, Record>(user.BoundRecords) };
         }
 
         internal void Join(Client client, JoinArgs args)
@@ -180,7 +170,7 @@ namespace FM.WebSync
                         var otherUser = _Users[other.Client];
                         if (!present.Any((u) => u.UserId == otherUser.UserId))
                         {
-                            present.Add(new ChatUser(otherUser.UserId, otherUser.UserNickname) { BoundRecords = Copy(otherUser.BoundRecords) });
+                            present.Add(Snapshot(otherUser));
                         }
                     }
                     subscriptions.Add(new Subscription { Client = client, Args = args });
@@ -191,8 +181,7 @@ namespace FM.WebSync
                 {
                     foreach (var other in _Channels[channel].Where((s) => s.Client != client).ToArray())
                     {
-                        var notice = new UserJoinArgs { Client = other.Client, Channel = channel, Timestamp = DateTime.UtcNow };
-                        notice.JoinedUser = new ChatUser(user.UserId, user.UserNickname) { BoundRecords = Copy(user.BoundRecords) };
+                        var notice = new UserJoinArgs { Client = other.Client, Channel = channel, JoinedUser = Snapshot(user), Timestamp = DateTime.UtcNow };
                         var onUserJoin = other.Args.OnUserJoin;
                         _Deliveries.Add(() => onUserJoin?.Invoke(notice));
                     }
@@ -219,8 +208,7 @@ namespace FM.WebSync
                     {
                         foreach (var other in subscriptions.ToArray())
                         {
-                            var notice = new UserLeaveArgs { Client = other.Client, Channel = channel, Timestamp = DateTime.UtcNow };
-                            notice.LeftUser = new ChatUser(user.UserId, user.UserNickname) { BoundRecords = Copy(user.BoundRecords) };
+                            var notice = new UserLeaveArgs { Client = other.Client, Channel = channel, LeftUser = Snapshot(user), Timestamp = DateTime.UtcNow };
                             var onUserLeave = other.Args.OnUserLeave;
                             _Deliveries.Add(() => onUserLeave?.Invoke(notice));
                         }
@@ -242,7 +230,6 @@ namespace FM.WebSync
                 }
                 ChatUser user;
                 _Users.TryGetValue(client, out user);
-                var records = user == null ? new Dictionary<string, Record>() : user.BoundRecords;
                 List<Subscription> subscriptions;
                 if (_Channels.TryGetValue(args.Channel, out subscriptions))
                 {
@@ -253,8 +240,8 @@ namespace FM.WebSync
                             Client = subscription.Client,
                             Tag = args.Tag,
                             Timestamp = DateTime.UtcNow,
-                            PublishingClient = new PublishingClient { ClientId = client.ClientId, BoundRecords = Copy(records) },
-                            PublishingUser = user == null ? null : new ChatUser(user.UserId, user.UserNickname) { BoundRecords = Copy(records) }
+                            PublishingClient = new PublishingClient { ClientId = client.ClientId, BoundRecords = user == null ? new Dictionary<string, Record>() : Snapshot(user).BoundRecords },
+                            PublishingUser = Snapshot(user)
                         };
                         var onReceive = subscription.Args.OnReceive;
                         _Deliveries.Add(() => onReceive?.Invoke(received));

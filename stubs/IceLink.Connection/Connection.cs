@@ -8,9 +8,7 @@ using System.Threading.Tasks;
 
 namespace VALMEBEX.IceLink
 {
-    /// <summary>
-    /// A connection to one remote peer.
-    /// </summary>
+    /// <summary>A connection to one remote peer.</summary>
     public class Connection
     {
         private static int _NextPort = 50000;
@@ -21,9 +19,7 @@ namespace VALMEBEX.IceLink
         private long _SessionVersion;
         private Timer _Timer;
 
-        /// <summary>
-        /// Creates a connection.
-        /// </summary>
+        /// <summary>Creates a connection.</summary>
         public Connection()
         {
             Id = Guid.NewGuid().ToString("N");
@@ -83,9 +79,7 @@ namespace VALMEBEX.IceLink
             return promise;
         }
 
-        /// <summary>
-        /// Creates an offer carrying this connection's session id, a new version and its tie-breaker.
-        /// </summary>
+        /// <summary>Creates an offer carrying this connection's session id, a new version and its tie-breaker.</summary>
         public Future<SessionDescription> CreateOffer()
         {
             lock (_Lock)
@@ -98,9 +92,7 @@ namespace VALMEBEX.IceLink
             }
         }
 
-        /// <summary>
-        /// Creates an answer to the remote offer.
-        /// </summary>
+        /// <summary>Creates an answer to the remote offer.</summary>
         public Future<SessionDescription> CreateAnswer()
         {
             lock (_Lock)
@@ -113,9 +105,7 @@ namespace VALMEBEX.IceLink
             }
         }
 
-        /// <summary>
-        /// Sets the local description; local candidates follow asynchronously.
-        /// </summary>
+        /// <summary>Sets the local description; local candidates follow asynchronously.</summary>
         public Future<SessionDescription> SetLocalDescription(SessionDescription description)
         {
             var raise = new List<Action0>();
@@ -135,9 +125,7 @@ namespace VALMEBEX.IceLink
             return Resolved(description);
         }
 
-        /// <summary>
-        /// Sets the remote description.
-        /// </summary>
+        /// <summary>Sets the remote description.</summary>
         public Future<SessionDescription> SetRemoteDescription(SessionDescription description)
         {
             var raise = new List<Action0>();
@@ -156,9 +144,7 @@ namespace VALMEBEX.IceLink
             return Resolved(description);
         }
 
-        /// <summary>
-        /// Adds a remote candidate (kept until the descriptions are in).
-        /// </summary>
+        /// <summary>Adds a remote candidate (kept until the descriptions are in).</summary>
         public Future<Candidate> AddRemoteCandidate(Candidate candidate)
         {
             lock (_Lock)
@@ -173,9 +159,7 @@ namespace VALMEBEX.IceLink
             return Resolved(candidate);
         }
 
-        /// <summary>
-        /// Closes the connection: Closing then Closed, raised before returning. Nothing happens if it is already closing, closed or failed.
-        /// </summary>
+        /// <summary>Closes the connection: Closing then Closed, raised before returning. Nothing happens if it is already closing, closed or failed.</summary>
         public bool Close()
         {
             return End(ConnectionState.Closing, ConnectionState.Closed);
@@ -277,9 +261,7 @@ namespace VALMEBEX.IceLink
             }
         }
 
-        /// <summary>
-        /// Gets an application value, or null.
-        /// </summary>
+        /// <summary>Gets an application value, or null.</summary>
         public object GetDynamicValue(string key)
         {
             lock (_DynamicValues)
@@ -289,9 +271,7 @@ namespace VALMEBEX.IceLink
             }
         }
 
-        /// <summary>
-        /// Sets an application value (null allowed).
-        /// </summary>
+        /// <summary>Sets an application value (null allowed).</summary>
         public void SetDynamicValue(string key, object value)
         {
             lock (_DynamicValues)
@@ -300,9 +280,7 @@ namespace VALMEBEX.IceLink
             }
         }
 
-        /// <summary>
-        /// Removes an application value; false if there was none.
-        /// </summary>
+        /// <summary>Removes an application value; false if there was none.</summary>
         public bool UnsetDynamicValue(string key)
         {
             lock (_DynamicValues)

@@ -4,9 +4,7 @@ using System.Text.Json;
 
 namespace VALMEBEX.IceLink
 {
-    /// <summary>
-    /// The states of a connection, in the order they are passed.
-    /// </summary>
+    /// <summary>The states of a connection, in the order they are passed.</summary>
     public enum ConnectionState
     {
         /// <summary>Created, nothing set yet.</summary>
@@ -27,9 +25,7 @@ namespace VALMEBEX.IceLink
         Closed
     }
 
-    /// <summary>
-    /// The offer/answer state of a connection.
-    /// </summary>
+    /// <summary>The offer/answer state of a connection.</summary>
     public enum SignallingState
     {
         /// <summary>No offer outstanding.</summary>
@@ -40,9 +36,7 @@ namespace VALMEBEX.IceLink
         HaveRemoteOffer
     }
 
-    /// <summary>
-    /// The type of a session description.
-    /// </summary>
+    /// <summary>The type of a session description.</summary>
     public enum SessionDescriptionType
     {
         /// <summary>An offer.</summary>
@@ -65,9 +59,7 @@ namespace VALMEBEX.IceLink
             public string tieBreaker { get; set; }
         }
 
-        /// <summary>
-        /// Creates a session description.
-        /// </summary>
+        /// <summary>Creates a session description.</summary>
         public SessionDescription(SessionDescriptionType type, long sessionId, long sessionVersion, string tieBreaker)
         {
             Type = type;
@@ -94,17 +86,13 @@ namespace VALMEBEX.IceLink
         /// <summary>Gets the offering connection's tie-breaker (null in answers).</summary>
         public string TieBreaker { get; private set; }
 
-        /// <summary>
-        /// Serializes the description to JSON.
-        /// </summary>
+        /// <summary>Serializes the description to JSON.</summary>
         public string ToJson()
         {
             return JsonSerializer.Serialize(new Json { type = IsOffer ? "offer" : "answer", sessionId = SessionId, sessionVersion = SessionVersion, tieBreaker = TieBreaker });
         }
 
-        /// <summary>
-        /// Parses a description from JSON; null on bad input.
-        /// </summary>
+        /// <summary>Parses a description from JSON; null on bad input.</summary>
         public static SessionDescription FromJson(string json)
         {
             try
@@ -123,9 +111,7 @@ namespace VALMEBEX.IceLink
         }
     }
 
-    /// <summary>
-    /// An ICE candidate: an address a connection can be reached at.
-    /// </summary>
+    /// <summary>An ICE candidate: an address a connection can be reached at.</summary>
     public class Candidate
     {
         private class Json
@@ -134,9 +120,7 @@ namespace VALMEBEX.IceLink
             public string candidate { get; set; }
         }
 
-        /// <summary>
-        /// Creates a candidate.
-        /// </summary>
+        /// <summary>Creates a candidate.</summary>
         public Candidate(int sdpMLineIndex, string sdpCandidateAttribute)
         {
             SdpMLineIndex = sdpMLineIndex;
@@ -152,17 +136,13 @@ namespace VALMEBEX.IceLink
         /// <summary>Gets or sets whether the candidate was already sent to the remote peer.</summary>
         public bool Dispatched { get; set; }
 
-        /// <summary>
-        /// Serializes the candidate to JSON.
-        /// </summary>
+        /// <summary>Serializes the candidate to JSON.</summary>
         public string ToJson()
         {
             return JsonSerializer.Serialize(new Json { sdpMLineIndex = SdpMLineIndex, candidate = SdpCandidateAttribute });
         }
 
-        /// <summary>
-        /// Parses a candidate from JSON; null on bad input.
-        /// </summary>
+        /// <summary>Parses a candidate from JSON; null on bad input.</summary>
         public static Candidate FromJson(string json)
         {
             try
