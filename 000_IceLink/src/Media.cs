@@ -252,7 +252,7 @@ namespace VALMEBEX.IceLink
         /// <summary>
         /// Processes a frame: its newest buffer in the input format goes to DoProcessFrame.
         /// </summary>
-        public void ProcessFrame(TFrame frame)
+        public virtual void ProcessFrame(TFrame frame)
         {
             if (!_Destroyed)
             {
