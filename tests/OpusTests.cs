@@ -34,7 +34,7 @@ namespace IceLink.Tests
         private static AudioFrame Frame(Encoder encoder, int frameIndex)
         {
             var frame = new AudioFrame(20, new AudioBuffer(DataBuffer.Wrap(Tone(encoder.Config, frameIndex), true), encoder.InputFormat));
-            frame.Timestamp = (long)frameIndex * encoder.Config.ClockRate / 50;
+            frame.SystemTimestamp = frameIndex * 20 * TimeSpan.TicksPerMillisecond; // as an AudioSource stamps them
             return frame;
         }
 
@@ -163,7 +163,7 @@ namespace IceLink.Tests
             decoder.OnRaiseFrame += (frame) =>
             {
                 var buffer = frame.Buffers[frame.Buffers.Length - 1];
-                raised.Add(Tuple.Create(frame.Timestamp, buffer.RecoveredByFec, buffer.GeneratedByPlc, buffer.DataBuffer.Length));
+                raised.Add(Tuple.Create(frame.SystemTimestamp, buffer.RecoveredByFec, buffer.GeneratedByPlc, buffer.DataBuffer.Length));
             };
             encoder.ProcessFrame(Frame(encoder, 0));
             encoder.PercentLossToTriggerFEC = 10;
@@ -181,8 +181,8 @@ namespace IceLink.Tests
             Assert.Equal(40, raised.Count); // 39 frames arrived; the lost one is made up before the next
             var gap = raised[lost];
             var next = raised[lost + 1];
-            Assert.Equal((lost + 1) * 960L, gap.Item1);
-            Assert.Equal((lost + 1) * 960L, next.Item1);
+            Assert.Equal((lost + 1) * 20 * TimeSpan.TicksPerMillisecond, gap.Item1);
+            Assert.Equal((lost + 1) * 20 * TimeSpan.TicksPerMillisecond, next.Item1);
             Assert.False(next.Item2 || next.Item3);
             Assert.True(fec ? gap.Item2 && !gap.Item3 : gap.Item3 && !gap.Item2, "FEC " + gap.Item2 + ", PLC " + gap.Item3);
             Assert.All(raised, (r) => Assert.Equal(frameBytes, r.Item4));

@@ -122,11 +122,6 @@ namespace VALMEBEX.IceLink
         public double Duration { get; private set; }
 
         /// <summary>
-        /// Gets or sets the RTP timestamp, in units of the clock rate, or -1 when unknown.
-        /// </summary>
-        public long Timestamp { get; set; } = -1;
-
-        /// <summary>
         /// Creates a frame of the given duration in milliseconds holding one buffer.
         /// </summary>
         public AudioFrame(double duration, AudioBuffer buffer)
@@ -141,7 +136,7 @@ namespace VALMEBEX.IceLink
         public AudioFrame Clone()
         {
             var buffers = Buffers;
-            var frame = new AudioFrame(Duration, buffers[0]) { Timestamp = Timestamp, SystemTimestamp = SystemTimestamp, SynchronizationSource = SynchronizationSource };
+            var frame = new AudioFrame(Duration, buffers[0]) { SystemTimestamp = SystemTimestamp, SynchronizationSource = SynchronizationSource };
             for (var i = 1; i < buffers.Length; i++)
             {
                 frame.AddBuffer(buffers[i]);

@@ -3,7 +3,7 @@ using System;
 namespace VALMEBEX.IceLink
 {
     /// <summary>
-    /// An audio decoder. It works out from the frames' timestamps how much audio never arrived before each frame
+    /// An audio decoder. It works out from the frames' system timestamps (ticks, advancing by each frame's duration) how much audio never arrived before each frame
     /// (<see cref="MissingDuration"/>) and, unless <see cref="DisablePlc"/> is set, raises silence in its place.
     /// </summary>
     public abstract class AudioDecoder : AudioPipe
@@ -31,33 +31,33 @@ namespace VALMEBEX.IceLink
         public int MissingDuration { get; protected set; }
 
         /// <summary>
-        /// Processes a frame: finds the gap since the previous frame from its timestamp, drops a frame older than
+        /// Processes a frame: finds the gap since the end of the previous frame from its system timestamp, drops a frame older than
         /// one already processed, conceals the gap when <see cref="DisablePlc"/> is not set, then decodes it.
         /// </summary>
         public override void ProcessFrame(AudioFrame frame)
         {
             MissingDuration = 0;
-            if (frame.Timestamp >= 0)
+            if (frame.SystemTimestamp >= 0)
             {
                 if (_LastTimestamp >= 0)
                 {
-                    if (frame.Timestamp <= _LastTimestamp)
+                    if (frame.SystemTimestamp <= _LastTimestamp)
                     {
                         return;
                     }
-                    var gap = frame.Timestamp - (_LastTimestamp + (long)Math.Round(_LastDuration * InputFormat.ClockRate / 1000));
+                    var gap = frame.SystemTimestamp - (_LastTimestamp + (long)(_LastDuration * TimeSpan.TicksPerMillisecond));
                     if (gap > 0)
                     {
-                        MissingDuration = (int)(gap * 1000 / InputFormat.ClockRate);
+                        MissingDuration = (int)(gap / TimeSpan.TicksPerMillisecond);
                     }
                 }
-                _LastTimestamp = frame.Timestamp;
+                _LastTimestamp = frame.SystemTimestamp;
                 _LastDuration = frame.Duration;
             }
             if (MissingDuration > 0 && !DisablePlc)
             {
                 var plcBuffer = GeneratePlc(MissingDuration);
-                RaiseFrame(new AudioFrame(MissingDuration, plcBuffer));
+                RaiseFrame(new AudioFrame(MissingDuration, plcBuffer) { SystemTimestamp = frame.SystemTimestamp - MissingDuration * TimeSpan.TicksPerMillisecond });
                 plcBuffer.DataBuffer.Free();
                 MissingDuration = 0;
             }
