@@ -151,7 +151,8 @@ namespace VALMEBEX.IceLink
             for (var i = 0; i < remoteCount; i++)
             {
                 int column = i % columns, row = i / columns;
-                layout.RemoteFrames[i] = new LayoutFrame(column * width / columns, row * height / rows, (column + 1) * width / columns - column * width / columns, (row + 1) * height / rows - row * height / rows);
+                int left = column * width / columns, top = row * height / rows;
+                layout.RemoteFrames[i] = new LayoutFrame(left, top, (column + 1) * width / columns - left, (row + 1) * height / rows - top);
             }
             if (remoteCount == 0)
             {

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace VALMEBEX.IceLink
 {
     /// <summary>
@@ -230,10 +228,10 @@ namespace VALMEBEX.IceLink
                 if (ForceTimestampReset || _NextTimestamp < 0)
                 {
                     ForceTimestampReset = false;
-                    _NextTimestamp = (long)(Stopwatch.GetTimestamp() * ((double)System.TimeSpan.TicksPerSecond / Stopwatch.Frequency));
+                    _NextTimestamp = ManagedStopwatch.GetTimestamp();
                 }
                 frame.SystemTimestamp = _NextTimestamp;
-                _NextTimestamp += (long)(frame.Duration * System.TimeSpan.TicksPerMillisecond);
+                _NextTimestamp += (long)(frame.Duration * Constants.TicksPerMillisecond);
             }
             base.RaiseFrame(frame);
         }

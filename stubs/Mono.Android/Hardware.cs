@@ -38,6 +38,7 @@ namespace Android.Hardware
         public static readonly string[] DeviceFocusModes = { "auto", "continuous-video", "fixed" };
 
         private static readonly Dictionary<int, Camera> open = new Dictionary<int, Camera>();
+        private readonly int id;
         private readonly Queue<byte[]> buffers = new Queue<byte[]>();
         private Parameters parameters = new Parameters();
         private IPreviewCallback callback;
@@ -46,8 +47,9 @@ namespace Android.Hardware
         private bool previewing;
         private bool released;
 
-        private Camera()
+        private Camera(int id)
         {
+            this.id = id;
         }
 
         /// <summary>Receives preview frames.</summary>
@@ -118,7 +120,7 @@ namespace Android.Hardware
                 {
                     throw new Java.Lang.RuntimeException("Fail to connect to camera service");
                 }
-                return open[cameraId] = new Camera();
+                return open[cameraId] = new Camera(cameraId);
             }
         }
 
@@ -195,7 +197,10 @@ namespace Android.Hardware
         {
             lock (open)
             {
-                open.Remove(open.FirstOrDefault(c => c.Value == this).Key);
+                if (open.TryGetValue(id, out var camera) && camera == this)
+                {
+                    open.Remove(id);
+                }
             }
             lock (this)
             {

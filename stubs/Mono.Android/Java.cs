@@ -74,9 +74,6 @@ namespace Java.Interop
         {
             Handle = handle;
         }
-
-        /// <summary>Whether the reference points at an object.</summary>
-        public bool IsValid => Handle != IntPtr.Zero;
     }
 
     /// <summary>How ReleaseByteArrayElements treats the elements.</summary>

@@ -41,8 +41,8 @@ namespace Android.Opengl
             void OnDrawFrame(IGL10 gl);
         }
 
-        public int EGLContextClientVersion { get; private set; }
-        public IRenderer Renderer { get; private set; }
+        internal int EGLContextClientVersion { get; private set; }
+        internal IRenderer Renderer { get; private set; }
         public Rendermode RenderMode { get; set; }
         public void SetEGLContextClientVersion(int version) => EGLContextClientVersion = version;
         public void SetRenderer(IRenderer renderer) => Renderer = renderer;

@@ -69,7 +69,6 @@ namespace Android.Views
         public float ScaleX { get; set; } = 1;
         public int ScrollX { get; private set; }
         public int ScrollY { get; private set; }
-        public Android.Graphics.Color BackgroundColor { get; private set; }
 
         /// <summary>The layout params; setting them requests a layout.</summary>
         public ViewGroup.LayoutParams LayoutParameters
@@ -92,7 +91,10 @@ namespace Android.Views
         public void SetY(float y) => translationY = y - Top;
         public float GetX() => Left + translationX;
         public float GetY() => Top + translationY;
-        public void SetBackgroundColor(Android.Graphics.Color color) => BackgroundColor = color;
+        public void SetBackgroundColor(Android.Graphics.Color color)
+        {
+        }
+
         public void ScrollTo(int x, int y) => (ScrollX, ScrollY) = (x, y);
         public void Invalidate()
         {
@@ -451,7 +453,9 @@ namespace Android.Widget
             public static readonly ScaleType FitXy = new ScaleType();
         }
 
+        // Device side (not part of Android): the bitmap the view shows.
         public Android.Graphics.Bitmap Bitmap { get; private set; }
+
         public void SetScaleType(ScaleType value) => scaleType = value;
         public ScaleType GetScaleType() => scaleType;
         public void SetImageBitmap(Android.Graphics.Bitmap bitmap) => Bitmap = bitmap;
