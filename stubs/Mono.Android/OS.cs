@@ -122,6 +122,9 @@ namespace Android.OS
         {
             return values.TryGetValue(key, out var value) && value is int i ? i : 0;
         }
+
+        /// <summary>Whether the key is set.</summary>
+        public bool ContainsKey(string key) => values.ContainsKey(key);
     }
 
     /// <summary>Thread priorities.</summary>

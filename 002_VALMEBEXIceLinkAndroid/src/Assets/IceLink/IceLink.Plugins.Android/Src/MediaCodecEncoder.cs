@@ -374,6 +374,7 @@ namespace VALMEBEX.IceLink.Android
                         {
                             continue;
                         }
+                        _forceKeyFrame = false;
 
 
                         //Merge SPS and PPS

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Android.Media;
+using VALMEBEX.IceLink;
+using VALMEBEX.IceLink.Android;
+using Xunit;
+
+namespace IceLink.Tests
+{
+    /// <summary>J13: the device's VP8 MediaCodecs found by MediaCodecUtility, encoding and decoding through part 002.</summary>
+    public class AndroidMediaCodecTests
+    {
+        private const int Width = 320;
+        private const int Height = 240;
+        private const int I420 = (int)MediaCodecCapabilities.Formatyuv420planar;
+
+        [Fact]
+        public void UtilityFindsTheDevicesVp8CodecsByTypeAndColorFormat()
+        {
+            var encoders = MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.Vp8, I420);
+            Assert.Equal(new[] { "OMX.google.vp8.encoder" }, encoders.Select((info) => info.Name));
+            Assert.True(encoders[0].IsEncoder);
+            Assert.Equal(new[] { "OMX.google.vp8.decoder" }, MediaCodecUtility.GetDecoderInfos(MediaCodecMimeTypes.Vp8, I420).Select((info) => info.Name));
+            Assert.Empty(MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.Vp8, I420, true));
+            Assert.Empty(MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.H264));
+            Assert.Empty(MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.Vp8, (int)MediaCodecCapabilities.Formatyuv420semiplanar));
+
+            // The old static list (before API 21) holds the same codecs as the new one.
+            var all = new MediaCodecList(MediaCodecListKind.RegularCodecs).GetCodecInfos();
+            Assert.Equal(all, Enumerable.Range(0, MediaCodecList.CodecCount).Select(MediaCodecList.GetCodecInfoAt));
+        }
+
+        [Fact]
+        public void MimeTypesFormatNamesAndColorFormatsMapBothWays()
+        {
+            Assert.Equal(MediaCodecMimeTypes.Vp8, MediaCodecUtility.GetMimeType(new VALMEBEX.IceLink.Vp8.Format()));
+            Assert.Equal(VideoFormat.Vp8Name, MediaCodecUtility.GetFormatName(MediaCodecMimeTypes.Vp8));
+            Assert.Equal(VideoFormat.Vp9Name, MediaCodecUtility.GetFormatName(MediaCodecMimeTypes.Vp9));
+            Assert.Equal(MediaCodecMimeTypes.H264, MediaCodecUtility.GetMimeType(new VideoFormat(VideoFormat.H264Name)));
+            Assert.Equal(VideoFormat.H264Name, MediaCodecUtility.GetFormatName(MediaCodecMimeTypes.H264));
+            Assert.Null(MediaCodecUtility.GetMimeType(VideoFormat.I420));
+            Assert.Equal(MediaCodecCapabilities.Formatyuv420planar, MediaCodecUtility.GetColorFormat(VideoFormat.I420));
+            Assert.Equal(MediaCodecCapabilities.Formatyuv420semiplanar, MediaCodecUtility.GetColorFormat(VideoFormat.Nv21));
+            Assert.True(MediaCodecUtility.IsVideo(MediaCodecMimeTypes.Vp8));
+            Assert.False(MediaCodecUtility.IsAudio(MediaCodecMimeTypes.Vp8));
+        }
+
+        [Fact]
+        public void EncoderRefusesADecoderInfo()
+        {
+            var decoderInfo = MediaCodecUtility.GetDecoderInfos(MediaCodecMimeTypes.Vp8, I420)[0];
+            Assert.ThrowsAny<Exception>(() => new MediaCodecEncoder(decoderInfo, VideoFormat.I420, new VALMEBEX.IceLink.Vp8.Format()));
+            var encoderInfo = MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.Vp8, I420)[0];
+            Assert.ThrowsAny<Exception>(() => new MediaCodecDecoder(encoderInfo, new VALMEBEX.IceLink.Vp8.Format(), VideoFormat.I420));
+        }
+
+        [Fact]
+        public void MediaCodecEncoderAndDecoderRoundTripI420ThroughVp8()
+        {
+            var encoderInfo = MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.Vp8, I420)[0];
+            var decoderInfo = MediaCodecUtility.GetDecoderInfos(MediaCodecMimeTypes.Vp8, I420)[0];
+            var encoder = new MediaCodecEncoder(encoderInfo, VideoFormat.I420, new VALMEBEX.IceLink.Vp8.Format());
+            var decoder = new MediaCodecDecoder(decoderInfo, encoder, VideoFormat.I420);
+            decoder.AddInput(encoder);
+
+            var encoded = new List<byte[]>();
+            var decoded = new List<VideoBuffer>();
+            var decodedOne = new AutoResetEvent(false);
+            encoder.OnRaiseFrame += (frame) => { lock (encoded) encoded.Add(frame.GetBuffer(encoder.OutputFormat).DataBuffer.ToArray()); };
+            decoder.OnRaiseFrame += (frame) => { lock (decoded) decoded.Add(frame.Buffers.Last()); decodedOne.Set(); };
+
+            var inputs = new List<byte[]>();
+            try
+            {
+                for (var i = 0; i < 12; i++)
+                {
+                    if (i == 10)
+                    {
+                        encoder.ForceKeyFrame = true;
+                    }
+                    var buffer = Helpers.MakeI420(Width, Height, i);
+                    inputs.Add(Helpers.Bytes(buffer));
+                    encoder.ProcessFrame(new VideoFrame(buffer));
+                    Assert.True(decodedOne.WaitOne(5000), "no decoded frame for input " + i);
+                }
+            }
+            finally
+            {
+                encoder.Destroy();
+                decoder.Destroy();
+            }
+
+            Assert.Equal(12, encoded.Count);
+            var keyFrames = encoded.Select((bytes) => VALMEBEX.IceLink.Vp8.Utility.IsKeyFrame(DataBuffer.Wrap(bytes))).ToArray();
+            Assert.True(keyFrames[0], "the first frame is a key frame");
+            Assert.False(keyFrames[5], "a later frame is a delta frame");
+            Assert.True(keyFrames[10], "ForceKeyFrame gives a key frame");
+            Assert.Equal(12, decoded.Count);
+            for (var i = 0; i < decoded.Count; i++)
+            {
+                Assert.Equal(Width, decoded[i].Width);
+                Assert.Equal(Height, decoded[i].Height);
+                var bytes = Helpers.Bytes(decoded[i]);
+                Assert.Equal(inputs[i].Length, bytes.Length);
+                var psnr = Helpers.Psnr(inputs[i], 0, bytes, 0, bytes.Length);
+                Assert.True(psnr > 30, "PSNR of frame " + i + ": " + psnr);
+            }
+        }
+    }
+}
