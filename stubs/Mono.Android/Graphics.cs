@@ -77,38 +77,44 @@ namespace Android.Graphics
     }
 
     /// <summary>
-    /// An ARGB_8888 bitmap. Its memory is as on Android: 4 bytes a pixel, R, G, B, A; colours given to SetPixels and
-    /// read by GetPixel are 0xAARRGGBB ints (the stand-in keeps them unpremultiplied).
+    /// A bitmap: ARGB_8888, or RGB_565 (2 bytes a pixel, no colour access). ARGB_8888 memory is as on Android: 4 bytes
+    /// a pixel, R, G, B, A; colours given to SetPixels and read by GetPixel are 0xAARRGGBB ints (kept unpremultiplied).
     /// </summary>
     public sealed class Bitmap : Java.Lang.Object
     {
         private readonly byte[] pixels;
+        private readonly Config config;
 
-        private Bitmap(int width, int height)
+        private Bitmap(int width, int height, Config config)
         {
             Width = width;
             Height = height;
-            pixels = new byte[width * height * 4];
+            this.config = config;
+            pixels = new byte[width * height * config.bytes];
         }
 
         /// <summary>Bitmap configurations.</summary>
         public sealed class Config : Java.Lang.Object
         {
-            public static readonly Config Argb8888 = new Config();
+            public static readonly Config Argb8888 = new Config(4);
+            public static readonly Config Rgb565 = new Config(2);
+            internal readonly int bytes;
+
+            private Config(int bytes) => this.bytes = bytes;
         }
 
         public int Width { get; }
         public int Height { get; }
-        public int RowBytes => Width * 4;
-        public Config GetConfig() => Config.Argb8888;
+        public int RowBytes => Width * config.bytes;
+        public Config GetConfig() => config;
 
         public static Bitmap CreateBitmap(int width, int height, Config config)
         {
-            if (width <= 0 || height <= 0 || config != Config.Argb8888)
+            if (width <= 0 || height <= 0 || config == null)
             {
-                throw new ArgumentException("The stand-in makes ARGB_8888 bitmaps of a positive size.");
+                throw new ArgumentException("A bitmap has a positive size and a config.");
             }
-            return new Bitmap(width, height);
+            return new Bitmap(width, height, config);
         }
 
         /// <summary>Copies the pixel memory into a ByteBuffer at its position.</summary>
@@ -120,6 +126,7 @@ namespace Android.Graphics
         /// <summary>Writes colours (0xAARRGGBB) into a rectangle.</summary>
         public void SetPixels(int[] colors, int offset, int stride, int x, int y, int width, int height)
         {
+            ArgbOnly();
             if (x < 0 || y < 0 || x + width > Width || y + height > Height)
             {
                 throw new ArgumentException("The rectangle is outside the bitmap.");
@@ -138,8 +145,17 @@ namespace Android.Graphics
         /// <summary>The colour (0xAARRGGBB) of a pixel.</summary>
         public int GetPixel(int x, int y)
         {
+            ArgbOnly();
             int i = (y * Width + x) * 4;
             return pixels[i + 3] << 24 | pixels[i] << 16 | pixels[i + 1] << 8 | pixels[i + 2];
+        }
+
+        private void ArgbOnly()
+        {
+            if (config != Config.Argb8888)
+            {
+                throw new NotSupportedException("The stand-in keeps colours of ARGB_8888 bitmaps only.");
+            }
         }
     }
 }

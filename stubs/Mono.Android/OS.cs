@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Android.OS
 {
@@ -179,33 +180,39 @@ namespace Android.Runtime
 
 namespace Android.Util
 {
+    /// <summary>Log priorities.</summary>
+    public enum LogPriority
+    {
+        Verbose = 2,
+        Debug = 3,
+        Info = 4,
+        Warn = 5,
+        Error = 6,
+        Assert = 7,
+    }
+
     /// <summary>The Android log.</summary>
     public static class Log
     {
-        // Device side (not part of Android): the lines written to the log, as "L/tag: message".
-        /// <summary>What was logged.</summary>
-        public static readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+        private static readonly ConcurrentQueue<(LogPriority Priority, string Tag, string Message)> entries = new ConcurrentQueue<(LogPriority, string, string)>();
 
-        private static int Write(string level, string tag, string msg)
+        private static int Write(LogPriority priority, string tag, string msg)
         {
-            Lines.Enqueue(level + "/" + tag + ": " + msg);
+            entries.Enqueue((priority, tag, msg));
             return msg.Length;
         }
 
-        /// <summary>Logs at debug level.</summary>
-        public static int Debug(string tag, string msg) => Write("D", tag, msg);
+        // Device side (not part of Android): what was logged at a priority under a tag, in order.
+        public static string[] Logged(LogPriority priority, string tag)
+        {
+            return entries.Where((e) => e.Priority == priority && e.Tag == tag).Select((e) => e.Message).ToArray();
+        }
 
-        /// <summary>Logs at info level.</summary>
-        public static int Info(string tag, string msg) => Write("I", tag, msg);
-
-        /// <summary>Logs at warn level.</summary>
-        public static int Warn(string tag, string msg) => Write("W", tag, msg);
-
-        /// <summary>Logs at error level.</summary>
-        public static int Error(string tag, string msg) => Write("E", tag, msg);
-
-        /// <summary>Logs at verbose level.</summary>
-        public static int Verbose(string tag, string msg) => Write("V", tag, msg);
+        public static int Debug(string tag, string msg) => Write(LogPriority.Debug, tag, msg);
+        public static int Info(string tag, string msg) => Write(LogPriority.Info, tag, msg);
+        public static int Warn(string tag, string msg) => Write(LogPriority.Warn, tag, msg);
+        public static int Error(string tag, string msg) => Write(LogPriority.Error, tag, msg);
+        public static int Verbose(string tag, string msg) => Write(LogPriority.Verbose, tag, msg);
     }
 
     /// <summary>Display size and density.</summary>

@@ -494,10 +494,15 @@ namespace Android.Widget
         }
 
         public string Text { get; set; } = "";
-        public int LineCount => Text.Split('\n').Length;
 
-        /// <summary>The text layout; the stand-in lays out no text, so null.</summary>
-        public new Android.Text.Layout Layout => null;
+        // Device side (not part of Android): the stand-in's font gives every line this height, in pixels.
+        public int LineHeight => 20;
+
+        /// <summary>The lines of the text layout (the stand-in wraps only at '\n'), 0 before the view is laid out.</summary>
+        public int LineCount => Layout == null ? 0 : Text.Split('\n').Length;
+
+        /// <summary>The text layout, made once the view has been laid out with a size.</summary>
+        public new Android.Text.Layout Layout => Width > 0 && Height > 0 ? new Android.Text.LineLayout(LineHeight) : null;
     }
 }
 
@@ -507,5 +512,14 @@ namespace Android.Text
     public abstract class Layout : Java.Lang.Object
     {
         public abstract int GetLineTop(int line);
+    }
+
+    internal sealed class LineLayout : Layout
+    {
+        private readonly int lineHeight;
+
+        internal LineLayout(int lineHeight) => this.lineHeight = lineHeight;
+
+        public override int GetLineTop(int line) => line * lineHeight;
     }
 }
