@@ -164,24 +164,24 @@ void main()
                 }
 
                 GLES20.GlActiveTexture(GLES20.GlTexture0);
-                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width, height, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, yBuffer);
                 GLES20.GlBindTexture(GLES20.GlTexture2d, this.yTexture);
+                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width, height, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, yBuffer);
                 GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
                 GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
                 GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, GLES20.GlClampToEdge);
                 GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapT, GLES20.GlClampToEdge);
 
                 GLES20.GlActiveTexture(GLES20.GlTexture0 + 1);
-                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width / 2, height / 2, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, uBuffer);
                 GLES20.GlBindTexture(GLES20.GlTexture2d, this.uTexture);
+                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width / 2, height / 2, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, uBuffer);
                 GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
                 GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
                 GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, GLES20.GlClampToEdge);
                 GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapT, GLES20.GlClampToEdge);
 
                 GLES20.GlActiveTexture(GLES20.GlTexture0 + 2);
-                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width / 2, height / 2, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, vBuffer);
                 GLES20.GlBindTexture(GLES20.GlTexture2d, this.vTexture);
+                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width / 2, height / 2, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, vBuffer);
                 GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
                 GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
                 GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, GLES20.GlClampToEdge);
