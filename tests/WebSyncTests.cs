@@ -218,8 +218,8 @@ namespace IceLink.Tests
             // The server stopping is a stream failure: connections close and are not retried.
             var peers = JoinConnectedPair();
             Server.For(_Url).Stop();
-            Until(() => peers.All((p) => p.Live.Length == 0), "connections closed");
-            Assert.All(peers, (p) => Assert.Equal(ConnectionState.Closed, Assert.Single(p.Connections).State));
+            Until(() => peers.All((p) => p.Connections.All((c) => c.State == ConnectionState.Closed)), "connections closed");
+            Assert.All(peers, (p) => Assert.Single(p.Connections));
         }
     }
 }
