@@ -21,6 +21,7 @@ namespace IceLink.Example
         public static void Main()
         {
             // Signalling: each peer makes its connection to the other in OnRemoteClient.
+            var connected = new CountdownEvent(2);
             foreach (var name in new[] { "alice", "bob" })
             {
                 new Client("http://localhost/websync.ashx").JoinConference(new JoinConferenceArgs("/consultation")
@@ -29,7 +30,14 @@ namespace IceLink.Example
                     OnRemoteClient = (remote) =>
                     {
                         var connection = new Connection();
-                        connection.OnStateChange += (c) => Console.WriteLine(name + "'s connection to " + remote.InstanceId + ": " + c.State);
+                        connection.OnStateChange += (c) =>
+                        {
+                            Console.WriteLine(name + "'s connection to " + remote.InstanceId + ": " + c.State);
+                            if (c.State == ConnectionState.Connected)
+                            {
+                                connected.Signal();
+                            }
+                        };
                         return connection;
                     }
                 });
@@ -65,6 +73,7 @@ namespace IceLink.Example
             var bitmap = sink.View.Bitmap;
             Console.WriteLine("ImageView shows " + (bitmap == null ? "nothing" : bitmap.Width + "x" + bitmap.Height));
             camera.Stop();
+            connected.Wait(5000);
         }
     }
 }
