@@ -119,8 +119,8 @@ namespace IceLink.Tests
         {
             var encoder = new Encoder();
             var decoder = new Decoder(encoder);
-            encoder.ProcessFrame(Frame(encoder, 0)); // the native encoder starts before the answer, FEC off
             encoder.PercentLossToTriggerFEC = 10;
+            encoder.ProcessFrame(Frame(encoder, 0)); // the native encoder starts before the answer, FEC off
             var answer = VALMEBEX.IceLink.Sdp.MediaDescription.Parse(Offer.Replace("a=rtpmap:0", answerHasFec ? "a=fmtp:111 minptime=10;useinbandfec=1\r\na=rtpmap:0" : "a=fmtp:111 minptime=10\r\na=rtpmap:0"));
             Assert.Null(encoder.ProcessSdpMediaDescription(answer, false, false));
             Assert.False(encoder.CodecConfig.ForwardErrorCorrection);

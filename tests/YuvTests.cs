@@ -71,6 +71,8 @@ namespace IceLink.Tests
             AssertClose(argb, Convert(argb, VideoFormat.Argb), 12);
             var bgr = MakePacked(VideoFormat.Bgr, new[] { 2, 1, 0 });
             AssertClose(bgr, Convert(bgr, VideoFormat.Bgr), 12);
+            var rgb = MakePacked(VideoFormat.Rgb, new[] { 0, 1, 2 });
+            AssertClose(rgb, Convert(rgb, VideoFormat.Rgb), 12);
 
             // NV21 made from the ARGB image's I420, then round-tripped.
             var nv21 = Convert(argb, VideoFormat.Nv21);

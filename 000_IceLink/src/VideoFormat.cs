@@ -63,7 +63,7 @@ namespace VALMEBEX.IceLink
                     case Nv21Name: return MakeFourCC("NV21");
                     case ArgbName: return MakeFourCC("ABGR");
                     case BgraName: return MakeFourCC("ARGB");
-                    case RgbName: return MakeFourCC("RAW ");
+                    case RgbName: return MakeFourCC("raw ");
                     case BgrName: return MakeFourCC("24BG");
                     default: return 0;
                 }

@@ -117,10 +117,7 @@ namespace VALMEBEX.IceLink.Opus
 
                 var quality = (value < 0 ? 0 : (value > 1 ? 1 : value));
                 config.Complexity = (int)(quality * 10);
-                if (_Encoder != null)
-                {
-                    SetCodecConfig(config);
-                }
+                SetCodecConfig(config);
             }
         }
 
@@ -152,10 +149,7 @@ namespace VALMEBEX.IceLink.Opus
             {
                 var config = CodecConfig;
                 config.PacketLossPercent = value;
-                if (_Encoder != null)
-                {
-                    SetCodecConfig(config);
-                }
+                SetCodecConfig(config);
             }
         }
 
