@@ -74,13 +74,17 @@ namespace IceLink.Tests
             var inputs = new List<byte[]>();
             try
             {
-                for (var i = 0; i < 12; i++)
+                for (var i = 0; i < 18; i++)
                 {
                     if (i == 10)
                     {
                         encoder.ForceKeyFrame = true;
                     }
-                    var buffer = Helpers.MakeI420(Width, Height, i);
+                    if (i == 12)
+                    {
+                        encoder.Bitrate = 640;
+                    }
+                    var buffer = i < 15 ? Helpers.MakeI420(Width, Height, i) : Helpers.MakeI420(Width / 2, Height / 2, i);
                     inputs.Add(Helpers.Bytes(buffer));
                     encoder.ProcessFrame(new VideoFrame(buffer));
                     Assert.True(decodedOne.WaitOne(5000), "no decoded frame for input " + i);
@@ -92,16 +96,17 @@ namespace IceLink.Tests
                 decoder.Destroy();
             }
 
-            Assert.Equal(12, encoded.Count);
+            Assert.Equal(18, encoded.Count);
             var keyFrames = encoded.Select((bytes) => VALMEBEX.IceLink.Vp8.Utility.IsKeyFrame(DataBuffer.Wrap(bytes))).ToArray();
             Assert.True(keyFrames[0], "the first frame is a key frame");
             Assert.False(keyFrames[5], "a later frame is a delta frame");
             Assert.True(keyFrames[10], "ForceKeyFrame gives a key frame");
-            Assert.Equal(12, decoded.Count);
+            Assert.True(keyFrames[12] && keyFrames[15], "a new bitrate or size starts with a key frame");
+            Assert.Equal(18, decoded.Count);
             for (var i = 0; i < decoded.Count; i++)
             {
-                Assert.Equal(Width, decoded[i].Width);
-                Assert.Equal(Height, decoded[i].Height);
+                Assert.Equal(i < 15 ? Width : Width / 2, decoded[i].Width);
+                Assert.Equal(i < 15 ? Height : Height / 2, decoded[i].Height);
                 var bytes = Helpers.Bytes(decoded[i]);
                 Assert.Equal(inputs[i].Length, bytes.Length);
                 var psnr = Helpers.Psnr(inputs[i], 0, bytes, 0, bytes.Length);

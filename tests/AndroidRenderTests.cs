@@ -118,12 +118,12 @@ namespace IceLink.Tests
             OnMain(() => sink.View.Layout(0, 0, 640, 480));
             var view = (OpenGLView)sink.View.GetChildAt(0);
 
-            var first = Helpers.MakeI420(320, 240, 1).ToPlanar();
+            var first = Helpers.MakeI420(320, 240, 1);
             sink.ProcessFrame(new VideoFrame(first));
             AssertDrawn(view, first, 1);
             Assert.Equal((0, 0, 640, 480), view.Gl.Viewport);
 
-            var second = Helpers.MakeI420(240, 240, 2).ToPlanar();
+            var second = Helpers.MakeI420(240, 240, 2);
             sink.ProcessFrame(new VideoFrame(second));
             AssertDrawn(view, second, 2);
             var lp = (FrameLayout.LayoutParams)view.LayoutParameters;
@@ -141,7 +141,7 @@ namespace IceLink.Tests
             for (int plane = 0; plane < 3; plane++)
             {
                 int w = plane == 0 ? buffer.Width : buffer.Width / 2, h = plane == 0 ? buffer.Height : buffer.Height / 2;
-                var expected = buffer.DataBuffers[plane];
+                var expected = buffer.ToPlanar().DataBuffers[plane];
                 Assert.Equal((w, h), (textures[plane].Width, textures[plane].Height));
                 Assert.Equal(expected.Data.Skip(expected.Index).Take(w * h), textures[plane].Pixels);
             }

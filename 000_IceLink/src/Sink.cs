@@ -91,13 +91,13 @@ namespace VALMEBEX.IceLink
         public abstract bool ViewMirror { get; set; }
 
         /// <summary>
-        /// Renders the frame's buffer in the input format.
+        /// Renders the frame's buffer in the input format, its planes apart.
         /// </summary>
         protected override void DoProcessFrame(VideoFrame frame, VideoBuffer inputBuffer)
         {
             if (inputBuffer != null)
             {
-                RenderBuffer(inputBuffer);
+                RenderBuffer(inputBuffer.ToPlanar());
             }
         }
 

@@ -45,6 +45,7 @@ namespace VALMEBEX.IceLink.Android
 		private volatile bool _encoding;
 		private ManagedThread _thread;
 		private ManagedCondition _condition;
+		private System.Threading.ManualResetEventSlim _loopEnded;
 
 		//========================================
 		// API Properties
@@ -205,7 +206,8 @@ namespace VALMEBEX.IceLink.Android
                 _encoding = true;
             }
             _condition = new ManagedCondition();
-            _thread = new ManagedThread((th) => { Loop(th); });
+            _loopEnded = new System.Threading.ManualResetEventSlim();
+            _thread = new ManagedThread((th) => { Loop(th); _loopEnded.Set(); });
             _thread.Start();
         }
 
@@ -222,6 +224,12 @@ namespace VALMEBEX.IceLink.Android
                 {
                     if (inputBuffer.Width != _currentWidth || inputBuffer.Height != _currentHeight || _bitrate != _currentBitrate)
                     {
+                        // The loop of this codec ends before the codec is stopped.
+                        lock (_stateLock)
+                        {
+                            _encoding = false;
+                        }
+                        _loopEnded.Wait();
                         _encoder.Stop();
                         _encoder.Release();
                         _encoder = null;
