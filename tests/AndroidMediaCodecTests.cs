@@ -26,10 +26,6 @@ namespace IceLink.Tests
             Assert.Empty(MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.Vp8, I420, true));
             Assert.Empty(MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.H264));
             Assert.Empty(MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.Vp8, (int)MediaCodecCapabilities.Formatyuv420semiplanar));
-
-            // The old static list (before API 21) holds the same codecs as the new one.
-            var all = new MediaCodecList(MediaCodecListKind.RegularCodecs).GetCodecInfos();
-            Assert.Equal(all, Enumerable.Range(0, MediaCodecList.CodecCount).Select(MediaCodecList.GetCodecInfoAt));
         }
 
         [Fact]

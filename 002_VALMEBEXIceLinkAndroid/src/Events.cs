@@ -16,7 +16,7 @@ namespace VALMEBEX.IceLink.Android
         /// </summary>
         public class OrientationEventListenerDelegate : OrientationEventListener
         {
-            private readonly Action1<int> _Callback;
+            private readonly Action1<int> _callback;
 
             /// <summary>
             /// Creates the listener.
@@ -24,7 +24,7 @@ namespace VALMEBEX.IceLink.Android
             public OrientationEventListenerDelegate(Context context, SensorDelay rate, Action1<int> callback)
                 : base(context, rate)
             {
-                _Callback = callback;
+                _callback = callback;
             }
 
             /// <summary>
@@ -32,7 +32,7 @@ namespace VALMEBEX.IceLink.Android
             /// </summary>
             public override void OnOrientationChanged(int orientation)
             {
-                _Callback(orientation);
+                _callback(orientation);
             }
         }
 
@@ -42,14 +42,14 @@ namespace VALMEBEX.IceLink.Android
         /// </summary>
         public class UnmarshaledPreviewCallbackDelegate : Java.Lang.Object, global::Android.Hardware.Camera.IPreviewCallback
         {
-            private readonly Action1<JniObjectReference> _Callback;
+            private readonly Action1<JniObjectReference> _callback;
 
             /// <summary>
             /// Creates the callback.
             /// </summary>
             public UnmarshaledPreviewCallbackDelegate(Action1<JniObjectReference> callback)
             {
-                _Callback = callback;
+                _callback = callback;
             }
 
             /// <summary>
@@ -57,7 +57,7 @@ namespace VALMEBEX.IceLink.Android
             /// </summary>
             public void OnPreviewFrame(byte[] data, global::Android.Hardware.Camera camera)
             {
-                _Callback(JniEnvironment.Arrays.GetReference(data));
+                _callback(JniEnvironment.Arrays.GetReference(data));
             }
         }
 
@@ -66,14 +66,14 @@ namespace VALMEBEX.IceLink.Android
         /// </summary>
         public class OnLayoutChangeListenerDelegate : Java.Lang.Object, View.IOnLayoutChangeListener
         {
-            private readonly Action<View, int, int, int, int, int, int, int, int> _Callback;
+            private readonly Action<View, int, int, int, int, int, int, int, int> _callback;
 
             /// <summary>
             /// Creates the listener.
             /// </summary>
             public OnLayoutChangeListenerDelegate(Action<View, int, int, int, int, int, int, int, int> callback)
             {
-                _Callback = callback;
+                _callback = callback;
             }
 
             /// <summary>
@@ -81,7 +81,7 @@ namespace VALMEBEX.IceLink.Android
             /// </summary>
             public void OnLayoutChange(View v, int left, int top, int right, int bottom, int oldLeft, int oldTop, int oldRight, int oldBottom)
             {
-                _Callback(v, left, top, right, bottom, oldLeft, oldTop, oldRight, oldBottom);
+                _callback(v, left, top, right, bottom, oldLeft, oldTop, oldRight, oldBottom);
             }
         }
 
@@ -90,14 +90,14 @@ namespace VALMEBEX.IceLink.Android
         /// </summary>
         public class OnGlobalLayoutListenerDelegate : Java.Lang.Object, ViewTreeObserver.IOnGlobalLayoutListener
         {
-            private readonly Action1<ViewTreeObserver.IOnGlobalLayoutListener> _Callback;
+            private readonly Action1<ViewTreeObserver.IOnGlobalLayoutListener> _callback;
 
             /// <summary>
             /// Creates the listener.
             /// </summary>
             public OnGlobalLayoutListenerDelegate(Action1<ViewTreeObserver.IOnGlobalLayoutListener> callback)
             {
-                _Callback = callback;
+                _callback = callback;
             }
 
             /// <summary>
@@ -105,7 +105,7 @@ namespace VALMEBEX.IceLink.Android
             /// </summary>
             public void OnGlobalLayout()
             {
-                _Callback(this);
+                _callback(this);
             }
         }
     }

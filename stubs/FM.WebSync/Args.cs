@@ -7,27 +7,13 @@ namespace FM.WebSync
     /// <summary>How a receiving client is connected to its server.</summary>
     public enum ConnectionType
     {
-        /// <summary>Not known.</summary>
-        Unknown,
         /// <summary>In the same process as the server.</summary>
         InProcess
     }
 
-    /// <summary>A record bound to a client: a key and a JSON value.</summary>
+    /// <summary>A record bound to a client (the in-process server binds none).</summary>
     public class Record
     {
-        /// <summary>Gets or sets the key.</summary>
-        public string Key { get; set; }
-
-        /// <summary>Gets or sets the value, as JSON.</summary>
-        public string ValueJson { get; set; }
-
-        /// <summary>Creates a record.</summary>
-        public Record(string key, string valueJson)
-        {
-            Key = key;
-            ValueJson = valueJson;
-        }
     }
 
     /// <summary>The common base of every argument type: dynamic properties.</summary>
@@ -77,9 +63,6 @@ namespace FM.WebSync
     /// <summary>The client that published a received message.</summary>
     public class PublishingClient
     {
-        /// <summary>Gets or sets the publisher's client ID.</summary>
-        public Guid ClientId { get; set; }
-
         /// <summary>Gets or sets the records bound to the publisher.</summary>
         public Dictionary<string, Record> BoundRecords { get; set; }
     }

@@ -38,7 +38,7 @@ namespace FM.WebSync.Chat
         /// <summary>Gets or sets the channels.</summary>
         public string[] Channels { get; set; }
 
-        /// <summary>Gets or sets the user ID (the client ID if not set).</summary>
+        /// <summary>Gets or sets the user ID.</summary>
         public string UserId { get; set; }
 
         /// <summary>Gets or sets the nickname.</summary>
@@ -83,9 +83,6 @@ namespace FM.WebSync.Chat
     /// <summary>Another user joined a channel.</summary>
     public class UserJoinArgs : BaseOutputArgs
     {
-        /// <summary>Gets or sets the channel.</summary>
-        public string Channel { get; set; }
-
         /// <summary>Gets or sets the user who joined.</summary>
         public ChatUser JoinedUser { get; set; }
     }
@@ -93,9 +90,6 @@ namespace FM.WebSync.Chat
     /// <summary>Another user left a channel.</summary>
     public class UserLeaveArgs : BaseOutputArgs
     {
-        /// <summary>Gets or sets the channel.</summary>
-        public string Channel { get; set; }
-
         /// <summary>Gets or sets the user who left.</summary>
         public ChatUser LeftUser { get; set; }
     }
@@ -103,18 +97,14 @@ namespace FM.WebSync.Chat
     /// <summary>Arguments of a chat leave: the channels to unsubscribe.</summary>
     public class LeaveArgs : BaseInputArgs
     {
-        /// <summary>Creates leave arguments.</summary>
+        /// <summary>Creates leave arguments (the server knows the leaving user by its client, not by the nickname).</summary>
         public LeaveArgs(string[] channels, string userNickname)
         {
             Channels = channels;
-            UserNickname = userNickname;
         }
 
         /// <summary>Gets or sets the channels.</summary>
         public string[] Channels { get; set; }
-
-        /// <summary>Gets or sets the nickname (the server knows the leaving user by its client).</summary>
-        public string UserNickname { get; set; }
 
         /// <summary>Gets or sets the handler of a successful leave.</summary>
         public Action<LeaveSuccessArgs> OnSuccess { get; set; }

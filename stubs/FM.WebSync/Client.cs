@@ -12,15 +12,11 @@ namespace FM.WebSync
         /// <summary>Creates a client of the server at the request URL.</summary>
         public Client(string requestUrl)
         {
-            RequestUrl = requestUrl;
             ClientId = Guid.NewGuid();
             InstanceId = Guid.NewGuid();
             Server = Server.For(requestUrl);
             Server.Attach(this);
         }
-
-        /// <summary>Gets the request URL.</summary>
-        public string RequestUrl { get; private set; }
 
         /// <summary>Gets the ID the server knows this client by.</summary>
         public Guid ClientId { get; private set; }

@@ -146,9 +146,7 @@ namespace FM.WebSync
                     Fail(client, args.OnFailure, error);
                     return;
                 }
-                var user = new ChatUser(args.UserId ?? client.ClientId.ToString(), args.UserNickname);
-                user.BoundRecords["fm.chat.userId"] = new Record("fm.chat.userId", "\"" + user.UserId + "\"");
-                user.BoundRecords["fm.chat.userNickname"] = new Record("fm.chat.userNickname", "\"" + user.UserNickname + "\"");
+                var user = new ChatUser(args.UserId, args.UserNickname);
                 _Users[client] = user;
 
                 var present = new List<ChatUser>();
@@ -181,7 +179,7 @@ namespace FM.WebSync
                 {
                     foreach (var other in _Channels[channel].Where((s) => s.Client != client).ToArray())
                     {
-                        var notice = new UserJoinArgs { Client = other.Client, Channel = channel, JoinedUser = Snapshot(user), Timestamp = DateTime.UtcNow };
+                        var notice = new UserJoinArgs { Client = other.Client, JoinedUser = Snapshot(user), Timestamp = DateTime.UtcNow };
                         var onUserJoin = other.Args.OnUserJoin;
                         _Deliveries.Add(() => onUserJoin?.Invoke(notice));
                     }
@@ -208,7 +206,7 @@ namespace FM.WebSync
                     {
                         foreach (var other in subscriptions.ToArray())
                         {
-                            var notice = new UserLeaveArgs { Client = other.Client, Channel = channel, LeftUser = Snapshot(user), Timestamp = DateTime.UtcNow };
+                            var notice = new UserLeaveArgs { Client = other.Client, LeftUser = Snapshot(user), Timestamp = DateTime.UtcNow };
                             var onUserLeave = other.Args.OnUserLeave;
                             _Deliveries.Add(() => onUserLeave?.Invoke(notice));
                         }
@@ -240,7 +238,7 @@ namespace FM.WebSync
                             Client = subscription.Client,
                             Tag = args.Tag,
                             Timestamp = DateTime.UtcNow,
-                            PublishingClient = new PublishingClient { ClientId = client.ClientId, BoundRecords = user == null ? new Dictionary<string, Record>() : Snapshot(user).BoundRecords },
+                            PublishingClient = new PublishingClient { BoundRecords = user == null ? new Dictionary<string, Record>() : Snapshot(user).BoundRecords },
                             PublishingUser = Snapshot(user)
                         };
                         var onReceive = subscription.Args.OnReceive;

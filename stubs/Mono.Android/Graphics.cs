@@ -7,13 +7,7 @@ namespace Android.Graphics
     public enum ImageFormatType
     {
         Unknown = 0,
-        Rgb565 = 4,
-        Nv16 = 16,
         Nv21 = 17,
-        Yuy2 = 20,
-        Yuv420888 = 35,
-        Jpeg = 256,
-        Yv12 = 842094169,
     }
 
     /// <summary>Pixel formats (PixelFormat constants).</summary>
@@ -35,13 +29,7 @@ namespace Android.Graphics
             switch (format)
             {
                 case ImageFormatType.Nv21:
-                case ImageFormatType.Yv12:
-                case ImageFormatType.Yuv420888:
                     return 12;
-                case ImageFormatType.Rgb565:
-                case ImageFormatType.Nv16:
-                case ImageFormatType.Yuy2:
-                    return 16;
                 default:
                     return -1;
             }
@@ -51,14 +39,8 @@ namespace Android.Graphics
     /// <summary>A colour as 0xAARRGGBB.</summary>
     public struct Color
     {
-        public Color(int argb)
-        {
-            Argb = argb;
-        }
-
-        public static Color Transparent => new Color(0);
+        public static Color Transparent => default(Color);
         public int Argb { get; }
-        public int ToArgb() => Argb;
     }
 
     /// <summary>A point.</summary>

@@ -15,9 +15,6 @@ namespace Android.Hardware
 
     public enum SensorDelay
     {
-        Fastest = 0,
-        Game = 1,
-        Ui = 2,
         Normal = 3,
     }
 
@@ -28,14 +25,14 @@ namespace Android.Hardware
     public class Camera : Java.Lang.Object
     {
         // Device side (not part of Android): the phone's cameras (facing, sensor orientation) and what their sensors offer.
-        public static readonly CameraInfo[] DeviceCameras =
+        private static readonly CameraInfo[] DeviceCameras =
         {
             new CameraInfo { Facing = CameraFacing.Back, Orientation = 90 },
             new CameraInfo { Facing = CameraFacing.Front, Orientation = 270 },
         };
-        public static readonly int[][] DevicePreviewSizes = { new[] { 1280, 720 }, new[] { 640, 480 }, new[] { 320, 240 } };
-        public static readonly int[][] DeviceFpsRanges = { new[] { 15000, 15000 }, new[] { 7000, 30000 }, new[] { 30000, 30000 } };
-        public static readonly string[] DeviceFocusModes = { "auto", "continuous-video", "fixed" };
+        private static readonly int[][] DevicePreviewSizes = { new[] { 1280, 720 }, new[] { 640, 480 }, new[] { 320, 240 } };
+        private static readonly int[][] DeviceFpsRanges = { new[] { 15000, 15000 }, new[] { 7000, 30000 }, new[] { 30000, 30000 } };
+        private static readonly string[] DeviceFocusModes = { "auto", "continuous-video", "fixed" };
 
         private static readonly Dictionary<int, Camera> open = new Dictionary<int, Camera>();
         private readonly int id;
@@ -97,7 +94,7 @@ namespace Android.Hardware
             internal bool IsSupported()
             {
                 return DevicePreviewSizes.Any(s => s[0] == width && s[1] == height) && DeviceFpsRanges.Any(r => r.SequenceEqual(fps))
-                    && DeviceFocusModes.Contains(FocusMode) && (PreviewFormat == ImageFormatType.Nv21 || PreviewFormat == ImageFormatType.Yv12);
+                    && DeviceFocusModes.Contains(FocusMode) && PreviewFormat == ImageFormatType.Nv21;
             }
 
             internal Parameters Copy() => (Parameters)MemberwiseClone();
@@ -280,17 +277,6 @@ namespace Android.Hardware
 
 namespace Android.Hardware.Display
 {
-    [Flags]
-    public enum VirtualDisplayFlags
-    {
-        None = 0,
-        Public = 1,
-        Presentation = 2,
-        Secure = 4,
-        OwnContentOnly = 8,
-        AutoMirror = 16,
-    }
-
     /// <summary>A virtual display mirroring a display into a surface.</summary>
     public class VirtualDisplay : Java.Lang.Object
     {

@@ -79,8 +79,6 @@ namespace Java.Interop
     /// <summary>How ReleaseByteArrayElements treats the elements.</summary>
     public enum JniReleaseArrayElementsMode
     {
-        Default = 0,
-        Commit = 1,
         Abort = 2,
     }
 

@@ -9,13 +9,7 @@ namespace Android.Media
 {
     public enum AudioSource
     {
-        Default = 0,
         Mic = 1,
-        VoiceUplink = 2,
-        VoiceDownlink = 3,
-        VoiceCall = 4,
-        Camcorder = 5,
-        VoiceRecognition = 6,
         VoiceCommunication = 7,
     }
 
@@ -33,10 +27,7 @@ namespace Android.Media
 
     public enum Encoding
     {
-        Default = 1,
         Pcm16bit = 2,
-        Pcm8bit = 3,
-        PcmFloat = 4,
     }
 
     public enum State
@@ -54,25 +45,17 @@ namespace Android.Media
 
     public enum AudioTrackMode
     {
-        Static = 0,
         Stream = 1,
     }
 
     public enum Stream
     {
         VoiceCall = 0,
-        System = 1,
-        Ring = 2,
-        Music = 3,
-        Alarm = 4,
-        Notification = 5,
     }
 
     public enum Mode
     {
         Normal = 0,
-        Ringtone = 1,
-        InCall = 2,
         InCommunication = 3,
     }
 
@@ -105,7 +88,6 @@ namespace Android.Media
             int channels = channelConfig == ChannelIn.Stereo ? 2 : 1;
             int min = Pcm.MinBufferSize(sampleRateInHz, channels, audioFormat);
             State = min > 0 && bufferSizeInBytes >= min ? State.Initialized : State.Uninitialized;
-            AudioSource = audioSource;
             bytesPerSecond = sampleRateInHz * channels * 2;
             AudioSessionId = Interlocked.Increment(ref sessions);
         }
@@ -116,7 +98,6 @@ namespace Android.Media
         }
 
         public State State { get; private set; }
-        public AudioSource AudioSource { get; }
         public int AudioSessionId { get; }
 
         public void StartRecording()
@@ -442,7 +423,7 @@ namespace Android.Media.Projection
         }
 
         /// <summary>Mirrors the display into the surface.</summary>
-        public Android.Hardware.Display.VirtualDisplay CreateVirtualDisplay(string name, int width, int height, int dpi, Android.Hardware.Display.VirtualDisplayFlags flags,
+        public Android.Hardware.Display.VirtualDisplay CreateVirtualDisplay(string name, int width, int height, int dpi, int flags,
             Android.Views.Surface surface, Android.Hardware.Display.VirtualDisplay.Callback callback, Android.OS.Handler handler)
         {
             return new Android.Hardware.Display.VirtualDisplay(display, surface);
@@ -455,15 +436,12 @@ namespace Android.Bluetooth
     public enum ProfileType
     {
         Headset = 1,
-        A2dp = 2,
     }
 
     public enum ProfileState
     {
         Disconnected = 0,
-        Connecting = 1,
         Connected = 2,
-        Disconnecting = 3,
     }
 
     /// <summary>The Bluetooth adapter.</summary>

@@ -118,12 +118,6 @@ namespace Android.OS
             values[key] = value;
         }
 
-        /// <summary>Gets an int, 0 when missing.</summary>
-        public int GetInt(string key)
-        {
-            return values.TryGetValue(key, out var value) && value is int i ? i : 0;
-        }
-
         /// <summary>Whether the key is set.</summary>
         public bool ContainsKey(string key) => values.ContainsKey(key);
     }
@@ -221,12 +215,6 @@ namespace Android.Util
     /// <summary>Display size and density.</summary>
     public class DisplayMetrics : Java.Lang.Object
     {
-        /// <summary>Width in pixels.</summary>
-        public int WidthPixels;
-
-        /// <summary>Height in pixels.</summary>
-        public int HeightPixels;
-
         /// <summary>Dots per inch.</summary>
         public int DensityDpi;
     }

@@ -67,7 +67,6 @@ namespace Android.Views
         public float Alpha { get; set; } = 1;
         public StatusBarVisibility SystemUiVisibility { get; set; }
         public float ScaleX { get; set; } = 1;
-        public int ScrollX { get; private set; }
         public int ScrollY { get; private set; }
 
         /// <summary>The layout params; setting them requests a layout.</summary>
@@ -95,7 +94,7 @@ namespace Android.Views
         {
         }
 
-        public void ScrollTo(int x, int y) => (ScrollX, ScrollY) = (x, y);
+        public void ScrollTo(int x, int y) => ScrollY = y;
         public void Invalidate()
         {
         }
@@ -165,7 +164,6 @@ namespace Android.Views
         public class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1;
-            public const int FillParent = -1;
             public const int WrapContent = -2;
             public int Width;
             public int Height;
@@ -182,8 +180,6 @@ namespace Android.Views
         {
             public int LeftMargin;
             public int TopMargin;
-            public int RightMargin;
-            public int BottomMargin;
 
             public MarginLayoutParams(int width, int height) : base(width, height)
             {
@@ -401,7 +397,7 @@ namespace Android.Views
 
         public void GetMetrics(Android.Util.DisplayMetrics outMetrics)
         {
-            (outMetrics.WidthPixels, outMetrics.HeightPixels, outMetrics.DensityDpi) = (Width, Height, DensityDpi);
+            outMetrics.DensityDpi = DensityDpi;
         }
 
         public void GetSize(Android.Graphics.Point outSize)

@@ -37,7 +37,7 @@ namespace Xamarin.Forms
     public static class Forms
     {
         /// <summary>Whether Forms was started.</summary>
-        public static bool IsInitialized { get; private set; }
+        internal static bool IsInitialized { get; private set; }
 
         /// <summary>Starts Forms.</summary>
         public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle)
@@ -84,9 +84,7 @@ namespace Xamarin.Forms.PlatformConfiguration.AndroidSpecific
     /// <summary>How the window adjusts to the soft input.</summary>
     public enum WindowSoftInputModeAdjust
     {
-        Pan,
-        Resize,
-        Unspecified,
+        Resize = 1,
     }
 
     /// <summary>The Android configuration of an application.</summary>
@@ -128,7 +126,7 @@ namespace Xamarin.Forms.Platform.Android
             {
                 throw new InvalidOperationException("You MUST call Xamarin.Forms.Forms.Init() prior to LoadApplication().");
             }
-            Xamarin.Forms.Application.Current = application ?? throw new ArgumentNullException(nameof(application));
+            Xamarin.Forms.Application.Current = application;
         }
     }
 }

@@ -25,24 +25,14 @@ static void say(yuv_state *s, const char *msg) {
 static int layout(uint32_t fourcc, int w, int h, int rowbytes[3], int rows[3]) {
   int cw = (w + 1) / 2, ch = (h + 1) / 2;
   switch (CanonicalFourCC(fourcc)) {
-  case FOURCC_I420: case FOURCC_YV12:
+  case FOURCC_I420:
     rowbytes[0] = w; rows[0] = h; rowbytes[1] = rowbytes[2] = cw; rows[1] = rows[2] = ch; return 3;
-  case FOURCC_I422: case FOURCC_YV16:
-    rowbytes[0] = w; rows[0] = h; rowbytes[1] = rowbytes[2] = cw; rows[1] = rows[2] = h; return 3;
-  case FOURCC_I444: case FOURCC_YV24:
-    rowbytes[0] = rowbytes[1] = rowbytes[2] = w; rows[0] = rows[1] = rows[2] = h; return 3;
-  case FOURCC_NV12: case FOURCC_NV21:
+  case FOURCC_NV21:
     rowbytes[0] = w; rows[0] = h; rowbytes[1] = 2 * cw; rows[1] = ch; return 2;
-  case FOURCC_I400: case FOURCC_J400:
-    rowbytes[0] = w; rows[0] = h; return 1;
-  case FOURCC_ARGB: case FOURCC_ABGR: case FOURCC_BGRA: case FOURCC_RGBA: case FOURCC_AR30: case FOURCC_AB30:
+  case FOURCC_ARGB: case FOURCC_ABGR:
     rowbytes[0] = 4 * w; rows[0] = h; return 1;
   case FOURCC_24BG: case FOURCC_RAW:
     rowbytes[0] = 3 * w; rows[0] = h; return 1;
-  case FOURCC_RGBP: case FOURCC_RGBO: case FOURCC_R444:
-    rowbytes[0] = 2 * w; rows[0] = h; return 1;
-  case FOURCC_YUY2: case FOURCC_UYVY:
-    rowbytes[0] = 4 * cw; rows[0] = h; return 1;
   default:
     return 0;
   }

@@ -159,7 +159,11 @@ namespace VALMEBEX.IceLink.Android
                                     int w = plane.RowStride / plane.PixelStride;
                                     var pixels = new int[w * rh];
                                     buffer.AsIntBuffer().Get(pixels);
-                                    for (int i = 0; i < pixels.Length; i++) pixels[i] = (int)((uint)pixels[i] >> 8 | (uint)pixels[i] << 24); // RGBA (0xRRGGBBAA read big-endian) to the ARGB SetPixels takes
+                                    // RGBA (0xRRGGBBAA read big-endian) to the ARGB SetPixels takes
+                                    for (int i = 0; i < pixels.Length; i++)
+                                    {
+                                        pixels[i] = (int)((uint)pixels[i] >> 8 | (uint)pixels[i] << 24);
+                                    }
 
                                     var bitmap = Bitmap.CreateBitmap(rw, rh, Bitmap.Config.Argb8888);
                                     bitmap.SetPixels(pixels, 0, w, 0, 0, rw, rh);

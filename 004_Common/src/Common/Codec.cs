@@ -5,17 +5,11 @@ namespace VALMEBEX.IceLink.Vpx
 	/// </summary>
 	public sealed class Codec
 	{
-		private static readonly Codec _Vp8 = new Codec("VP8");
-		private static readonly Codec _Vp9 = new Codec("VP9");
+		private static readonly Codec _Vp8 = new Codec();
+		private static readonly Codec _Vp9 = new Codec();
 
-		/// <summary>
-		/// Gets the codec name.
-		/// </summary>
-		public string Name { get; private set; }
-
-		private Codec(string name)
+		private Codec()
 		{
-			Name = name;
 		}
 
 		/// <summary>

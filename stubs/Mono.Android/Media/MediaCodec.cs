@@ -15,21 +15,17 @@ namespace Android.Media
         None = 0,
         KeyFrame = 1,
         SyncFrame = 1,
-        CodecConfig = 2,
-        EndOfStream = 4,
     }
 
     [Flags]
     public enum MediaCodecConfigFlags
     {
-        None = 0,
         Encode = 1,
     }
 
     public enum MediaCodecListKind
     {
         RegularCodecs = 0,
-        AllCodecs = 1,
     }
 
     public enum MediaCodecCapabilities
@@ -102,9 +98,15 @@ namespace Android.Media
 
         public CodecCapabilities GetCapabilitiesForType(string type)
         {
-            if (Array.IndexOf(types, type) < 0) throw new ArgumentException("Unsupported mime type " + type);
+            if (Array.IndexOf(types, type) < 0)
+            {
+                throw new ArgumentException("Unsupported mime type " + type);
+            }
             var capabilities = new CodecCapabilities();
-            foreach (var colorFormat in colorFormats) capabilities.ColorFormats.Add(colorFormat);
+            foreach (var colorFormat in colorFormats)
+            {
+                capabilities.ColorFormats.Add(colorFormat);
+            }
             return capabilities;
         }
     }
@@ -251,7 +253,10 @@ namespace Android.Media
                 state = State.Uninitialized;
                 Monitor.PulseAll(gate);
             }
-            if (thread != null && thread != Thread.CurrentThread) thread.Join();
+            if (thread != null && thread != Thread.CurrentThread)
+            {
+                thread.Join();
+            }
             lock (gate)
             {
                 thread = null;
@@ -264,7 +269,10 @@ namespace Android.Media
 
         public void Release()
         {
-            if (state == State.Executing) Stop();
+            if (state == State.Executing)
+            {
+                Stop();
+            }
             lock (gate)
             {
                 state = State.Released;
@@ -353,7 +361,10 @@ namespace Android.Media
 
         private void Expect(params State[] states)
         {
-            if (Array.IndexOf(states, state) < 0) throw new CodecException(info.Name + " is " + state);
+            if (Array.IndexOf(states, state) < 0)
+            {
+                throw new CodecException(info.Name + " is " + state);
+            }
         }
 
         // Waits, holding gate, until the condition holds (timeout < 0: forever, 0: no wait); the codec must be executing.
@@ -363,9 +374,15 @@ namespace Android.Media
             while (true)
             {
                 Expect(State.Executing);
-                if (condition()) return true;
+                if (condition())
+                {
+                    return true;
+                }
                 var left = deadline - Environment.TickCount64;
-                if (timeoutUs >= 0 && left <= 0) return false;
+                if (timeoutUs >= 0 && left <= 0)
+                {
+                    return false;
+                }
                 Monitor.Wait(gate, timeoutUs < 0 ? Timeout.Infinite : (int)left);
             }
         }
@@ -376,7 +393,10 @@ namespace Android.Media
         private unsafe void Run()
         {
             var native = info.IsEncoder ? VpxFMEncoderCreate(Alloc, Free, ErrorLog, DebugLog) : VpxFMDecoderCreate(Alloc, Free, ErrorLog, DebugLog);
-            if (info.IsEncoder) VpxFMEncoderSetBitrate(native, kbps);
+            if (info.IsEncoder)
+            {
+                VpxFMEncoderSetBitrate(native, kbps);
+            }
             int lastWidth = 0, lastHeight = 0;
             var planes = stackalloc IntPtr[3];
             int* strides = stackalloc int[3], indexes = stackalloc int[3], lengths = stackalloc int[3];
@@ -388,8 +408,14 @@ namespace Android.Media
                     bool sync;
                     lock (gate)
                     {
-                        while (state == State.Executing && (queued.Count == 0 || freeOutputs.Count == 0)) Monitor.Wait(gate);
-                        if (state != State.Executing) return;
+                        while (state == State.Executing && (queued.Count == 0 || freeOutputs.Count == 0))
+                        {
+                            Monitor.Wait(gate);
+                        }
+                        if (state != State.Executing)
+                        {
+                            return;
+                        }
                         input = queued.Dequeue();
                         (sync, requestSync) = (requestSync, false);
                     }
@@ -400,7 +426,10 @@ namespace Android.Media
                         var start = data + inputs[input.index].offset + input.offset;
                         if (info.IsEncoder)
                         {
-                            if (sync) VpxFMEncoderSetForceKeyFrame(native, 1);
+                            if (sync)
+                            {
+                                VpxFMEncoderSetForceKeyFrame(native, 1);
+                            }
                             int cstride = (stride + 1) / 2, cheight = (sliceHeight + 1) / 2;
                             planes[0] = planes[1] = planes[2] = (IntPtr)start;
                             (strides[0], strides[1], strides[2]) = (stride, cstride, cstride);
@@ -434,7 +463,10 @@ namespace Android.Media
                                 (lastWidth, lastHeight) = (w, h);
                             }
                             var index = freeOutputs.Dequeue();
-                            if (outputs[index].Capacity() < length) outputs[index] = ByteBuffer.AllocateDirect(length);
+                            if (outputs[index].Capacity() < length)
+                            {
+                                outputs[index] = ByteBuffer.AllocateDirect(length);
+                            }
                             Marshal.Copy(result, outputs[index].hb, outputs[index].offset, length);
                             outputs[index].Limit(length);
                             outputs[index].Position(0);
@@ -450,7 +482,14 @@ namespace Android.Media
             }
             finally
             {
-                if (info.IsEncoder) VpxFMEncoderDestroy(native); else VpxFMDecoderDestroy(native);
+                if (info.IsEncoder)
+                {
+                    VpxFMEncoderDestroy(native);
+                }
+                else
+                {
+                    VpxFMDecoderDestroy(native);
+                }
             }
         }
 
@@ -465,7 +504,13 @@ namespace Android.Media
         private delegate void LogCallback([MarshalAs(UnmanagedType.LPUTF8Str)] string message);
 
         private static readonly AllocCallback Alloc = (size) => Marshal.AllocHGlobal(size);
-        private static readonly ReleaseCallback Free = (buffer) => { if (buffer != IntPtr.Zero) Marshal.FreeHGlobal(buffer); };
+        private static readonly ReleaseCallback Free = (buffer) =>
+        {
+            if (buffer != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        };
         private static readonly LogCallback ErrorLog = (message) => Android.Util.Log.Error("MediaCodec", message);
         private static readonly LogCallback DebugLog = (message) => Android.Util.Log.Debug("MediaCodec", message);
 

@@ -9,8 +9,6 @@ namespace VALMEBEX.IceLink.Opus
     /// </summary>
     internal unsafe class Native : VALMEBEX.IceLink.Native
     {
-        /// <summary>OPUS_AUTO.</summary>
-        public const int OPUS_AUTO = -1000;
         /// <summary>OPUS_APPLICATION_VOIP.</summary>
         public const int OPUS_APPLICATION_VOIP = 2048;
         /// <summary>OPUS_APPLICATION_AUDIO.</summary>
@@ -50,7 +48,6 @@ namespace VALMEBEX.IceLink.Opus
 
         private const int OPUS_SET_APPLICATION_REQUEST = 4000;
         private const int OPUS_SET_BITRATE_REQUEST = 4002;
-        private const int OPUS_GET_BITRATE_REQUEST = 4003;
         private const int OPUS_SET_MAX_BANDWIDTH_REQUEST = 4004;
         private const int OPUS_SET_VBR_REQUEST = 4006;
         private const int OPUS_SET_BANDWIDTH_REQUEST = 4008;
@@ -74,12 +71,9 @@ namespace VALMEBEX.IceLink.Opus
         [DllImport("opus", CallingConvention = CallingConvention.Cdecl)]
         private static extern int opus_encode(IntPtr st, short* pcm, int frameSize, byte* data, int maxDataBytes);
 
-        // opus_encoder_ctl is variadic; with one int or int* after the request these fixed-arity forms match the platform's C calls (x86-64 SysV, Linux AArch64).
+        // opus_encoder_ctl is variadic; with one int after the request this fixed-arity form matches the platform's C calls (x86-64 SysV, Linux AArch64).
         [DllImport("opus", CallingConvention = CallingConvention.Cdecl)]
         private static extern int opus_encoder_ctl(IntPtr st, int request, int value);
-
-        [DllImport("opus", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int opus_encoder_ctl(IntPtr st, int request, out int value);
 
         [DllImport("opus", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr opus_decoder_create(int fs, int channels, out int error);
@@ -117,15 +111,10 @@ namespace VALMEBEX.IceLink.Opus
         }
 
         /// <summary>
-        /// Gets or sets the encoder's bitrate in kbps.
+        /// Sets the encoder's bitrate in kbps.
         /// </summary>
         public int Bitrate
         {
-            get
-            {
-                int bitrate;
-                return opus_encoder_ctl(_State, OPUS_GET_BITRATE_REQUEST, out bitrate) == 0 ? bitrate / 1000 : -1;
-            }
             set
             {
                 var result = opus_encoder_ctl(_State, OPUS_SET_BITRATE_REQUEST, value * 1000);

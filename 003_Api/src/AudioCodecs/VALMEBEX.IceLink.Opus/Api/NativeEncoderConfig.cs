@@ -9,7 +9,7 @@ namespace VALMEBEX.IceLink.Opus
         public int Application { get; set; } = Native.OPUS_APPLICATION_VOIP;
 
         /// <summary>OPUS_SET_FORCE_CHANNELS; default OPUS_AUTO.</summary>
-        public int ForceChannels { get; set; } = Native.OPUS_AUTO;
+        public int ForceChannels { get; set; } = OpusAuto.Value;
 
         /// <summary>OPUS_SET_MAX_BANDWIDTH; default FULLBAND.</summary>
         public int MaxBandwidth { get; set; } = Native.OPUS_BANDWIDTH_FULLBAND;
