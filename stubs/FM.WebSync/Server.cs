@@ -133,7 +133,7 @@ namespace FM.WebSync
 
         private static ChatUser Snapshot(ChatUser user)
         {
-            return user == null ? null : new ChatUser(user.UserId, user.UserNickname) { BoundRecords = new Dictionary<string, Record>(user.BoundRecords) };
+            return user == null ? null : new ChatUser(user.UserId, user.UserNickname);
         }
 
         internal void Join(Client client, JoinArgs args)
@@ -238,7 +238,7 @@ namespace FM.WebSync
                             Client = subscription.Client,
                             Tag = args.Tag,
                             Timestamp = DateTime.UtcNow,
-                            PublishingClient = new PublishingClient { BoundRecords = user == null ? new Dictionary<string, Record>() : Snapshot(user).BoundRecords },
+                            PublishingClient = new PublishingClient { BoundRecords = new Dictionary<string, Record>() },
                             PublishingUser = Snapshot(user)
                         };
                         var onReceive = subscription.Args.OnReceive;

@@ -36,11 +36,10 @@ namespace Android.Graphics
         }
     }
 
-    /// <summary>A colour as 0xAARRGGBB.</summary>
+    /// <summary>A colour (only Transparent: views here are not drawn).</summary>
     public struct Color
     {
         public static Color Transparent => default(Color);
-        public int Argb { get; }
     }
 
     /// <summary>A point.</summary>
