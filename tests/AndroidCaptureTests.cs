@@ -222,16 +222,18 @@ namespace IceLink.Tests
             }
         }
 
-        // J8: the speaker plays silence while the sink is starved, then the frames' bytes in order, then silence again.
+        // J8: the speaker plays silence while the sink is starved, then the frames' bytes in order, then silence again,
+        // on the stream type set after the sink was made.
         [Fact]
         public void AudioTrackSinkPlaysFramesInOrderBetweenSilence()
         {
-            AudioTrack.TakePlayed();
+            AudioTrack.TakePlayed(Stream.Music);
             var played = new System.Collections.Generic.List<byte>();
             var sink = new AudioTrackSink(Narrowband);
+            sink.AudioStreamType = Stream.Music;
             try
             {
-                Assert.True(SpinWait.SpinUntil(() => { played.AddRange(AudioTrack.TakePlayed()); return played.Count >= 640; }, 5000));
+                Assert.True(SpinWait.SpinUntil(() => { played.AddRange(AudioTrack.TakePlayed(Stream.Music)); return played.Count >= 640; }, 5000));
                 var pcm = Pattern(4800, 4); // 300 ms
                 var format = new VALMEBEX.IceLink.Pcm.Format(Narrowband);
                 for (var offset = 0; offset < pcm.Length; offset += 320)
@@ -239,7 +241,7 @@ namespace IceLink.Tests
                     sink.ProcessFrame(new AudioFrame(20, new AudioBuffer(DataBuffer.Wrap(pcm, offset, 320), format)));
                 }
                 Func<int> trailingSilence = () => played.Count - 1 - played.FindLastIndex((b) => b != 0);
-                Assert.True(SpinWait.SpinUntil(() => { played.AddRange(AudioTrack.TakePlayed()); return played.Count > 640 + pcm.Length && trailingSilence() >= 640; }, 5000));
+                Assert.True(SpinWait.SpinUntil(() => { played.AddRange(AudioTrack.TakePlayed(Stream.Music)); return played.Count > 640 + pcm.Length && trailingSilence() >= 640; }, 5000));
 
                 var start = played.FindIndex((b) => b != 0);
                 Assert.True(start >= 640);
@@ -258,9 +260,9 @@ namespace IceLink.Tests
         {
             var context = new Context();
             var display = DisplayOf(context);
-            display.Width = 64;
+            display.Width = 60; // rows of 240 bytes, padded to 256
             display.Height = 48;
-            var screen = Enumerable.Range(0, 64 * 48).Select((i) => i < 64 * 24 ? unchecked((int)0xFF112233) : unchecked((int)0xFFCCBBAA)).ToArray();
+            var screen = Enumerable.Range(0, 60 * 48).Select((i) => i < 60 * 24 ? unchecked((int)0xFF112233) : unchecked((int)0xFFCCBBAA)).ToArray();
             var source = new MediaProjectionSource(new MediaProjection(display), context, 30);
             var frames = new BlockingCollection<(string Format, int Width, int Height, byte[] Bytes)>();
             source.OnRaiseFrame += (frame) =>
@@ -274,8 +276,8 @@ namespace IceLink.Tests
             {
                 display.Show(screen);
                 Assert.True(frames.TryTake(out var frame, 5000));
-                Assert.Equal((VideoFormat.ArgbName, 64, 48), (frame.Format, frame.Width, frame.Height));
-                var expected = Enumerable.Range(0, 64 * 48).SelectMany((i) => i < 64 * 24 ? new byte[] { 0x11, 0x22, 0x33, 0xFF } : new byte[] { 0xCC, 0xBB, 0xAA, 0xFF });
+                Assert.Equal((VideoFormat.ArgbName, 60, 48), (frame.Format, frame.Width, frame.Height));
+                var expected = Enumerable.Range(0, 60 * 48).SelectMany((i) => i < 60 * 24 ? new byte[] { 0x11, 0x22, 0x33, 0xFF } : new byte[] { 0xCC, 0xBB, 0xAA, 0xFF });
                 Assert.Equal(expected.ToArray(), frame.Bytes);
             }
 

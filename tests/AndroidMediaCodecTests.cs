@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -39,6 +40,9 @@ namespace IceLink.Tests
             Assert.Null(MediaCodecUtility.GetMimeType(VideoFormat.I420));
             Assert.Equal(MediaCodecCapabilities.Formatyuv420planar, MediaCodecUtility.GetColorFormat(VideoFormat.I420));
             Assert.Equal(MediaCodecCapabilities.Formatyuv420semiplanar, MediaCodecUtility.GetColorFormat(VideoFormat.Nv21));
+            Assert.Equal(MediaCodecCapabilities.Format24bitrgb888, MediaCodecUtility.GetColorFormat(VideoFormat.Rgb));
+            Assert.Equal(MediaCodecCapabilities.Format24bitbgr888, MediaCodecUtility.GetColorFormat(VideoFormat.Bgr));
+            Assert.Equal(MediaCodecColorFormats.Bgr, MediaCodecUtility.GetColorFormat(VideoFormat.Bgr));
             Assert.True(MediaCodecUtility.IsVideo(MediaCodecMimeTypes.Vp8));
             Assert.False(MediaCodecUtility.IsAudio(MediaCodecMimeTypes.Vp8));
         }
@@ -107,6 +111,34 @@ namespace IceLink.Tests
                 Assert.Equal(inputs[i].Length, bytes.Length);
                 var psnr = Helpers.Psnr(inputs[i], 0, bytes, 0, bytes.Length);
                 Assert.True(psnr > 30, "PSNR of frame " + i + ": " + psnr);
+            }
+        }
+
+        // A frame larger than the codec's input buffers (padded rows) fails alone: the output loop of the dropped
+        // codec ends before it is released, and the next frame starts a new codec.
+        [Fact]
+        public void MediaCodecEncoderGoesOnAfterAFrameItCannotQueue()
+        {
+            var encoderInfo = MediaCodecUtility.GetEncoderInfos(MediaCodecMimeTypes.Vp8, I420)[0];
+            var encoder = new MediaCodecEncoder(encoderInfo, VideoFormat.I420, new VALMEBEX.IceLink.Vp8.Format());
+            var encoded = new BlockingCollection<bool>();
+            encoder.OnRaiseFrame += (frame) => encoded.Add(VALMEBEX.IceLink.Vp8.Utility.IsKeyFrame(frame.GetBuffer(encoder.OutputFormat).DataBuffer));
+            var padded = new VideoBuffer(Width, Height, DataBuffer.Wrap(new byte[(Width + 64) * Height * 3 / 2]), VideoFormat.I420)
+            {
+                Strides = new[] { Width + 64, (Width + 64) / 2, (Width + 64) / 2 },
+            };
+            try
+            {
+                encoder.ProcessFrame(new VideoFrame(Helpers.MakeI420(Width, Height, 0)));
+                Assert.True(encoded.TryTake(out var first, 5000) && first);
+                encoder.ProcessFrame(new VideoFrame(padded));
+                Thread.Sleep(50); // the dropped codec's loop would run on
+                encoder.ProcessFrame(new VideoFrame(Helpers.MakeI420(Width, Height, 1)));
+                Assert.True(encoded.TryTake(out var next, 5000) && next, "a new codec starts with a key frame");
+            }
+            finally
+            {
+                encoder.Destroy();
             }
         }
     }

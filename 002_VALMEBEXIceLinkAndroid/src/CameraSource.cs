@@ -409,7 +409,13 @@ namespace VALMEBEX.IceLink.Android
                         }
                         finally
                         {
-                            camera.AddCallbackBuffer(cameraData);
+                            lock (managedCondition)
+                            {
+                                if (camera != null)
+                                {
+                                    camera.AddCallbackBuffer(cameraData);
+                                }
+                            }
                         }
                     }));
                     Input = input;
@@ -423,6 +429,16 @@ namespace VALMEBEX.IceLink.Android
                 }
                 catch (Exception ex)
                 {
+                    orientationEventListener.Disable();
+                    preview.SetCamera(null);
+                    lock (managedCondition)
+                    {
+                        if (camera != null)
+                        {
+                            camera.Release();
+                            camera = null;
+                        }
+                    }
                     promise.Reject(ex);
                 }
             });

@@ -54,13 +54,16 @@ namespace VALMEBEX.IceLink.Android
             int bytesLength = buffer.Length;
             if (stride == 0)
             {
-                stride = width * 3;
+                stride = width * 4;
             }
 
             if (format.IsEquivalent(VideoFormat.Argb))
             {
                 var argbByteBuffer = ByteBuffer.Allocate(4 * width * height);
-                argbByteBuffer.Put(bytes, bytesOffset, bytesLength);
+                for (int row = 0; row < height; row++)
+                {
+                    argbByteBuffer.Put(bytes, bytesOffset + row * stride, 4 * width);
+                }
                 argbByteBuffer.Rewind();
 
                 var bitmap = Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888);

@@ -25,7 +25,7 @@ namespace VALMEBEX.IceLink.Android
         /// <summary>
         /// BGR.
         /// </summary>
-        public const MediaCodecCapabilities Bgr = MediaCodecCapabilities.Format24bitrgb888;
+        public const MediaCodecCapabilities Bgr = MediaCodecCapabilities.Format24bitbgr888;
 
         /// <summary>
         /// ARGB.

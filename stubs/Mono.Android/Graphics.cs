@@ -63,7 +63,7 @@ namespace Android.Graphics
     /// </summary>
     public sealed class Bitmap : Java.Lang.Object
     {
-        private readonly byte[] pixels;
+        private byte[] pixels;
         private readonly Config config;
 
         private Bitmap(int width, int height, Config config)
@@ -103,6 +103,9 @@ namespace Android.Graphics
 
         /// <summary>Copies the pixel memory from a ByteBuffer at its position.</summary>
         public void CopyPixelsFromBuffer(Java.Nio.Buffer src) => ((Java.Nio.ByteBuffer)src).Get(pixels);
+
+        /// <summary>Frees the pixel memory; the bitmap can't be used after.</summary>
+        public void Recycle() => pixels = null;
 
         /// <summary>Writes colours (0xAARRGGBB) into a rectangle.</summary>
         public void SetPixels(int[] colors, int offset, int stride, int x, int y, int width, int height)

@@ -51,6 +51,7 @@ namespace Android.Media
     public enum Stream
     {
         VoiceCall = 0,
+        Music = 3,
     }
 
     public enum Mode
@@ -180,15 +181,20 @@ namespace Android.Media
         }
     }
 
-    /// <summary>Plays 16-bit PCM in stream mode: bytes written before Play wait in the track, then all go to the speaker in order.</summary>
+    /// <summary>
+    /// Plays 16-bit PCM in stream mode: bytes written before Play wait in the track, then all go to the output of the
+    /// track's stream type in order.
+    /// </summary>
     public class AudioTrack : Java.Lang.Object
     {
-        private static readonly MemoryStream speaker = new MemoryStream();
+        private static readonly Dictionary<Stream, MemoryStream> outputs = new Dictionary<Stream, MemoryStream>();
+        private readonly MemoryStream speaker;
         private readonly MemoryStream pending = new MemoryStream();
         private bool playing;
 
         public AudioTrack(Stream streamType, int sampleRateInHz, ChannelOut channelConfig, Encoding audioFormat, int bufferSizeInBytes, AudioTrackMode mode)
         {
+            speaker = Output(streamType);
             int min = Pcm.MinBufferSize(sampleRateInHz, channelConfig == ChannelOut.Stereo ? 2 : 1, audioFormat);
             State = min > 0 && bufferSizeInBytes >= min && mode == AudioTrackMode.Stream ? AudioTrackState.Initialized : AudioTrackState.Uninitialized;
         }
@@ -243,9 +249,18 @@ namespace Android.Media
             }
         }
 
-        // Device side (not part of Android): takes what the speaker played so far, in order.
-        public static byte[] TakePlayed()
+        private static MemoryStream Output(Stream streamType)
         {
+            lock (outputs)
+            {
+                return outputs.TryGetValue(streamType, out var output) ? output : outputs[streamType] = new MemoryStream();
+            }
+        }
+
+        // Device side (not part of Android): takes what the tracks of a stream type played so far, in order.
+        public static byte[] TakePlayed(Stream streamType)
+        {
+            var speaker = Output(streamType);
             lock (speaker)
             {
                 var played = speaker.ToArray();
@@ -270,7 +285,7 @@ namespace Android.Media
         public void StopBluetoothSco() => ScoStarted = false;
     }
 
-    /// <summary>Reads images from a surface (RGBA_8888, one plane) that a virtual display draws into.</summary>
+    /// <summary>Reads images from a surface (RGBA_8888, one plane, rows padded to 64 bytes) that a virtual display draws into.</summary>
     public class ImageReader : Java.Lang.Object
     {
         private readonly int width;
@@ -314,7 +329,7 @@ namespace Android.Media
             }
             var (pixels, sw, sh, _) = screen.Value;
             int rowStride = (width * 4 + 63) / 64 * 64;
-            var bytes = new byte[rowStride * height];
+            var bytes = new byte[rowStride * (height - 1) + width * 4]; // the last row ends without padding
             for (int y = 0; y < height; y++)
             {
                 for (int x = 0; x < width; x++)

@@ -157,7 +157,8 @@ namespace VALMEBEX.IceLink.Android
                                     var buffer = plane.Buffer;
 
                                     int w = plane.RowStride / plane.PixelStride;
-                                    var pixels = new int[w * rh];
+                                    // the last row may end without its padding
+                                    var pixels = new int[w * (rh - 1) + rw];
                                     buffer.AsIntBuffer().Get(pixels);
                                     // RGBA (0xRRGGBBAA read big-endian) to the ARGB SetPixels takes
                                     for (int i = 0; i < pixels.Length; i++)
@@ -169,6 +170,7 @@ namespace VALMEBEX.IceLink.Android
                                     bitmap.SetPixels(pixels, 0, w, 0, 0, rw, rh);
 
                                     var videoBuffer = ImageUtility.BitmapToBuffer(bitmap);
+                                    bitmap.Recycle();
                                     RaiseFrame(new VideoFrame(videoBuffer));
                                     videoBuffer.DataBuffer.Free();
                                 }

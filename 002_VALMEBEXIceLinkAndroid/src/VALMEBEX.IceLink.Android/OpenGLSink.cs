@@ -50,7 +50,10 @@ namespace VALMEBEX.IceLink.Android
             get => false;
             set
             {
-                throw new System.Exception("View mirroring is not currently supported.");
+                if (value)
+                {
+                    throw new System.Exception("View mirroring is not currently supported.");
+                }
             }
         }
 
@@ -164,14 +167,14 @@ namespace VALMEBEX.IceLink.Android
                         lastFrameHeight = frameHeight;
 
                         var frame = LayoutFrame.GetScaledFrame(ViewScale, containerWidth, containerHeight, frameWidth, frameHeight);
-                        var lp = (FrameLayout.LayoutParams)_view.LayoutParameters;
-                        lp.Width = frame.Width;
-                        lp.Height = frame.Height;
-                        lp.LeftMargin = frame.X;
-                        lp.TopMargin = frame.Y;
 
                         Utility.DispatchToMainThread(() =>
                         {
+                            var lp = (FrameLayout.LayoutParams)_view.LayoutParameters;
+                            lp.Width = frame.Width;
+                            lp.Height = frame.Height;
+                            lp.LeftMargin = frame.X;
+                            lp.TopMargin = frame.Y;
                             _view.LayoutParameters = lp;
                         }, true);
                     }

@@ -66,9 +66,9 @@ namespace VALMEBEX.IceLink.Android
 
             try
             {
-                var yStride = buffer.Strides[0];
-                var uStride = buffer.Strides[1];
-                var vStride = buffer.Strides[2];
+                var yStride = _yStride = buffer.Strides[0];
+                var uStride = _uStride = buffer.Strides[1];
+                var vStride = _vStride = buffer.Strides[2];
 
                 //do not assume y, u and v are properly packed.
                 var yBuf = buffer.DataBuffers[0];

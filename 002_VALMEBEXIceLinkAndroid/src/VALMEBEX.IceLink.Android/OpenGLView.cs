@@ -16,7 +16,7 @@ namespace VALMEBEX.IceLink.Android
     /// </summary>
     public class OpenGLView : GLSurfaceView, GLSurfaceView.IRenderer
     {
-        private bool renderRequested;
+        private volatile bool renderRequested;
         private int yTexture;
         private int uTexture;
         private int vTexture;
@@ -26,7 +26,7 @@ namespace VALMEBEX.IceLink.Android
         private int bufferWidth;
         private int bufferHeight;
 
-        private OpenGLState state;
+        private volatile OpenGLState state;
         private OpenGLState lastState;
 
         private LayoutScale scale;

@@ -44,6 +44,10 @@ namespace VALMEBEX.IceLink.Android
                     catch(System.Exception ex)
                     {
                         error = ex;
+                        if (!forceSync)
+                        {
+                            Log.Error("Action dispatched to the main thread failed.", ex);
+                        }
                     }
 
                     lock (condition)

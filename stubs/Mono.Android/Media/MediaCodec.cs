@@ -32,7 +32,8 @@ namespace Android.Media
     {
         Formatyuv420planar = 19,
         Formatyuv420semiplanar = 21,
-        Format24bitrgb888 = 12,
+        Format24bitrgb888 = 11,
+        Format24bitbgr888 = 12,
         Format32bitargb8888 = 16,
         Format32bitbgra8888 = 15,
     }

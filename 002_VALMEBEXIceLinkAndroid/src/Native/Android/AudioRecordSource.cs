@@ -325,7 +325,7 @@ public class AudioRecordSource
                 int clockRate = OutputFormat.ClockRate;
                 var channelConfig = OutputFormat.ChannelCount == 1 ? ChannelIn.Mono : ChannelIn.Stereo;
                 int minBufferSize = AudioRecord.GetMinBufferSize(clockRate, channelConfig, Encoding.Pcm16bit);
-                if (minBufferSize == 0)
+                if (minBufferSize <= 0)
                 {
                     throw new Exception("Audio capture min buffer size must be greater than 0.");
                 }
@@ -333,6 +333,7 @@ public class AudioRecordSource
                 audioRecord = new AudioRecord(AudioSource, clockRate, channelConfig, Encoding.Pcm16bit, bufferLength);
                 if (audioRecord.State != global::Android.Media.State.Initialized)
                 {
+                    audioRecord.Release();
                     throw new Exception("Could not start audio capture using specified configuration.");
                 }
                 if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.JellyBean)

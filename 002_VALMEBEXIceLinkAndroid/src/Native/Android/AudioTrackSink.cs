@@ -15,13 +15,22 @@ public class AudioTrackSink
     : AudioSink
 {
     /// <summary>
-    /// Gets or sets the audio stream type.
+    /// Gets or sets the audio stream type. A new type rebuilds the track, which drops the samples not yet played.
     /// </summary>
     /// <returns>The audio stream type.</returns>
     public Stream AudioStreamType
     {
         get { return audioStreamType; }
-        set { audioStreamType = value; }
+        set
+        {
+            var changed = value != audioStreamType;
+            audioStreamType = value;
+            if (changed && isRendering)
+            {
+                DoDestroy();
+                Initialize();
+            }
+        }
     }
 
     /// <summary>
@@ -58,6 +67,7 @@ public class AudioTrackSink
     private long samplesReadCount;
     private long samplesWriteCount;
     private byte[] samples;
+    private object samplesLock = new object();
     private int chunkSize;
     private int chunkTime;
     private bool isRendering;
@@ -109,9 +119,11 @@ public class AudioTrackSink
         audioTrack = new AudioTrack(AudioStreamType, clockRate, channelConfig, Encoding.Pcm16bit, minBufferSize, AudioTrackMode.Stream);
         if (audioTrack.State != AudioTrackState.Initialized)
         {
+            audioTrack.Release();
             throw new Exception("Device does not support requested audio format.");
         }
         isRendering = true;
+        isStopped = false;
         new ManagedThread((t) =>
         {
             renderLoop();
@@ -131,13 +143,16 @@ public class AudioTrackSink
         }
         var data = inputBuffer.DataBuffer;
         int bufferAmount = data.Length;
-        if ((samplesWriteCount - samplesReadCount) + bufferAmount <= samples.Length)
+        lock (samplesLock)
         {
-            writeToSamples(data.Data, data.Index, data.Length);
-        }
-        else
-        {
-            Log.Debug("AudioTrackSink buffer overrun.");
+            if ((samplesWriteCount - samplesReadCount) + bufferAmount <= samples.Length)
+            {
+                writeToSamples(data.Data, data.Index, data.Length);
+            }
+            else
+            {
+                Log.Debug("AudioTrackSink buffer overrun.");
+            }
         }
     }
 
@@ -225,24 +240,27 @@ public class AudioTrackSink
             var curTime = (Java.Lang.JavaSystem.NanoTime() - time) / divXel;
             while (padTime < curTime)
             {
-                var readableCount = (int)(samplesWriteCount - samplesReadCount);
-                if ((int)(samplesWriteCount * 1000L / (clockRate * channelCount * sampleLength)) < latencyMillis)
+                lock (samplesLock)
                 {
-                    readableCount = 0;
-                }
-                if (chunkSize <= readableCount)
-                {
-                    readFromSamples(toneBuffer, 0, chunkSize);
-                }
-                else if (readableCount == 0)
-                {
-                    BitAssistant.Set(toneBuffer, 0, chunkSize, (byte)0);
-                }
-                else
-                {
-                    readFromSamples(toneBuffer, 0, readableCount);
-                    BitAssistant.Set(toneBuffer, readableCount, chunkSize - readableCount, (byte)0);
-                    Log.Debug("AudioTrackSink buffer underrun.");
+                    var readableCount = (int)(samplesWriteCount - samplesReadCount);
+                    if ((int)(samplesWriteCount * 1000L / (clockRate * channelCount * sampleLength)) < latencyMillis)
+                    {
+                        readableCount = 0;
+                    }
+                    if (chunkSize <= readableCount)
+                    {
+                        readFromSamples(toneBuffer, 0, chunkSize);
+                    }
+                    else if (readableCount == 0)
+                    {
+                        BitAssistant.Set(toneBuffer, 0, chunkSize, (byte)0);
+                    }
+                    else
+                    {
+                        readFromSamples(toneBuffer, 0, readableCount);
+                        BitAssistant.Set(toneBuffer, readableCount, chunkSize - readableCount, (byte)0);
+                        Log.Debug("AudioTrackSink buffer underrun.");
+                    }
                 }
 
                 audioTrack.Write(toneBuffer, 0, chunkSize);

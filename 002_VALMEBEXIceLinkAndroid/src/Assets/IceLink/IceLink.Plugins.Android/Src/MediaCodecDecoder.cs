@@ -37,6 +37,7 @@ namespace VALMEBEX.IceLink.Android
 		private bool _decoding;
 		private ManagedThread _thread;
 		private ManagedCondition _condition;
+		private System.Threading.ManualResetEventSlim _loopEnded;
 
 		//========================================
 		// API Properties
@@ -149,6 +150,10 @@ namespace VALMEBEX.IceLink.Android
 					_condition.Pulse();
 				}
 			}
+			if (_loopEnded != null)
+			{
+				_loopEnded.Wait();
+			}
 			if (_decoder != null)
 			{
 				_decoder.Stop();
@@ -185,8 +190,13 @@ namespace VALMEBEX.IceLink.Android
             _decoder = MediaCodec.CreateByCodecName(_decoderInfo.Name);
             _decoder.Configure(mediaInputFormat, null, null, 0);
             _condition = new ManagedCondition();
-            _thread = new ManagedThread((th) => { Loop(th); });
+            _thread = new ManagedThread((th) => { Loop(th); _loopEnded.Set(); });
             _decoder.Start();
+            lock (_stateLock)
+            {
+                _decoding = true;
+            }
+            _loopEnded = new System.Threading.ManualResetEventSlim();
             _thread.Start();
         }
 
@@ -218,6 +228,15 @@ namespace VALMEBEX.IceLink.Android
 			{
                 if (_decoder != null)
                 {
+                    // The loop of this codec ends before the codec is stopped.
+                    lock (_stateLock)
+                    {
+                        _decoding = false;
+                    }
+                    if (_loopEnded != null)
+                    {
+                        _loopEnded.Wait();
+                    }
                     _decoder.Stop();
                     _decoder.Release();
                     _decoder = null;
@@ -313,8 +332,8 @@ namespace VALMEBEX.IceLink.Android
 					MediaFormat actualOutputFormat = _decoder.OutputFormat;
 					_currentWidth = actualOutputFormat.GetInteger(MediaFormat.KeyWidth);
 					_currentHeight = actualOutputFormat.GetInteger(MediaFormat.KeyHeight);
-                    _currentStride = actualOutputFormat.GetInteger("stride");
-                    _currentSliceHeight = actualOutputFormat.GetInteger("slice-height");
+                    _currentStride = actualOutputFormat.ContainsKey("stride") ? actualOutputFormat.GetInteger("stride") : 0;
+                    _currentSliceHeight = actualOutputFormat.ContainsKey("slice-height") ? actualOutputFormat.GetInteger("slice-height") : 0;
 
 					int actualColorFormat = actualOutputFormat.GetInteger(MediaFormat.KeyColorFormat);
 					if (actualColorFormat != (int)_colorFormat)

@@ -153,6 +153,10 @@ namespace VALMEBEX.IceLink.Android
 					_condition.Pulse();
 				}
 			}
+			if (_loopEnded != null)
+			{
+				_loopEnded.Wait();
+			}
 			if (_encoder != null)
 			{
 				_encoder.Stop();
@@ -261,6 +265,14 @@ namespace VALMEBEX.IceLink.Android
             {
                 if (_encoder != null)
                 {
+                    lock (_stateLock)
+                    {
+                        _encoding = false;
+                    }
+                    if (_loopEnded != null)
+                    {
+                        _loopEnded.Wait();
+                    }
                     _encoder.Stop();
                     _encoder.Release();
                     _encoder = null;
@@ -360,7 +372,7 @@ namespace VALMEBEX.IceLink.Android
                             //VP8 key frame detection
                             keyFrame = VALMEBEX.IceLink.Vp8.Utility.IsKeyFrame(dataBuffer);
                         } else if (isVp9) {
-                            keyFrame = VALMEBEX.IceLink.Vp8.Utility.IsKeyFrame(dataBuffer);
+                            keyFrame = VALMEBEX.IceLink.Vp9.Utility.IsKeyFrame(dataBuffer);
                         } else if (isH264) {
                             //H.264 key frame detection
 

@@ -313,7 +313,7 @@ namespace VALMEBEX.IceLink.Android
 				return MediaCodecCapabilities.Formatyuv420semiplanar;
 			}
 			if (format.Name == VideoFormat.BgrName) {
-				return MediaCodecCapabilities.Format24bitrgb888;
+				return MediaCodecCapabilities.Format24bitbgr888;
 			}
 			if (format.Name == VideoFormat.RgbName) {
 				return MediaCodecCapabilities.Format24bitrgb888;
