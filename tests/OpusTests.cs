@@ -141,14 +141,19 @@ namespace IceLink.Tests
             encoder.Destroy();
         }
 
+        // FEC codes what was lost only at the loss the latest reports give (threshold 0: FEC from the first report on),
+        // and never with DisableFec.
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void MissingFrameIsRecoveredOrConcealedBeforeTheNext(bool fec)
+        [InlineData(true, false, 10)]
+        [InlineData(false, false, 10)]
+        [InlineData(true, false, 0)]
+        [InlineData(true, true, 10)]
+        public void MissingFrameIsRecoveredOrConcealedBeforeTheNext(bool answerHasFec, bool disableFec, int threshold)
         {
-            var encoder = new Encoder();
+            var fec = answerHasFec && !disableFec;
+            var encoder = new Encoder { DisableFec = disableFec };
             var decoder = new Decoder(encoder.OutputFormat.Config);
-            var answer = VALMEBEX.IceLink.Sdp.MediaDescription.Parse(Offer.Replace("a=rtpmap:0", "a=fmtp:111 useinbandfec=" + (fec ? "1" : "0") + "\r\na=rtpmap:0"));
+            var answer = VALMEBEX.IceLink.Sdp.MediaDescription.Parse(Offer.Replace("a=rtpmap:0", "a=fmtp:111 useinbandfec=" + (answerHasFec ? "1" : "0") + "\r\na=rtpmap:0"));
             Assert.Null(encoder.ProcessSdpMediaDescription(answer, false, false));
             const int lost = 12; // early: SILK's VAD stops taking a steady tone for speech (and sends no FEC) after about 0.6 s
             var sent = 0;
@@ -166,7 +171,8 @@ namespace IceLink.Tests
                 raised.Add(Tuple.Create(frame.SystemTimestamp, buffer.RecoveredByFec, buffer.GeneratedByPlc, buffer.DataBuffer.Length));
             };
             encoder.ProcessFrame(Frame(encoder, 0));
-            encoder.PercentLossToTriggerFEC = 10;
+            encoder.PercentLossToTriggerFEC = threshold;
+            Report(encoder, 0);
             for (var i = 0; i < 4; i++)
             {
                 Report(encoder, 0.3);

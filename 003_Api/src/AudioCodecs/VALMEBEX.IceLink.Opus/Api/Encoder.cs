@@ -235,7 +235,7 @@ namespace VALMEBEX.IceLink.Opus
                 }
                 _Encoder = new Native(true, Config.ClockRate, Config.ChannelCount, _PacketTime);
                 var cfg = CodecConfig;
-                cfg.ForwardErrorCorrection = enableFec;
+                cfg.ForwardErrorCorrection = enableFec && !DisableFec;
                 SetCodecConfig(cfg);
                 _Encoder.Bitrate = _EncoderBitrate;
             }
@@ -273,6 +273,7 @@ namespace VALMEBEX.IceLink.Opus
             {
                 var config = CodecConfig;
                 var fecEnabled = false;
+                var lossUpdated = false;
 
                 foreach (var controlFrame in controlFrames)
                 {
@@ -286,6 +287,7 @@ namespace VALMEBEX.IceLink.Opus
                             _SmoothedFractionLoss = (_PercentLossAlpha * _SmoothedFractionLoss + ((1 - _PercentLossAlpha) * _PercentLossVariance));
 
                             config.PacketLossPercent = (int)(_SmoothedFractionLoss * 100);
+                            lossUpdated = true;
 
                             if (!DisableFec && !config.ForwardErrorCorrection && _RemoteSupportsFec && (_SmoothedFractionLoss * 100) >= PercentLossToTriggerFEC)
                             {
@@ -300,6 +302,11 @@ namespace VALMEBEX.IceLink.Opus
                 if (fecEnabled)
                 {
                     SetCodecConfig(config);
+                }
+                else if (lossUpdated)
+                {
+                    // The kept PacketLossPercent stays the threshold that PercentLossToTriggerFEC reads.
+                    _Encoder.SetEncoderConfig(config.GetNativeConfig());
                 }
             }
             base.DoProcessControlFrames(controlFrames);
