@@ -106,6 +106,14 @@ namespace IceLink.Tests
             Assert.Equal(Height / 2, half.Height);
             Assert.Throws<Exception>(() => new ImageConverter(VideoFormat.I420) { Scale = 0 });
 
+            // A scale that leaves no pixel drops the frame.
+            var tiny = new ImageConverter(VideoFormat.Argb, VideoFormat.I420) { Scale = 0.01 };
+            var raised = false;
+            tiny.OnRaiseFrame += (frame) => raised = true;
+            tiny.ProcessFrame(new VideoFrame(argb));
+            Assert.False(raised);
+            tiny.Destroy();
+
             var scaler = new ImageScaler(0.5);
             VideoBuffer scaled = null;
             scaler.OnRaiseFrame += (frame) => scaled = frame.Buffers.Last();

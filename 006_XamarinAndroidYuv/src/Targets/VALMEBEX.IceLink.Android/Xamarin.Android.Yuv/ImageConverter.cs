@@ -121,6 +121,10 @@ namespace VALMEBEX.IceLink.Yuv
 
             // Convert to I420
             buffer = DoConvertToI420(buffer);
+            if (buffer == null)
+            {
+                return;
+            }
 
             double scale = Scale;
 
@@ -129,14 +133,26 @@ namespace VALMEBEX.IceLink.Yuv
             {
                 buffer = DoScale(buffer, scale);
             }
+            if (buffer == null)
+            {
+                return;
+            }
 
             // Rotate
             buffer = DoRotate(buffer);
+            if (buffer == null)
+            {
+                return;
+            }
 
             // Scale on way up
             if (scale > 1)
             {
                 buffer = DoScale(buffer, scale);
+            }
+            if (buffer == null)
+            {
+                return;
             }
 
             // Convert to output
@@ -177,7 +193,10 @@ namespace VALMEBEX.IceLink.Yuv
                 width -= (width % 2);
                 height -= (height % 2);
                 VideoBuffer scaledBuffer = _YuvFM.Scale(buffer, width, height, FilterMode);
-                scaledBuffer.Orientation = buffer.Orientation;
+                if (scaledBuffer != null)
+                {
+                    scaledBuffer.Orientation = buffer.Orientation;
+                }
                 buffer.Free();
                 return (scaledBuffer);
             }
@@ -197,7 +216,10 @@ namespace VALMEBEX.IceLink.Yuv
             int orientation = buffer.Orientation;
             buffer.Orientation = 0;
             VideoBuffer fromBufferI420 = _YuvFM.ConvertToI420(buffer);
-            fromBufferI420.Orientation = orientation;
+            if (fromBufferI420 != null)
+            {
+                fromBufferI420.Orientation = orientation;
+            }
             buffer.Free();
             return (fromBufferI420);
         }
@@ -208,7 +230,10 @@ namespace VALMEBEX.IceLink.Yuv
             if (!buffer.Format.Name.Equals(OutputFormat.Name, StringComparison.OrdinalIgnoreCase))
             {
                 VideoBuffer toBuffer = _YuvFM.ConvertFromI420(buffer.ToPlanar(), OutputFormat);
-                toBuffer.Orientation = buffer.Orientation;
+                if (toBuffer != null)
+                {
+                    toBuffer.Orientation = buffer.Orientation;
+                }
                 buffer.Free();
                 return (toBuffer);
             }
