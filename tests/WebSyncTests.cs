@@ -221,5 +221,20 @@ namespace IceLink.Tests
             Until(() => peers.All((p) => p.Connections.All((c) => c.State == ConnectionState.Closed)), "connections closed");
             Assert.All(peers, (p) => Assert.Single(p.Connections));
         }
+
+        // The signalling chains futures: a reject handler that throws rejects its own chain and stops no other.
+        [Fact]
+        public void ThrowingRejectHandlerRejectsItsChainOnly()
+        {
+            var promise = new Promise<object>();
+            var chained = promise.Then((r) => { }, (ex) => throw new InvalidOperationException("handler"));
+            var mapped = promise.Then<object>((r) => null, (ex) => throw new InvalidOperationException("handler"));
+            var others = 0;
+            promise.Fail((ex) => others++);
+            promise.Reject(new Exception("lost"));
+            Assert.Equal("handler", chained.Exception.Message);
+            Assert.Equal("handler", mapped.Exception.Message);
+            Assert.Equal(1, others);
+        }
     }
 }

@@ -93,7 +93,8 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Runs resolve or reject when settled; the returned future settles the same way afterwards.
+        /// Runs resolve or reject when settled; the returned future settles the same way afterwards,
+        /// or rejects with what resolve or reject threw.
         /// </summary>
         public Future<T> Then(Action1<T> resolve, Action1<Exception> reject)
         {
@@ -114,8 +115,15 @@ namespace VALMEBEX.IceLink
                 }
                 else
                 {
-                    reject?.Invoke(Exception);
-                    promise.Reject(Exception);
+                    try
+                    {
+                        reject?.Invoke(Exception);
+                        promise.Reject(Exception);
+                    }
+                    catch (Exception ex)
+                    {
+                        promise.Reject(ex);
+                    }
                 }
             });
             return promise;
@@ -123,7 +131,7 @@ namespace VALMEBEX.IceLink
 
         /// <summary>
         /// Chains a future-returning continuation; the returned future settles as the continuation's future does.
-        /// A rejection runs reject and passes on to the returned future.
+        /// A rejection runs reject and passes on to the returned future, or what reject threw does.
         /// </summary>
         public Future<R> Then<R>(Function1<T, Future<R>> resolve, Action1<Exception> reject)
         {
@@ -151,8 +159,15 @@ namespace VALMEBEX.IceLink
                 }
                 else
                 {
-                    reject?.Invoke(Exception);
-                    promise.Reject(Exception);
+                    try
+                    {
+                        reject?.Invoke(Exception);
+                        promise.Reject(Exception);
+                    }
+                    catch (Exception ex)
+                    {
+                        promise.Reject(ex);
+                    }
                 }
             });
             return promise;

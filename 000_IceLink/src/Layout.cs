@@ -245,20 +245,28 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Adds a remote view under an id and lays out.
+        /// Adds a remote view under an id, replacing the view it had, and lays out.
         /// </summary>
         public void AddRemoteView(string id, T view)
         {
+            T previous;
             lock (_Lock)
             {
-                _RemoteIds.Add(id);
+                if (!_RemoteViews.TryGetValue(id, out previous))
+                {
+                    _RemoteIds.Add(id);
+                }
                 _RemoteViews[id] = view;
             }
-            DispatchToMainThread((v, unused) =>
+            DispatchToMainThread((p, v) =>
             {
+                if (p != null)
+                {
+                    RemoveView((T)p);
+                }
                 AddView((T)v);
                 Layout();
-            }, view, null);
+            }, previous, view);
         }
 
         /// <summary>

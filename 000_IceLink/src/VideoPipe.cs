@@ -102,7 +102,10 @@ namespace VALMEBEX.IceLink
         protected void SendKeyFrameRequest(string reason)
         {
             Log.Debug(reason);
-            DoProcessControlFrames(new MediaControlFrame[] { new KeyFrameRequestControlFrame() });
+            foreach (var input in Inputs)
+            {
+                input.ProcessControlFrames(new MediaControlFrame[] { new KeyFrameRequestControlFrame() });
+            }
         }
     }
 }
