@@ -63,8 +63,9 @@ namespace VALMEBEX.IceLink.Vpx
 
 				if (quantizer != _Config.MaxQuantizer)
 				{
-					_Config.MaxQuantizer = quantizer;
-					if (SetCodecConfig(_Config) != 0)
+					var config = CodecConfig;
+					config.MaxQuantizer = quantizer;
+					if (SetCodecConfig(config) != 0)
 					{
 						throw new Exception("Unable to update " + Label + " configuration.");
 					}
