@@ -124,6 +124,10 @@ namespace VALMEBEX.IceLink.WebSync4
                     promise.Reject(new Exception("No connections exist. Cannot renegotiate"));
                 }
             }
+            else
+            {
+                promise.Reject(new Exception("Conference has not been joined. Cannot renegotiate"));
+            }
         }
 
         private static void ResolveNextConnection(int processed, FM.WebSync.Client client, string channel, Promise<object> promise, Connection[] connections, System.Collections.Generic.List<Future<SessionDescription>> individualPromises)
@@ -186,6 +190,7 @@ namespace VALMEBEX.IceLink.WebSync4
                         if (connection.SignallingState == SignallingState.Stable)
                         {
                             connection.SetDynamicValue(ClientExtensions.PendingRenegotiationPromise, null);
+                            individualPromises.RemoveAt(individualPromises.Count - 1);
                             processed -= 1;
                         }
 
@@ -200,6 +205,7 @@ namespace VALMEBEX.IceLink.WebSync4
                     if (connection.State == ConnectionState.Connected)
                     {
                         connection.SetDynamicValue(ClientExtensions.PendingRenegotiationPromise, null);
+                        individualPromises.RemoveAt(individualPromises.Count - 1);
                         processed -= 1;
                     }
                 }
