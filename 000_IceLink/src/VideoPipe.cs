@@ -102,10 +102,7 @@ namespace VALMEBEX.IceLink
         protected void SendKeyFrameRequest(string reason)
         {
             Log.Debug(reason);
-            foreach (var input in Inputs)
-            {
-                input.ProcessControlFrames(new MediaControlFrame[] { new KeyFrameRequestControlFrame() });
-            }
+            base.DoProcessControlFrames(new MediaControlFrame[] { new KeyFrameRequestControlFrame() });
         }
     }
 }
