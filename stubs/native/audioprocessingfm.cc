@@ -1,4 +1,4 @@
-// Thin native layer over Debian's webrtc-audio-processing 0.3 (libwebrtc-audio-processing-dev) with the AudioProcessingFM* functions that 001_AudioProcessing/src/AudioProcessing/Native.cs declares.
+// Thin native layer over Debian's webrtc-audio-processing 0.3 (libwebrtc-audio-processing-dev) with the AudioProcessingFM* functions that src/VALMEBEX.IceLink.AudioProcessing/Native.cs declares.
 #include <stdint.h>
 #include <string.h>
 #include <vector>

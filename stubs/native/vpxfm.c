@@ -1,4 +1,4 @@
-/* Thin native layer over Debian's libvpx (libvpx-dev) with the VpxFM* functions that 004_Common/src/Native/Native.cs declares. */
+/* Thin native layer over Debian's libvpx (libvpx-dev) with the VpxFM* functions that src/VALMEBEX.IceLink.Vpx/Native.cs declares. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>

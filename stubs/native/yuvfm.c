@@ -1,4 +1,4 @@
-/* Thin native layer over Debian's libyuv (libyuv-dev) with the YuvFM* functions that 006_XamarinAndroidYuv/src/Targets/VALMEBEX.IceLink.Android/Xamarin.Android.Yuv/Native.cs declares. */
+/* Thin native layer over Debian's libyuv (libyuv-dev) with the YuvFM* functions that src/VALMEBEX.IceLink.Yuv/Native.cs declares. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
