@@ -80,7 +80,7 @@ namespace IceLink.Tests
             return Enumerable.Range(0, length).Select((i) => (byte)(1 + (i * 7 + seed) % 251)).ToArray();
         }
 
-        // J6: front camera (sensor at 270) on a display turned 270 degrees: buffers must be turned 180 degrees;
+        // Front camera (sensor at 270) on a display turned 270 degrees: buffers must be turned 180 degrees;
         // back camera (sensor at 90) on a display turned 180: 270.
         [Theory]
         [InlineData(CameraFacing.Front, SurfaceOrientation.Rotation270, 180)]
@@ -137,7 +137,7 @@ namespace IceLink.Tests
             Assert.Throws<Exception>(() => new AudioRecordSource(context, Narrowband));
         }
 
-        // J7: PCM handed to the microphone comes out in order, in frames whose duration fits their length and whose
+        // PCM handed to the microphone comes out in order, in frames whose duration fits their length and whose
         // timestamps follow each other by those durations.
         [Fact]
         public void AudioRecordSourceRaisesMicrophonePcmInOrder()
@@ -222,7 +222,7 @@ namespace IceLink.Tests
             }
         }
 
-        // J8: the speaker plays silence while the sink is starved, then the frames' bytes in order, then silence again,
+        // The speaker plays silence while the sink is starved, then the frames' bytes in order, then silence again,
         // on the stream type set after the sink was made.
         [Fact]
         public void AudioTrackSinkPlaysFramesInOrderBetweenSilence()
@@ -254,7 +254,7 @@ namespace IceLink.Tests
             }
         }
 
-        // J9: the screen shows two colours; the frames are ARGB (bitmap memory: R, G, B, A) of the screen's size.
+        // The screen shows two colours; the frames are ARGB (bitmap memory: R, G, B, A) of the screen's size.
         [Fact]
         public void MediaProjectionSourceRaisesTheScreenUntilStopped()
         {

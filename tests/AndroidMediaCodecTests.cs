@@ -10,7 +10,7 @@ using Xunit;
 
 namespace IceLink.Tests
 {
-    /// <summary>J13: the device's VP8 MediaCodecs found by MediaCodecUtility, encoding and decoding through part 002.</summary>
+    /// <summary>The device's VP8 MediaCodecs found by MediaCodecUtility, encoding and decoding through MediaCodecEncoder and MediaCodecDecoder.</summary>
     public class AndroidMediaCodecTests
     {
         private const int Width = 320;

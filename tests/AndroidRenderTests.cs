@@ -48,7 +48,7 @@ namespace IceLink.Tests
 
         private static int Argb(int x, int y) => unchecked((int)0xFF000000) | (x * 40 % 256) << 16 | (y * 60 % 256) << 8 | (x + y) * 25 % 256;
 
-        // J10: ARGB buffers (bytes R, G, B, A) become the ImageView's bitmap, with the sink's scale type and mirror.
+        // ARGB buffers (bytes R, G, B, A) become the ImageView's bitmap, with the sink's scale type and mirror.
         [Fact]
         public void ImageViewSinkShowsArgbBuffersWithScaleAndMirror()
         {
@@ -86,7 +86,7 @@ namespace IceLink.Tests
             Assert.Equal(1, sink.View.ScaleX);
         }
 
-        // J10: Bitmap -> VideoBuffer (Android's ARGB_8888 memory) -> Bitmap keeps every pixel; other configs are refused.
+        // Bitmap -> VideoBuffer (Android's ARGB_8888 memory) -> Bitmap keeps every pixel; other configs are refused.
         [Fact]
         public void ImageUtilityRoundTripsArgb8888Bitmaps()
         {
@@ -109,7 +109,7 @@ namespace IceLink.Tests
             Assert.Throws<Exception>(() => ImageUtility.BufferToBitmap(Helpers.MakeI420(4, 4, 0)));
         }
 
-        // J10: I420 frames through an OpenGLSink reach the three textures, Y at the frame's size and U, V at half; the
+        // I420 frames through an OpenGLSink reach the three textures, Y at the frame's size and U, V at half; the
         // view is placed by Contain in its laid-out container and follows a new frame size.
         [Fact]
         public void OpenGLSinkUploadsYuvPlanesToTextures()
@@ -147,7 +147,7 @@ namespace IceLink.Tests
             }
         }
 
-        // J11: the local and two remote views are placed at the preset's frames, and again at a new container size.
+        // The local and two remote views are placed at the preset's frames, and again at a new container size.
         [Fact]
         public void LayoutManagerPlacesViewsAndFollowsContainerSize()
         {
@@ -180,7 +180,7 @@ namespace IceLink.Tests
             AssertFrame(b, 0, 0, 480, 640);
         }
 
-        // J11: in Remote mode the remote views are brought in front of the local view; with no remote view the local one fills.
+        // In Remote mode the remote views are brought in front of the local view; with no remote view the local one fills.
         [Fact]
         public void LayoutManagerRemoteModeAndLoneLocalView()
         {
@@ -210,7 +210,7 @@ namespace IceLink.Tests
             Assert.Equal((width, height), (view.Width, view.Height));
         }
 
-        // J12: each level reaches the Android log at its priority under the log's tag; long messages go line by line.
+        // Each level reaches the Android log at its priority under the log's tag; long messages go line by line.
         [Fact]
         public void LogProviderWritesEventsAtTheirPriority()
         {
@@ -249,7 +249,7 @@ namespace IceLink.Tests
             Assert.Contains(Mine(LogPriority.Warn), (m) => m.EndsWith("passed " + id));
         }
 
-        // J12: each event becomes a line of the TextView, which scrolls so that its last line shows.
+        // Each event becomes a line of the TextView, which scrolls so that its last line shows.
         [Fact]
         public void TextViewLogProviderAppendsLinesAndScrolls()
         {

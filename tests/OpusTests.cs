@@ -7,7 +7,7 @@ using Xunit;
 namespace IceLink.Tests
 {
     /// <summary>
-    /// J4: Opus coding (part 003) over Debian's libopus.
+    /// Opus coding (VALMEBEX.IceLink.Opus) over Debian's libopus.
     /// </summary>
     public class OpusTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace IceLink.Tests
 {
     /// <summary>
-    /// J14: conference signalling over WebSync (part 005), driven through its ClientExtensions as an application would,
+    /// Conference signalling over WebSync (VALMEBEX.IceLink.WebSync4), driven through its ClientExtensions as an application would,
     /// on the in-process WebSync server and the connection stand-in.
     /// </summary>
     public class WebSyncTests
@@ -190,8 +190,7 @@ namespace IceLink.Tests
             foreach (var peer in peers)
             {
                 // Each application renegotiates when the conference channel asks it to, so both offers cross.
-                var p = peer;
-                p.OnReceive = (e) => p.Client.Renegotiate(Room, p.Live[0]);
+                peer.OnReceive = (e) => peer.Client.Renegotiate(Room, peer.Live[0]);
             }
             peers[0].Client.Publish(new PublishArgs(Room, "{}", "renegotiate"));
             Until(() => peers.Sum((p) => p.Connections.Count) == 3 && peers.All((p) => p.ConnectedTo(1)), "one connection per side");

@@ -100,8 +100,7 @@ namespace VALMEBEX.IceLink
         /// </summary>
         public static VideoBuffer CreateBlack(int width, int height, string formatName)
         {
-            var format = new VideoFormat(formatName);
-            var buffer = new VideoBuffer(width, height, (DataBuffer)null, format);
+            var buffer = new VideoBuffer(width, height, (DataBuffer)null, new VideoFormat(formatName));
             var lumaLength = buffer.Strides[0] * height;
             var length = lumaLength;
             for (var i = 1; i < buffer.Strides.Length; i++)

@@ -43,11 +43,17 @@ namespace Android.Content.PM
 
 namespace Android.Views
 {
-    /// <summary>System UI visibility flags.</summary>
+    /// <summary>A view's system UI visibility.</summary>
     [Flags]
     public enum StatusBarVisibility
     {
         Visible = 0,
+    }
+
+    /// <summary>System UI visibility flags.</summary>
+    [Flags]
+    public enum SystemUiFlags
+    {
         LayoutStable = 0x100,
         LayoutFullscreen = 0x400,
     }
@@ -58,7 +64,7 @@ namespace Android.Views
         internal Window(Android.Content.Context context)
         {
             // Device side (not part of Android): the theme draws the content behind a translucent status bar.
-            DecorView = new View(context) { SystemUiVisibility = StatusBarVisibility.LayoutStable | StatusBarVisibility.LayoutFullscreen };
+            DecorView = new View(context) { SystemUiVisibility = (StatusBarVisibility)(SystemUiFlags.LayoutStable | SystemUiFlags.LayoutFullscreen) };
         }
 
         /// <summary>The window's top-level view.</summary>

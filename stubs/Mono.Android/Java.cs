@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android (not Android itself): the Java.Lang, Java.IO and Java.Interop members part 002 calls.
+// Stand-in for Mono.Android (not Android itself): the Java.Lang, Java.IO and Java.Interop members VALMEBEX.IceLink.Android calls.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

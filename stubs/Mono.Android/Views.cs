@@ -35,10 +35,10 @@ namespace Android.Views
         /// <summary>The arguments of <see cref="LayoutChange"/>.</summary>
         public class LayoutChangeEventArgs : EventArgs
         {
-            internal LayoutChangeEventArgs(View v, int[] b)
+            internal LayoutChangeEventArgs(View v, int[] bounds)
             {
                 V = v;
-                (Left, Top, Right, Bottom, OldLeft, OldTop, OldRight, OldBottom) = (b[0], b[1], b[2], b[3], b[4], b[5], b[6], b[7]);
+                (Left, Top, Right, Bottom, OldLeft, OldTop, OldRight, OldBottom) = (bounds[0], bounds[1], bounds[2], bounds[3], bounds[4], bounds[5], bounds[6], bounds[7]);
             }
 
             public View V { get; }

@@ -206,8 +206,7 @@ namespace VALMEBEX.IceLink.Sdp
         {
             // "a=fmtp:PT k=v;k=v"
             var pairs = new List<KeyValuePair<string, string>>();
-            var space = line.IndexOf(' ');
-            foreach (var item in line.Substring(space + 1).Split(';'))
+            foreach (var item in line.Substring(line.IndexOf(' ') + 1).Split(';'))
             {
                 var pair = item.Trim();
                 if (pair.Length > 0)
