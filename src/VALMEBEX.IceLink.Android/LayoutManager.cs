@@ -172,7 +172,7 @@ namespace VALMEBEX.IceLink.Android
                     var observer = container.ViewTreeObserver;
                     try
                     {
-                        if ((int)Build.VERSION.SdkInt < 16)
+                        if (Build.VERSION.SdkInt < BuildVersionCodes.JellyBean)
                         {
                             observer.RemoveGlobalOnLayoutListener(sender);
                         }

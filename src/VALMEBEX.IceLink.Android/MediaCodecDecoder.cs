@@ -99,7 +99,7 @@ namespace VALMEBEX.IceLink.Android
 
         private void Initialize(MediaCodecInfo decoderInfo, VideoFormat inputFormat, VideoFormat outputFormat)
         {
-            if ((int)Build.VERSION.SdkInt < 19)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
             {
                 throw new Exception("Android 4.4 or higher is required to use hardware encoding.");
             }
@@ -262,7 +262,7 @@ namespace VALMEBEX.IceLink.Android
 
             //Get receiving buffer
             ByteBuffer input;
-            if ((int)Build.VERSION.SdkInt < 21)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Lollipop)
             {
                 input = _decoder.GetInputBuffers()[inputBufferIndex];
             }
@@ -293,7 +293,7 @@ namespace VALMEBEX.IceLink.Android
 			    if (outputBufferIndex >= 0)
 				{
                     ByteBuffer outputDirectBuffer;
-                    if ((int)Build.VERSION.SdkInt < 21)
+                    if (Build.VERSION.SdkInt < BuildVersionCodes.Lollipop)
                     {
                         outputDirectBuffer = _decoder.GetOutputBuffers()[outputBufferIndex];
                     } 

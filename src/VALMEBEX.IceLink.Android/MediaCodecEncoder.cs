@@ -105,7 +105,7 @@ namespace VALMEBEX.IceLink.Android
 
         private void Initialize(MediaCodecInfo encoderInfo, VideoFormat inputFormat, VideoFormat outputFormat)
         {
-            if ((int)Build.VERSION.SdkInt < 19)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
             {
                 throw new Exception("Android 4.4 or higher is required to use hardware encoding.");
             }
@@ -292,7 +292,7 @@ namespace VALMEBEX.IceLink.Android
 
             //Get receiving buffer
             ByteBuffer input;
-            if ((int)Build.VERSION.SdkInt < 21)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Lollipop)
             {
                 input = _encoder.GetInputBuffers()[inputBufferIndex];
             }
@@ -346,7 +346,7 @@ namespace VALMEBEX.IceLink.Android
 					lock (_stateLock)
                     {
     					ByteBuffer outputDirectBuffer; 
-                        if ((int)Build.VERSION.SdkInt < 21)
+                        if (Build.VERSION.SdkInt < BuildVersionCodes.Lollipop)
                         {
                             outputDirectBuffer = _encoder.GetOutputBuffers()[encoderStatus];
                         }
@@ -379,7 +379,7 @@ namespace VALMEBEX.IceLink.Android
                             keyFrame = VALMEBEX.IceLink.H264.Utility.IsKeyFrame(dataBuffer);
                         } else {
                             //Other format, can't detect, use codec signal
-                            if ((int)Build.VERSION.SdkInt >= 21)
+                            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                             {
                                 keyFrame = ((_outputBufferInfo.Flags & MediaCodecBufferFlags.KeyFrame) > 0);
                             }

@@ -186,7 +186,7 @@ namespace VALMEBEX.IceLink.Android
 
 		private static MediaCodecInfo[] GetCodecInfos()
 		{
-			if ((int)Build.VERSION.SdkInt < 21) {
+			if (Build.VERSION.SdkInt < BuildVersionCodes.Lollipop) {
 				int count = MediaCodecList.CodecCount;
 				MediaCodecInfo[] infos = new MediaCodecInfo[count];
 				for (int i = 0; i < count; i++) {

@@ -8,7 +8,7 @@ namespace VALMEBEX.IceLink.Android
     {
         public static bool IsSDKVersionSupported(BuildVersionCodes version)
         {
-            return ((int)Build.VERSION.SdkInt) >= ((int)version);
+            return Build.VERSION.SdkInt >= version;
         }
 
         public static void DispatchToMainThread(Action0 action)

@@ -55,7 +55,7 @@ namespace VALMEBEX.IceLink.AudioProcessing
           }
           
           public AecProcessor(AudioConfig config, int tailLength)
-               : this((AudioFormat)new VALMEBEX.IceLink.Pcm.Format(config), tailLength)
+               : this(new VALMEBEX.IceLink.Pcm.Format(config), tailLength)
           {
           }
           

@@ -54,11 +54,8 @@ namespace VALMEBEX.IceLink.AudioProcessing
                 gch = GCHandle.Alloc(inputDataBuffer.Data, GCHandleType.Pinned);
                 var gcPtr = gch.AddrOfPinnedObject();
 
-                var inputIndex = inputDataBuffer.Index;
-                var inputLength = inputDataBuffer.Length;
-
                 var outputState = AudioProcessingFMProcessStream(_state,
-                    gcPtr, inputIndex, inputLength, tailLength);
+                    gcPtr, inputDataBuffer.Index, inputDataBuffer.Length, tailLength);
                 if (outputState != IntPtr.Zero)
                 {
                     var outputDataBuffer = PullBuffer(outputState);
@@ -77,14 +74,14 @@ namespace VALMEBEX.IceLink.AudioProcessing
         public void Render(AudioFrame frame)
         {
             var lastBuffer = frame.Buffers[frame.Buffers.Length - 1];
-            int samplesPreRead = lastBuffer.DataBuffers.Length;
+            int dataBufferCount = lastBuffer.DataBuffers.Length;
 
             var gch = new GCHandle();
             try
             {
-                if (samplesPreRead > 0)
+                if (dataBufferCount > 0)
                 {
-                    if (samplesPreRead > 1) throw new Exception("Cannot encode more than one sample at a time. AudioBuffer must contain only one DataBuffer.");
+                    if (dataBufferCount > 1) throw new Exception("Cannot encode more than one sample at a time. AudioBuffer must contain only one DataBuffer.");
 
                     //only encode 1 packet at a time.
                     var uncompressedPacket = lastBuffer.DataBuffer;
@@ -95,11 +92,8 @@ namespace VALMEBEX.IceLink.AudioProcessing
                     //get gc ref from gc reference
                     var gcPtr = gch.AddrOfPinnedObject();
 
-                    int uncompressedPacketIndex = uncompressedPacket.Index;
-                    int uncompressedPacketLength = uncompressedPacket.Length;
-
                     AudioProcessingFMProcessReverseStream(_state,
-                        gcPtr, uncompressedPacketIndex, uncompressedPacketLength);
+                        gcPtr, uncompressedPacket.Index, uncompressedPacket.Length);
                 }
             }
             finally

@@ -28,7 +28,7 @@ namespace VALMEBEX.IceLink.AudioProcessing
 
           private static void DoInitialize(AecProcessor aecProcessor, Promise<object> promise)
           {
-               aecProcessor.OnRaiseFrame += (encodedFrame) =>
+               aecProcessor.OnRaiseFrame += (frame) =>
                {
                     promise.Resolve(null);
                     ManagedThread.Dispatch(() =>
@@ -37,12 +37,12 @@ namespace VALMEBEX.IceLink.AudioProcessing
                     });
                };
 
-               int frameSize = 20;
+               int frameDuration = 20;
 
                var aecInputFormat = aecProcessor.InputFormat;
 
-               aecProcessor.ProcessFrame(new AudioFrame(frameSize, new AudioBuffer(
-                    DataBuffer.Wrap(new byte[aecInputFormat.ClockRate * aecInputFormat.ChannelCount * 2 * frameSize / 1000], true),
+               aecProcessor.ProcessFrame(new AudioFrame(frameDuration, new AudioBuffer(
+                    DataBuffer.Wrap(new byte[aecInputFormat.ClockRate * aecInputFormat.ChannelCount * 2 * frameDuration / 1000], true),
                     aecInputFormat)));
           }
      }

@@ -105,13 +105,13 @@ namespace VALMEBEX.IceLink.Opus
                 var plcDuration = 0d;
                 while ((MissingDuration) > 0)
                 {
-                    var plcBufferA = DecodePlc();
-                    if (plcBufferA == null)
+                    var plcBuffer = DecodePlc();
+                    if (plcBuffer == null)
                     {
-                        plcBufferA = GeneratePlc(MissingDuration);
+                        plcBuffer = GeneratePlc(MissingDuration);
                     }
 
-                    var plcDurationA = SoundUtility.CalculateDuration(plcBufferA.DataBuffer.Length, Config);
+                    var plcDurationA = SoundUtility.CalculateDuration(plcBuffer.DataBuffer.Length, Config);
                     if (Log.IsVerboseEnabled)
                     {
                         Log.Verbose(String.Format("Opus decoder generated {0}ms of audio using packet loss concealment (PLC).", plcDurationA.ToString()));
@@ -120,7 +120,7 @@ namespace VALMEBEX.IceLink.Opus
                     MissingDuration -= plcDurationA;
                     plcDuration += plcDurationA;
 
-                    _DecodedBuffers.Insert(0, plcBufferA);
+                    _DecodedBuffers.Insert(0, plcBuffer);
                 }
 
                 _DecodedBuffers.Add(DecodeNormal(encodedBuffer));
@@ -140,9 +140,9 @@ namespace VALMEBEX.IceLink.Opus
             return plcBuffer;
         }
 
-        AudioBuffer DecodeFec(AudioBuffer encodedFrame)
+        AudioBuffer DecodeFec(AudioBuffer encodedBuffer)
         {
-            var buffer = Decode(encodedFrame, true);
+            var buffer = Decode(encodedBuffer, true);
             if (buffer != null)
             {
                 buffer.RecoveredByFec = true;
@@ -150,14 +150,14 @@ namespace VALMEBEX.IceLink.Opus
             return buffer;
         }
 
-        AudioBuffer DecodeNormal(AudioBuffer encodedFrame)
+        AudioBuffer DecodeNormal(AudioBuffer encodedBuffer)
         {
-            return Decode(encodedFrame, false);
+            return Decode(encodedBuffer, false);
         }
 
-        AudioBuffer Decode(AudioBuffer encodedFrame, bool fec)
+        AudioBuffer Decode(AudioBuffer encodedBuffer, bool fec)
         {
-            var decodedBuffer = _Decoder.Decode(encodedFrame, OutputFormat, fec);
+            var decodedBuffer = _Decoder.Decode(encodedBuffer, OutputFormat, fec);
             if (decodedBuffer != null)
             {
                 decodedBuffer.DataBuffer.LittleEndian = OutputFormat.LittleEndian;

@@ -54,7 +54,7 @@ namespace VALMEBEX.IceLink.Vpx
 		{
 			get
 			{
-				return 1.0 - (((double)(_Config.MaxQuantizer - 31)) / 32.0);
+				return 1.0 - ((_Config.MaxQuantizer - 31) / 32.0);
 			}
 			set
 			{

@@ -209,9 +209,9 @@ namespace VALMEBEX.IceLink.Vpx
 					planeLengths[i] = dataBuffer.Length;
 				}
 
-				var planeCount = new int[1];
+				var encodedLength = new int[1];
 
-				var encodedPtr = VpxFMEncoderEncodei420(_encoderState, buffer.Width, buffer.Height, pinnedPlanes, planeStrides, planeIndexes, planeLengths, planeCount);
+				var encodedPtr = VpxFMEncoderEncodei420(_encoderState, buffer.Width, buffer.Height, pinnedPlanes, planeStrides, planeIndexes, planeLengths, encodedLength);
 				if (encodedPtr != IntPtr.Zero)
 				{
 					return new VideoBuffer(buffer.Width, buffer.Height, PullBuffer(encodedPtr), outputFormat);
@@ -235,9 +235,9 @@ namespace VALMEBEX.IceLink.Vpx
 
 		#region VALMEBEX.IceLink.VideoDecoder
 
-		public VideoBuffer Decode(VideoBuffer encodedFrame, VideoFormat outputFormat)
+		public VideoBuffer Decode(VideoBuffer encodedBuffer, VideoFormat outputFormat)
 		{
-			var dataHandle = GCHandle.Alloc(encodedFrame.DataBuffers[0].Data, GCHandleType.Pinned);
+			var dataHandle = GCHandle.Alloc(encodedBuffer.DataBuffers[0].Data, GCHandleType.Pinned);
 			try
 			{
 				var encodedData = dataHandle.AddrOfPinnedObject();
@@ -249,7 +249,7 @@ namespace VALMEBEX.IceLink.Vpx
 				var planeLengths = new int[4];
 				var planeCount = new int[1];
 
-				var decodedPtr = VpxFMDecoderDecode(_decoderState, encodedData + encodedFrame.DataBuffers[0].Index, encodedFrame.DataBuffers[0].Length, width, height, planeStrides, planeIndexes, planeLengths, planeCount);
+				var decodedPtr = VpxFMDecoderDecode(_decoderState, encodedData + encodedBuffer.DataBuffers[0].Index, encodedBuffer.DataBuffers[0].Length, width, height, planeStrides, planeIndexes, planeLengths, planeCount);
 				if (decodedPtr != IntPtr.Zero)
 				{
 					var decodedWidth = width[0];

@@ -82,9 +82,7 @@ namespace VALMEBEX.IceLink.WebSync4
 
             State state = client.GetDynamicValue(conferenceChannel) as State;
 
-            Connection[] connections = new Connection[] { connection };
-
-            ClientExtensions.DoRenegotiateConference(client, state, promise, connections);
+            ClientExtensions.DoRenegotiateConference(client, state, promise, new Connection[] { connection });
 
             return promise;
         }
@@ -136,11 +134,11 @@ namespace VALMEBEX.IceLink.WebSync4
             if (processed >= connections.Length)
             {
                 // Wait for all collected promises from the last renegotation, from create offer to set answer (if answer required)
-                PromiseBase<SessionDescription>.All(individualPromises.ToArray()).Then((Action1<SessionDescription>)(descriptions => {
+                PromiseBase<SessionDescription>.All(individualPromises.ToArray()).Then(description => {
                     promise.Resolve(null);
-                })).Fail((Action1<Exception>)(ex => {
+                }).Fail(ex => {
                     promise.Reject(ex);
-                }));
+                });
             }
             else
             {
@@ -168,10 +166,10 @@ namespace VALMEBEX.IceLink.WebSync4
                     if (connection.SignallingState == SignallingState.Stable)
                     {
                         connection.SetDynamicValue(ClientExtensions.PendingRenegotiationPromise, null);
-                        object thingy = connection.GetDynamicValue(ClientExtensions.RemoteUserId);
-                        if (thingy != null)
+                        object remoteUserIdValue = connection.GetDynamicValue(ClientExtensions.RemoteUserId);
+                        if (remoteUserIdValue != null)
                         {
-                            string userId = (string)thingy;
+                            string userId = (string)remoteUserIdValue;
                             individualPromises.Add(CreateAndSendOffer(connection, client, channel, userId));
                         }
                         else
@@ -225,10 +223,10 @@ namespace VALMEBEX.IceLink.WebSync4
             {
                 PendingRenegotiationProperties pendingProps = (PendingRenegotiationProperties)prop; // Resolve the pending promise below!
                 connection.SetDynamicValue(ClientExtensions.PendingRenegotiationPromise, null);
-                object thingy = connection.GetDynamicValue(ClientExtensions.RemoteUserId);
-                if (thingy != null)
+                object remoteUserIdValue = connection.GetDynamicValue(ClientExtensions.RemoteUserId);
+                if (remoteUserIdValue != null)
                 {
-                    string userId = (string)thingy;
+                    string userId = (string)remoteUserIdValue;
                     CreateAndSendOffer(connection, pendingProps.Client, pendingProps.Channel, userId, pendingProps.PendingPromise);
                 }
                 else
@@ -246,10 +244,10 @@ namespace VALMEBEX.IceLink.WebSync4
                 string instanceChannel = ClientExtensions.GetInstanceChannel(args.ConferenceChannel, instanceId);
                 state.Connections.OnLocalCandidate += (connection, localCandidate) =>
                 {
-                    object thingy = connection.GetDynamicValue(ClientExtensions.RemoteUserId);
-                    if (thingy != null && !localCandidate.Dispatched)
+                    object remoteUserIdValue = connection.GetDynamicValue(ClientExtensions.RemoteUserId);
+                    if (remoteUserIdValue != null && !localCandidate.Dispatched)
                     {
-                        string userId = (string)thingy;
+                        string userId = (string)remoteUserIdValue;
                         SendLocalCandidate(client, args.ConferenceChannel, userId, localCandidate);
                     }
                 };
@@ -413,8 +411,7 @@ namespace VALMEBEX.IceLink.WebSync4
 
         private static Promise<SessionDescription> CreateAndSendOffer(Connection connection, FM.WebSync.Client client, string channel, string userId)
         {
-            var promise = new Promise<SessionDescription>();
-            return CreateAndSendOffer(connection, client, channel, userId, promise);
+            return CreateAndSendOffer(connection, client, channel, userId, new Promise<SessionDescription>());
         }
 
         private static Promise<SessionDescription> CreateAndSendOffer(Connection connection, FM.WebSync.Client client, string channel, string userId, Promise<SessionDescription> promise)

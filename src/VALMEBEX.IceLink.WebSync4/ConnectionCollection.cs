@@ -155,7 +155,7 @@ namespace VALMEBEX.IceLink.WebSync4
 
                     if (closeExisting)
                     {
-                        existingConnection.UnsetDynamicValue("fm.icelink.retriableConnection");
+                        existingConnection.UnsetDynamicValue(ClientExtensions.Retriable);
                         existingConnection.Close();
                     }
                 }

@@ -8,7 +8,7 @@ namespace VALMEBEX.IceLink.Yuv
     /// </summary>
     public class ImageScaler : VideoPipe
     {
-        private Native _Yuvx;
+        private Native _YuvFM;
         private double _Scale;
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace VALMEBEX.IceLink.Yuv
         public ImageScaler(double scale)
             : base(VideoFormat.I420, VideoFormat.I420)
         {
-            _Yuvx = new Native();
+            _YuvFM = new Native();
             Scale = scale;
             FilterMode = VALMEBEX.IceLink.Yuv.FilterMode.None;
         }
@@ -96,7 +96,7 @@ namespace VALMEBEX.IceLink.Yuv
             width -= (width % 2);
             height -= (height % 2);
 
-            VideoBuffer scaledBuffer = _Yuvx.Scale(inputBuffer, width, height, FilterMode);
+            VideoBuffer scaledBuffer = _YuvFM.Scale(inputBuffer, width, height, FilterMode);
             if (scaledBuffer != null)
             {
                 // Add and raise
@@ -111,8 +111,8 @@ namespace VALMEBEX.IceLink.Yuv
         /// </summary>
         protected override void DoDestroy()
         {
-            _Yuvx.Destroy();
-            _Yuvx = null;
+            _YuvFM.Destroy();
+            _YuvFM = null;
         }
     }
 }

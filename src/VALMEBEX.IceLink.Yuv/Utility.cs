@@ -20,26 +20,26 @@ namespace VALMEBEX.IceLink.Yuv
 
         private static Future<object> Initialize(ImageConverter converter)
         {
-            var future = new Promise<object>();
+            var promise = new Promise<object>();
 
             // Init
             try
             {
-                DoInitialize(converter, future);
+                DoInitialize(converter, promise);
             }
             catch (Exception ex)
             {
-                future.Reject(ex);
+                promise.Reject(ex);
             }
 
             // Return
-            return (future);
+            return (promise);
         }
 
         private static void DoInitialize(ImageConverter converter, Promise<object> promise)
         {
             // Setup callback
-            converter.OnRaiseFrame += (encodedFrame) =>
+            converter.OnRaiseFrame += (frame) =>
             {
                 promise.Resolve(null);
                 ManagedThread.Dispatch(delegate

@@ -67,7 +67,7 @@ static void default_config(VpxFMEncoderConfig *c) {
   memset(c, 0, sizeof *c);
   c->BitDepth = 8; c->InputBitDepth = 8; c->Threads = 1;
   c->MinQuantizer = 2; c->MaxQuantizer = 56; c->UndershootPercentage = 100; c->OvershootPercentage = 15;
-  c->ErrorResilient = 1; c->TimebaseNumerator = 1; c->TimebaseDenominator = 1000;
+  c->ErrorResilient = VPX_ERROR_RESILIENT_DEFAULT; c->TimebaseNumerator = 1; c->TimebaseDenominator = 1000;
   c->EndUsage = VPX_CBR; c->BufferSize = 1000; c->BufferInitialSize = 500; c->BufferOptimalSize = 600;
   c->Cpu = -6; c->KeyframeMode = VPX_KF_AUTO; c->KeyframeMaxDistance = 3000;
   c->SpatialLayers = 1; c->TemporalLayers = 1;

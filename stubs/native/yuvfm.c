@@ -112,8 +112,8 @@ API void *YuvFMConvertToi420(void *state, uint32_t width, uint32_t height, uint3
     sample = plane(plane_datas, plane_indexes, 0);
     if (n == 0) size = plane_lengths[0];
   }
-  ow = (rotate == 90 || rotate == 270) ? h : w;
-  oh = (rotate == 90 || rotate == 270) ? w : h;
+  ow = (rotate == kRotate90 || rotate == kRotate270) ? h : w;
+  oh = (rotate == kRotate90 || rotate == kRotate270) ? w : h;
   out = alloc_i420(s, ow, oh, dst, strides, dst_length_array);
   if (out && ConvertToI420(sample, size, dst[0], strides[0], dst[1], strides[1], dst[2], strides[2], 0, 0, w, h, w, h,
                            (enum RotationMode)rotate, fourcc) != 0) {
@@ -129,7 +129,7 @@ API void *YuvFMI420Rotate(void *state, uint32_t width, uint32_t height, uint32_t
                           uint32_t *plane_strides, uint32_t *plane_indexes, uint32_t *plane_lengths, uint32_t plane_count,
                           uint32_t *dst_length_array) {
   yuv_state *s = (yuv_state *)state;
-  int w = (int)width, h = (int)height, swap = rotate == 90 || rotate == 270, strides[3], st[3];
+  int w = (int)width, h = (int)height, swap = rotate == kRotate90 || rotate == kRotate270, strides[3], st[3];
   uint8_t *out, *dst[3];
   const uint8_t *src[3];
   (void)plane_lengths;
@@ -179,7 +179,7 @@ API void *YuvFMScalei420(void *state, uint32_t width, uint32_t height, uint32_t 
   if (!s || !plane_datas || w <= 0 || h <= 0 || ow <= 0 || oh <= 0 || !i420_planes(plane_datas, plane_strides, plane_indexes, plane_count, h, src, st)) return NULL;
   out = alloc_i420(s, ow, oh, dst, strides, dst_length_array);
   if (out && I420Scale(src[0], st[0], src[1], st[1], src[2], st[2], w, h, dst[0], strides[0], dst[1], strides[1],
-                       dst[2], strides[2], ow, oh, (enum FilterMode)(filter_mode > 3 ? 3 : filter_mode)) != 0) {
+                       dst[2], strides[2], ow, oh, (enum FilterMode)(filter_mode > kFilterBox ? kFilterBox : filter_mode)) != 0) {
     say(s, "YuvFM: I420Scale failed");
     if (s->release) s->release(out);
     out = NULL;

@@ -22,9 +22,8 @@ namespace VALMEBEX.IceLink.Vp9
 			: base(new Format())
 		{
 			// cpu tuning significantly affects CPU usage
-			int cpu_vp9 = 7;
 			var config = CodecConfig;
-			config.Cpu = cpu_vp9;
+			config.Cpu = 7;
 			SetCodecConfig(config);
 		}
 
