@@ -68,9 +68,9 @@ public class AudioRecordSource
     {
         private AudioRecordSource audioRecordSource;
 
-        public HeadSetReceiver(AudioRecordSource container)
+        public HeadSetReceiver(AudioRecordSource audioRecordSource)
         {
-            audioRecordSource = container;
+            this.audioRecordSource = audioRecordSource;
         }
 
         public override void OnReceive(Context context, Intent intent)
@@ -564,7 +564,7 @@ public class AudioRecordSource
             this.source = source;
         }
 
-        public override void OnReceive(Context arg0, Intent arg1)
+        public override void OnReceive(Context context, Intent intent)
         {
             //Plugging in /Plugging out head phones can have some latency.
             //This can lead to ADSP warning 'Slow Talk Progress' and can negetively impact the user experience.

@@ -232,12 +232,12 @@ public class AudioTrackSink
         int channelCount = InputFormat.ChannelCount;
         long skipPlays = 0;
         long time = Java.Lang.JavaSystem.NanoTime();
-        long divXel = 1000000L;
+        long nanosPerMillisecond = 1000000L;
         long padTime = 0;
         var toneBuffer = new byte[chunkSize];
         while (isRendering)
         {
-            var curTime = (Java.Lang.JavaSystem.NanoTime() - time) / divXel;
+            var curTime = (Java.Lang.JavaSystem.NanoTime() - time) / nanosPerMillisecond;
             while (padTime < curTime)
             {
                 lock (samplesLock)
@@ -253,12 +253,12 @@ public class AudioTrackSink
                     }
                     else if (readableCount == 0)
                     {
-                        BitAssistant.Set(toneBuffer, 0, chunkSize, (byte)0);
+                        BitAssistant.Set(toneBuffer, 0, chunkSize, 0);
                     }
                     else
                     {
                         readFromSamples(toneBuffer, 0, readableCount);
-                        BitAssistant.Set(toneBuffer, readableCount, chunkSize - readableCount, (byte)0);
+                        BitAssistant.Set(toneBuffer, readableCount, chunkSize - readableCount, 0);
                         Log.Debug("AudioTrackSink buffer underrun.");
                     }
                 }

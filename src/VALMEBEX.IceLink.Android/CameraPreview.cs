@@ -10,8 +10,6 @@ using Android.Widget;
 
 namespace VALMEBEX.IceLink.Android
 {
-    using InternalAction = System.Action;
-
     public class CameraPreview
     {
         private LayoutScale _scale;
@@ -72,7 +70,7 @@ namespace VALMEBEX.IceLink.Android
                 if (muted != value)
                 {
                     muted = value;
-                    new Handler(Looper.MainLooper).Post(new InternalAction(() =>
+                    new Handler(Looper.MainLooper).Post(() =>
                     {
                         if(muted)
                         {
@@ -82,7 +80,7 @@ namespace VALMEBEX.IceLink.Android
                         {
                             _cameraViewContainer.Alpha = 1.0F;
                         }
-                    }));
+                    });
                 }
             }
         }
@@ -197,16 +195,11 @@ namespace VALMEBEX.IceLink.Android
                             }
 
                             var frame = LayoutFrame.GetScaledFrame(_scale, width, height, srcWidth, srcHeight);
-                            int x = frame.X;
-                            int y = frame.Y;
-                            int w = frame.Width;
-                            int h = frame.Height;
-
-                            _cameraView.SetX(x);
-                            _cameraView.SetY(y);
+                            _cameraView.SetX(frame.X);
+                            _cameraView.SetY(frame.Y);
 	                        var layoutParamsSurface = _cameraView.LayoutParameters;
-	                        layoutParamsSurface.Width = w;
-	                        layoutParamsSurface.Height = h;
+	                        layoutParamsSurface.Width = frame.Width;
+	                        layoutParamsSurface.Height = frame.Height;
 	                        _cameraView.LayoutParameters = layoutParamsSurface;
                         }
                     }

@@ -31,7 +31,7 @@ namespace VALMEBEX.IceLink.Android
         private int selectedWidth;
         private int selectedHeight;
         private int bufferOrientation;
-        private ManagedCondition managedCondition = new ManagedCondition();
+        private ManagedCondition cameraLock = new ManagedCondition();
         private int cameraId;
         private volatile bool isCapturing;
         private volatile bool isRaising;
@@ -245,7 +245,7 @@ namespace VALMEBEX.IceLink.Android
                 bufferOrientation = newRotation;
             }
 
-            lock (managedCondition)
+            lock (cameraLock)
             {
                 if (camera != null)
                 {
@@ -409,7 +409,7 @@ namespace VALMEBEX.IceLink.Android
                         }
                         finally
                         {
-                            lock (managedCondition)
+                            lock (cameraLock)
                             {
                                 if (camera != null)
                                 {
@@ -431,7 +431,7 @@ namespace VALMEBEX.IceLink.Android
                 {
                     orientationEventListener.Disable();
                     preview.SetCamera(null);
-                    lock (managedCondition)
+                    lock (cameraLock)
                     {
                         if (camera != null)
                         {
@@ -465,7 +465,7 @@ namespace VALMEBEX.IceLink.Android
                     if (camera != null)
                     {
                         camera.SetPreviewCallback(null);
-                        lock (managedCondition)
+                        lock (cameraLock)
                         {
                             camera.Release();
                             camera = null;

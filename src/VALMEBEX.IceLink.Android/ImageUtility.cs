@@ -51,7 +51,6 @@ namespace VALMEBEX.IceLink.Android
             var stride = videoBuffer.Stride;
             var bytes = buffer.Data;
             int bytesOffset = buffer.Index;
-            int bytesLength = buffer.Length;
             if (stride == 0)
             {
                 stride = width * 4;

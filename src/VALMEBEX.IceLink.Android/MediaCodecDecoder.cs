@@ -307,8 +307,7 @@ namespace VALMEBEX.IceLink.Android
 					//Convert data format
 					int stride = _currentStride > 0 ? _currentStride : (int)(outputBufferInfo.Size / (1.5 * _currentWidth));
 
-					int bufferSize = outputBufferInfo.Size;
-					if (scratchBuffer == null || scratchBuffer.Length != bufferSize)
+					if (scratchBuffer == null || scratchBuffer.Length != outputBufferInfo.Size)
 					{
 						scratchBuffer = DataBuffer.Allocate(outputBufferInfo.Size);
 					}

@@ -191,7 +191,7 @@ namespace VALMEBEX.IceLink.Android
             _encoder = MediaCodec.CreateByCodecName(_encoderInfo.Name);
                 
             mediaInputFormat.SetInteger(MediaFormat.KeyBitRate, _bitrate * 1024);
-            mediaInputFormat.SetInteger(MediaFormat.KeyColorFormat, (int) _colorFormat);
+            mediaInputFormat.SetInteger(MediaFormat.KeyColorFormat, _colorFormat);
             mediaInputFormat.SetInteger(MediaFormat.KeyFrameRate, 30);
             mediaInputFormat.SetInteger(MediaFormat.KeyIFrameInterval, 1800);
             mediaInputFormat.SetInteger("stride", width);
@@ -257,9 +257,7 @@ namespace VALMEBEX.IceLink.Android
                     _encoder.SetParameters(keyFrameBundle);
                 }
 
-                DataBuffer[] planes;
-                planes = inputBuffer.DataBuffers;
-                QueueFrame(planes);
+                QueueFrame(inputBuffer.DataBuffers);
             }
             catch (Exception ex)
             {

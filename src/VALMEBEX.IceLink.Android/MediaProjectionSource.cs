@@ -26,7 +26,7 @@ namespace VALMEBEX.IceLink.Android
         private int _frameRate;
         private Point _size;
         private ImageReader _imageReader;
-        private VirtualDisplay _display;
+        private VirtualDisplay _virtualDisplay;
         private bool isCapturing;
         private bool isStopped = true;
         private Image latestImage;
@@ -55,7 +55,7 @@ namespace VALMEBEX.IceLink.Android
                 try
                 {
                     var metrics = new DisplayMetrics();
-                    var windowManager = _context.GetSystemService("window").JavaCast<IWindowManager>();
+                    var windowManager = _context.GetSystemService(Context.WindowService).JavaCast<IWindowManager>();
                     var display = windowManager.DefaultDisplay;
 
                     display.GetMetrics(metrics);
@@ -65,7 +65,7 @@ namespace VALMEBEX.IceLink.Android
 
                     _imageReader = ImageReader.NewInstance(_size.X, _size.Y, (ImageFormatType)Format.Rgba8888, 2);
 
-                    _display = _projection.CreateVirtualDisplay("screencapture", _size.X, _size.Y, (int)metrics.DensityDpi, 0, _imageReader.Surface, null, null);
+                    _virtualDisplay = _projection.CreateVirtualDisplay("screencapture", _size.X, _size.Y, (int)metrics.DensityDpi, 0, _imageReader.Surface, null, null);
                     isCapturing = true;
                     isStopped = false;
 
@@ -100,10 +100,10 @@ namespace VALMEBEX.IceLink.Android
                         ManagedThread.Sleep(10);
                     }
 
-                    if(_display != null)
+                    if(_virtualDisplay != null)
                     {
-                        _display.Release();
-                        _display = null;
+                        _virtualDisplay.Release();
+                        _virtualDisplay = null;
                     }
 
                     if (_imageReader != null)

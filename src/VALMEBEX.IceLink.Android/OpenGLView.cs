@@ -304,19 +304,19 @@ void main()
 
             GLES20.GlGenBuffers(1, this.indexVBO);
             GLES20.GlBindBuffer(GLES20.GlElementArrayBuffer, this.indexVBO.Get(0));
-            GLES20.GlBufferData(GLES20.GlElementArrayBuffer, ((Java.Nio.Buffer)indexBuffer).Capacity() * 2, indexBuffer, GLES20.GlStaticDraw);
+            GLES20.GlBufferData(GLES20.GlElementArrayBuffer, indexBuffer.Capacity() * 2, indexBuffer, GLES20.GlStaticDraw);
 
             GLES20.GlGenBuffers(1, this.positionVBO);
             GLES20.GlBindBuffer(GLES20.GlArrayBuffer, this.positionVBO.Get(0));
-            GLES20.GlBufferData(GLES20.GlArrayBuffer, ((Java.Nio.Buffer)positionBuffer).Capacity() * 4, positionBuffer, GLES20.GlStaticDraw);
-            GLES20.GlEnableVertexAttribArray(0);
-            GLES20.GlVertexAttribPointer(0, 2, GLES20.GlFloat, false, sizeof(float) * 2, 0);
+            GLES20.GlBufferData(GLES20.GlArrayBuffer, positionBuffer.Capacity() * 4, positionBuffer, GLES20.GlStaticDraw);
+            GLES20.GlEnableVertexAttribArray((int)ATTRIB.VERTEX);
+            GLES20.GlVertexAttribPointer((int)ATTRIB.VERTEX, 2, GLES20.GlFloat, false, sizeof(float) * 2, 0);
 
             GLES20.GlGenBuffers(1, this.texcoordVBO);
             GLES20.GlBindBuffer(GLES20.GlArrayBuffer, this.texcoordVBO.Get(0));
-            GLES20.GlBufferData(GLES20.GlArrayBuffer, ((Java.Nio.Buffer)texcoordBuffer).Capacity() * 4, texcoordBuffer, GLES20.GlDynamicDraw);
-            GLES20.GlEnableVertexAttribArray(1);
-            GLES20.GlVertexAttribPointer(1, 2, GLES20.GlFloat, false, sizeof(float) * 2, 0);
+            GLES20.GlBufferData(GLES20.GlArrayBuffer, texcoordBuffer.Capacity() * 4, texcoordBuffer, GLES20.GlDynamicDraw);
+            GLES20.GlEnableVertexAttribArray((int)ATTRIB.TEXCOORD);
+            GLES20.GlVertexAttribPointer((int)ATTRIB.TEXCOORD, 2, GLES20.GlFloat, false, sizeof(float) * 2, 0);
 
             if ((textureWidth % 16) == 0)
             {
@@ -433,9 +433,9 @@ void main()
         {
             GLES20.GlLinkProgram(prog);
 
-            var logLength = IntBuffer.Allocate(1);
-            GLES20.GlGetProgramiv(prog, GLES20.GlLinkStatus, logLength);
-            if (logLength.Get(0) == 0)
+            var linkStatus = IntBuffer.Allocate(1);
+            GLES20.GlGetProgramiv(prog, GLES20.GlLinkStatus, linkStatus);
+            if (linkStatus.Get(0) == 0)
             {
                 return false;
             }
