@@ -58,7 +58,7 @@ namespace IceLink.Tests
             var aec = new AecProcessor(new AudioConfig(clockRate, channelCount));
             double micEnergy = 0, outEnergy = 0;
             var frames = 0;
-            var inFrame = (AudioFrame)null;
+            AudioFrame inFrame = null;
             aec.OnRaiseFrame += (frame) =>
             {
                 frames++;

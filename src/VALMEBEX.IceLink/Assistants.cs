@@ -30,4 +30,34 @@ namespace VALMEBEX.IceLink
             Array.Fill(array, value, offset, length);
         }
     }
+
+    /// <summary>
+    /// Numeric helpers.
+    /// </summary>
+    public static class MathAssistant
+    {
+        /// <summary>
+        /// The larger of two values.
+        /// </summary>
+        public static int Max(int a, int b)
+        {
+            return System.Math.Max(a, b);
+        }
+
+        /// <summary>
+        /// The smaller of two values.
+        /// </summary>
+        public static int Min(int a, int b)
+        {
+            return System.Math.Min(a, b);
+        }
+
+        /// <summary>
+        /// The absolute value.
+        /// </summary>
+        public static double Abs(double value)
+        {
+            return System.Math.Abs(value);
+        }
+    }
 }
