@@ -111,14 +111,14 @@ namespace VALMEBEX.IceLink.Opus
                         plcBuffer = GeneratePlc(MissingDuration);
                     }
 
-                    var plcDurationA = SoundUtility.CalculateDuration(plcBuffer.DataBuffer.Length, Config);
+                    var concealedDuration = SoundUtility.CalculateDuration(plcBuffer.DataBuffer.Length, Config);
                     if (Log.IsVerboseEnabled)
                     {
-                        Log.Verbose(String.Format("Opus decoder generated {0}ms of audio using packet loss concealment (PLC).", plcDurationA.ToString()));
+                        Log.Verbose(String.Format("Opus decoder generated {0}ms of audio using packet loss concealment (PLC).", concealedDuration.ToString()));
                     }
 
-                    MissingDuration -= plcDurationA;
-                    plcDuration += plcDurationA;
+                    MissingDuration -= concealedDuration;
+                    plcDuration += concealedDuration;
 
                     _DecodedBuffers.Insert(0, plcBuffer);
                 }
