@@ -226,21 +226,7 @@ namespace VALMEBEX.IceLink.Android
 			}
 			catch (Exception ex)
 			{
-                if (_decoder != null)
-                {
-                    // The loop of this codec ends before the codec is stopped.
-                    lock (_stateLock)
-                    {
-                        _decoding = false;
-                    }
-                    if (_loopEnded != null)
-                    {
-                        _loopEnded.Wait();
-                    }
-                    _decoder.Stop();
-                    _decoder.Release();
-                    _decoder = null;
-                }
+                DoDestroy();
 				Log.Error("MediaCodec decode failed for " + _mimeType + "\n" + ex.Message, ex);
 			}
 		}

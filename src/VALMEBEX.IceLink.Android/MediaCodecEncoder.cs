@@ -228,15 +228,8 @@ namespace VALMEBEX.IceLink.Android
                 {
                     if (inputBuffer.Width != _currentWidth || inputBuffer.Height != _currentHeight || _bitrate != _currentBitrate)
                     {
-                        // The loop of this codec ends before the codec is stopped.
-                        lock (_stateLock)
-                        {
-                            _encoding = false;
-                        }
-                        _loopEnded.Wait();
-                        _encoder.Stop();
-                        _encoder.Release();
-                        _encoder = null;
+                        // Ends the loop of this codec before it stops and releases the codec.
+                        DoDestroy();
                     }
                 }
 
@@ -261,20 +254,7 @@ namespace VALMEBEX.IceLink.Android
             }
             catch (Exception ex)
             {
-                if (_encoder != null)
-                {
-                    lock (_stateLock)
-                    {
-                        _encoding = false;
-                    }
-                    if (_loopEnded != null)
-                    {
-                        _loopEnded.Wait();
-                    }
-                    _encoder.Stop();
-                    _encoder.Release();
-                    _encoder = null;
-                }
+                DoDestroy();
                 Log.Error("MediaCodec encode failed for " + _mimeType + " \n" + ex.Message, ex);
             }
         }
